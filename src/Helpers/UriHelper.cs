@@ -1,0 +1,54 @@
+using System.Text;
+
+namespace Talrovik.Helpers
+{
+    /// <summary>
+    /// URI 辅助类 - 提供统一的 URI 编码功能
+    /// 确保与 115 OSS 服务器的签名机制兼容
+    /// </summary>
+    public static class UriHelper
+    {
+        /// <summary>
+        /// Percent-encode all characters except RFC 3986 unreserved characters.
+        /// </summary>
+        /// <param name="input">The input.</param>
+        /// <returns>The result.</returns>
+        public static string PercentEncode(string input)
+        {
+            if (string.IsNullOrEmpty(input))
+            {
+                // Returns null for null and empty for empty, without encoding.
+                return input;
+            }
+
+            var builder = new StringBuilder(input.Length * 2);
+
+            foreach (char ch in input)
+            {
+                if ((ch >= 'A' && ch <= 'Z') ||
+                    (ch >= 'a' && ch <= 'z') ||
+                    (ch >= '0' && ch <= '9') ||
+                    ch == '-' || ch == '.' || ch == '_' || ch == '~')
+                {
+                    //Unreserved characters
+                    builder.Append(ch);
+                }
+                else
+                {
+                    // Each UTF-16 unit is encoded alone, so a surrogate pair becomes two
+                    // replacement sequences rather than one four-byte UTF-8 character. Example:
+                    // 'é' gives %C3%A9.
+                    var utf8Bytes = Encoding.UTF8.GetBytes(ch.ToString());
+                    foreach (byte utf8Byte in utf8Bytes)
+                    {
+                        // Uppercase hex is required so the encoded text matches what the signing
+                        // side computes.
+                        builder.AppendFormat("%{0:X2}", utf8Byte);
+                    }
+                }
+            }
+
+            return builder.ToString();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Talrovik.Views;
+
+public partial class MyWatchView : UserControl
+{
+}

@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Specialized;
+using System.IO.Pipes;
+using System.Linq;
+using System.Net.Http;
+using LibVLCSharp.Shared;
+using LibVLCSharp.Avalonia;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Talrovik.Services;
+using Talrovik.ViewModels.Folders;
+using Talrovik.ViewModels.Watch;
+
+namespace Talrovik.Views;
+
+/// <summary>
+/// 观影页 View。卡片标题显示、集数选择。
+/// </summary>
+public partial class MyWatchView : UserControl
+{
+    static MyWatchView()
+    {
+        // LibVLC native libraries load once per process, before any instance of this view is
+        // built.
+        LibVLCSharp.Shared.Core.Initialize();
+    }
+    private HttpClient? _thumbClient;
+    private IFolderNavCommands? _nav;
+    public MyWatchView()
+    {
+        AvaloniaXamlLoader.Load(this);
+        DataContextChanged += OnDataContextChanged;
+    }
+
+
+
+    private void OnDataContextChanged(object? sender, EventArgs e)
+    {
+        if (DataContext is not MyWatchViewModel vm) return;
+        _nav = vm.NavCommands;
+
+
+        if (vm.SearchResults is System.Collections.Specialized.INotifyCollectionChanged changed)
+            changed.CollectionChanged += OnSearchResultsChanged;
+    }
+
+    protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+    {
+        base.OnDetachedFromVisualTree(e);
+        if (DataContext is MyWatchViewModel vm)
+        {
+            if (vm.SearchResults is INotifyCollectionChanged changed)
+                changed.CollectionChanged -= OnSearchResultsChanged;
+
+        }
+        // The thumbnail client is dropped on detach, so a later reattach starts with it null.
+        _thumbClient?.Dispose(); _thumbClient = null;
+    }
+
+    private void OnSearchResultsChanged(object? sender, NotifyCollectionChangedEventArgs e)
+    {
+        if (DataContext is not MyWatchViewModel vm) return;
+        // Resets and pure removals carry no NewItems, so only additions start a fetch; each batch
+        // of additions starts its own one-shot 300 ms timer.
+        if (e.NewItems == null) return;
+
+        // 当新作品结果出现时，300ms 后调 OpenApi 补 dir/webpage
+        // (search/video 搜索结果没有 dir/webpage 字段需要 detail 补)
+        System.Timers.Timer timer = new(300) { AutoReset = false };
+        // This handler runs on a thread-pool thread, not the UI thread, and reads SearchResults
+        // and writes card properties from there.
+        timer.Elapsed += async (_, _) =>
+        {
+            // Only entries with an empty DirectoryPath and a non-empty pick code are fetched, and
+            // Distinct stops duplicate pick codes from being requested twice.
+            var uidsToFetch = vm.SearchResults.Where(v => string.IsNullOrEmpty(v.DirectoryPath)).Select(v => v.RelationPickCode).Where(u => !string.IsNullOrEmpty(u)).Distinct().ToList();
+
+
+            foreach (var uid in uidsToFetch)
+            {
+                try
+                {
+                    var detail = await VideoApi.DetailAsync(uid);
+                    // The lookup runs against Videos, not SearchResults, so a fetched detail is
+                    // applied only when a followed card shares the pick code; otherwise it is
+                    // dropped.
+                    var display = vm.Videos.FirstOrDefault(v => v.RelationPickCode == uid);
+                    if (display != null)
+                    {
+                        display.DirectoryPath = detail.directory_path ?? "";
+                        display.WebPageUrl = detail.web_page_url ?? "";
+                    }
+                }
+                catch { /* ignore miss */ }
+            }
+        };
+        timer.Start();
+    }
+
+    private void OnEpiButtonClick(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Button { DataContext: MyWatchViewModel vm } && vm.SelectedVideo != null)
+        {
+            vm.ToggleEpisodeSelectionCommand.Execute(null);
+        }
+    }
+
+    /// <summary>
+    /// Each selection change reloads episodes for the selected video's pick code, not for the
+    /// chosen episode.
+    /// </summary>
+    private async void OnEpiComboChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        if (sender is ComboBox { DataContext: MyWatchViewModel vm }
+            && vm.SelectedVideo != null)
+        {
+            await vm.LoadEpisodesForVideoCommand.ExecuteAsync(vm.SelectedVideo.RelationPickCode);
+        }
+    }
+}
