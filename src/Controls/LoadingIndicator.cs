@@ -12,7 +12,7 @@ namespace Talrovik.Controls;
 /// Spinner that turns its dot while IsLoading is true; Size resizes the control, the grid around
 /// the ring and the canvas together.
 /// </summary>
-public class LoadingIndicator : UserControl
+public partial class LoadingIndicator : UserControl
 {
     public static readonly StyledProperty<bool> IsLoadingProperty =
         AvaloniaProperty.Register<LoadingIndicator, bool>(nameof(IsLoading), false);

@@ -9,7 +9,7 @@ namespace Talrovik.Controls;
 /// <summary>
 /// 全局加载覆盖层控件
 /// </summary>
-public class LoadingOverlay : UserControl
+public partial class LoadingOverlay : UserControl
 {
     public LoadingOverlay()
     {

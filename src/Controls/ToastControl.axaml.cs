@@ -13,7 +13,7 @@ namespace Talrovik.Controls;
 /// <summary>
 /// Toast通知控件
 /// </summary>
-public class ToastControl : UserControl
+public partial class ToastControl : UserControl
 {
     /// <summary>
     /// Both stay null when the loaded XAML has no element with the matching x:Name, and then

@@ -2643,7 +2643,7 @@ namespace Talrovik.Services
         /// <param name="sortField">排序字段</param>
         /// <param name="ascending">是否升序</param>
         /// <returns>文件列表和路径导航</returns>
-        public async Task<ApiResponse<(List<FileNode> files, List<FileNode> pathNodes, int totalCount)>> GetFileListWithPathAsync(
+        public async Task<ApiResponse<(List<FileNode> files, List<FileNode> path, int totalCount)>> GetFileListWithPathAsync(
             string folderId = "0",
             int offset = 0,
             int limit = 115,

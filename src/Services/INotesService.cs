@@ -31,7 +31,7 @@ namespace Talrovik.Services
         /// <summary>
         /// 获取笔记详情
         /// </summary>
-        Task<(NoteItem? Note, string? Content)> GetNoteDetailAsync(long noteId, string author = null);
+        Task<(NoteItem? item, string? errorMessage)> GetNoteDetailAsync(long noteId, string author = null);
 
         /// <summary>
         /// 获取日记详情

@@ -14,8 +14,7 @@ namespace Talrovik.Services
         Success,
         Warning,
         /// <summary>
-        /// This enum shares its name with Platform.NotificationType, which names its first member
-        /// Information. A file that imports both namespaces must qualify the name.
+        /// The tray's ShowNotification uses this enum too.
         /// </summary>
         Error
     }

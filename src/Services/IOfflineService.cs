@@ -19,7 +19,7 @@ namespace Talrovik.Services
         /// </summary>
         Task<ApiResponse<OfflineTask>> AddUrlTaskAsync(
             string url,
-            string saveDirectoryId);
+            string saveDirectoryId = "0");
 
         /// <summary>
         /// 批量添加URL下载任务
@@ -33,7 +33,7 @@ namespace Talrovik.Services
         /// </summary>
         Task<ApiResponse<OfflineTask>> AddMagnetTaskAsync(
             string magnetLink,
-            string saveDirectoryId);
+            string saveDirectoryId = "0");
 
         /// <summary>
         /// 添加种子文件任务

@@ -14,7 +14,7 @@ namespace Talrovik.Services
         /// Results come back sorted newest-first by user_utime unless told otherwise. TotalCount is
         /// the full match count, not the size of this page.
         /// </summary>
-        Task<(List<FileNode> Files, int TotalCount)> SearchAsync(
+        Task<(List<FileNode> files, int totalCount)> SearchAsync(
             string keyword,
             int offset = 0,
             int limit = 100,

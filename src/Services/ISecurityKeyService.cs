@@ -14,8 +14,8 @@ namespace Talrovik.Services
         /// <summary>
         /// When needSave is true, the returned token is expected to be kept through SaveToken.
         /// </summary>
-        Task<(bool Success, string Token, int RemainingMinutes)> VerifySecurityKey(string password, bool needSave = true);
-        Task<(bool NeedSetup, bool HasSetup)> GetSecurityKeyStatus();
+        Task<(bool success, string? token, int remainTime)> VerifySecurityKey(string password, bool needSave = true);
+        Task<(bool isSet, bool isNew)> GetSecurityKeyStatus();
         Task<int> GetSecurityKeyRemainingTime();
         Task<int> CheckSecurityKeyErrorTimes();
         string? GetToken();

@@ -17,6 +17,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UploadTask = Talrovik.Models.UploadTask;
 using UploadStatus = Talrovik.Models.UploadStatus;
+using UploadInitResponse = Talrovik.Models.UploadInitResponse;
+using OSSUploadCredentials = Talrovik.Models.OSSUploadCredentials;
 
 namespace Talrovik.Services
 {

@@ -34,7 +34,7 @@ public partial class FamilyShareViewModel : ObservableObject
     /// 选中共享项的详情
     /// </summary>
     [ObservableProperty]
-    private FamilyShareDetail? _shareInfoDetail;
+    private Models.FamilyShareDetail? _shareInfoDetail;
 
     /// <summary>
     /// 当前标签页类型

@@ -42,6 +42,8 @@ public partial class FileDetailViewModel : ObservableObject
         _fileService = fileService;
     }
 
+    partial void OnFileNodeChanged(FileNode? value) => OnPropertyChanged(string.Empty);
+
     /// <summary>
     /// 加载文件详情
     /// </summary>
@@ -157,6 +159,7 @@ public partial class FileDetailViewModel : ObservableObject
             if (result.Success)
             {
                 FileNode.Rating = EditableRating;
+                OnPropertyChanged(nameof(RatingDisplay));
             }
             else
             {
@@ -188,6 +191,7 @@ public partial class FileDetailViewModel : ObservableObject
             if (result.Success)
             {
                 FileNode.IsStarred = newStarStatus;
+                OnPropertyChanged(nameof(StarStatusDisplay));
             }
         }
         catch (Exception ex)

@@ -119,7 +119,7 @@ public partial class LoginViewModel : ObservableObject
             var result = await _authService.LoginWithQRCodeAsync();
             // The nested Data must be a QRCodeData; any other shape counts as failure and no
             // polling is started.
-            if (result.Success && result.Data?.Data is QRCodeData qrData)
+            if (result.Success && result.Data?.Data is Services.QRCodeData qrData)
             {
                 _qrUid = qrData.Uid;
                 _qrSign = qrData.Sign;
@@ -858,7 +858,7 @@ public partial class LoginViewModel : ObservableObject
         try
         {
             // 创建验证码 ViewModel
-            var captchaViewModel = new CaptchaViewModel(type: "web", scene: "sms_login");
+            var captchaViewModel = new CaptchaViewModel(clientType: "web", scene: "sms_login");
 
             // 创建验证码窗口
             var captchaWindow = new Views.CaptchaWindow

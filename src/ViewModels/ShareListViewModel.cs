@@ -115,7 +115,7 @@ namespace Talrovik.ViewModels
 
                 var selectedFiles = await CloudFilePickerDialog.ShowDialogAsync(
                     parentWindow,
-                    allowMultiSelect: true
+                    allowMultipleSelection: true
                 );
 
                 // 检查是否选中了文件

@@ -160,7 +160,7 @@ public partial class ShareSettingsDialogViewModel : ObservableObject
                 receiveCode: ReceiveCode,
                 shareDuration: shareDuration,
                 autoRenewal: AutoRenewal,
-                accessUserList: accessUserList);
+                accessUserIds: accessUserList);
 
             // On failure nothing local is changed and the dialog stays open.
             if (!result.Success)

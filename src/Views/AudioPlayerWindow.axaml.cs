@@ -14,7 +14,7 @@ namespace Talrovik.Views;
 /// <summary>
 /// 音频播放器窗口
 /// </summary>
-public class AudioPlayerWindow : Window
+public partial class AudioPlayerWindow : Window
 {
     /// <summary>
     /// ViewModel属性，方便访问

@@ -4,7 +4,7 @@ using Talrovik.ViewModels;
 
 namespace Talrovik.Views;
 
-public class CredentialsView : UserControl
+public partial class CredentialsView : UserControl
 {
     public CredentialsView()
     {

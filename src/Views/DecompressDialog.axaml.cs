@@ -13,7 +13,7 @@ namespace Talrovik.Views;
 /// <summary>
 /// 云端解压对话框
 /// </summary>
-public class DecompressDialog : Window
+public partial class DecompressDialog : Window
 {
     public DecompressDialog()
     {

@@ -15,7 +15,7 @@ using Talrovik.Controls;
 
 namespace Talrovik.Views;
 
-public class DiaryDetailWindow : Window
+public partial class DiaryDetailWindow : Window
 {
     private PlatformWebView? _contentWebView;
     private DiaryDetailViewModel? _viewModel;

@@ -4,7 +4,7 @@ using Talrovik.ViewModels;
 
 namespace Talrovik.Views
 {
-    public class HelpWindow : Window
+    public partial class HelpWindow : Window
     {
         public HelpWindow()
         {

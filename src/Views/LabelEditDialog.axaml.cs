@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Talrovik.Views
 {
-    public class LabelEditDialog : Window
+    public partial class LabelEditDialog : Window
     {
         private readonly TextBox _labelNameTextBox;
         private readonly ComboBox _colorComboBox;

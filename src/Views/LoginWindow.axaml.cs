@@ -13,7 +13,7 @@ namespace Talrovik.Views;
 /// <summary>
 /// 登录窗口：扫码登录、账号登录、短信登录。
 /// </summary>
-public class LoginWindow : Window
+public partial class LoginWindow : Window
 {
     private bool _isLoginSuccessClose = false;
     private bool _isShuttingDown = false;

@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Talrovik.Views
 {
-    public class OfflineDownloadView : UserControl
+    public partial class OfflineDownloadView : UserControl
     {
         public OfflineDownloadView()
         {

@@ -13,7 +13,7 @@ using Talrovik.ViewModels;
 
 namespace Talrovik.Views;
 
-public class RateFileDialog : Window
+public partial class RateFileDialog : Window
 {
     private readonly RateFileDialogViewModel _viewModel;
     

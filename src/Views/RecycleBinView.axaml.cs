@@ -30,7 +30,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Avalonia.Input.TextInput;
 using System.Windows;
-using Talrovik.Services.TransferService;
 using Avalonia.Media.TextFormatting;
 using System.Text.Json.Serialization;
 using System.Diagnostics.CodeAnalysis;

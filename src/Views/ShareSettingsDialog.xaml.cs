@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Talrovik.Views;
 
-public class ShareSettingsDialog : Window
+public partial class ShareSettingsDialog : Window
 {
     public ShareSettingsDialog()
     {

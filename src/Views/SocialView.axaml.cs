@@ -4,7 +4,7 @@ using Talrovik.Controls;
 
 namespace Talrovik.Views;
 
-public class SocialView : UserControl
+public partial class SocialView : UserControl
 {
     private Border? _loadingPlaceholder;
     private PlatformWebView? _webView;

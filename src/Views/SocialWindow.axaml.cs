@@ -4,7 +4,7 @@ using Talrovik.Services;
 
 namespace Talrovik.Views;
 
-public class SocialWindow : Window
+public partial class SocialWindow : Window
 {
     public SocialWindow()
     {

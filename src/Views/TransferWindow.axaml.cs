@@ -6,7 +6,7 @@ namespace Talrovik.Views
     /// <summary>
     /// 传输队列窗口
     /// </summary>
-    public class TransferWindow : Window
+    public partial class TransferWindow : Window
     {
         public TransferWindow()
         {

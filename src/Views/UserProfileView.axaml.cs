@@ -10,7 +10,7 @@ namespace Talrovik.Views
     /// Code-behind only loads the XAML; layout, converters and bindings live in
     /// UserProfileView.axaml.
     /// </summary>
-    public class UserProfileView : UserControl
+    public partial class UserProfileView : UserControl
     {
         public UserProfileView()
         {

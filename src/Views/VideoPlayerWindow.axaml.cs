@@ -11,9 +11,30 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using LibVLCSharp.Avalonia;
 using LibVLCSharp.Shared;
+using PlatformHelper = Talrovik.Helpers.PlatformHelper;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Avalonia;
+using Avalonia.Controls.Shapes;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
+using Avalonia.Animation;
+using Avalonia.Animation.Easings;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Layout;
+using Avalonia.Media.Immutable;
+using Avalonia.Styling;
+using Talrovik.Converters;
 
 namespace Talrovik.Views
 {
+    /// <summary>
+    /// 115 视频播放器窗口（基于 LibVLCSharp）
+    /// </summary>
     public partial class VideoPlayerWindow : Window
     {
         private LibVLC? _libVLC;
@@ -1171,6 +1192,899 @@ namespace Talrovik.Views
                 }
             }
             catch (Exception) { }
+        }
+
+        // 进度条交互方法
+        private void OnProgressBarPointerPressed(object? sender, PointerPressedEventArgs e)
+        {
+            if (sender is Border progressBar)
+            {
+                // 捕获指针以确保在拖拽过程中持续接收事件
+                e.Pointer.Capture(progressBar);
+                // This flag gates move handling, so moves before a press never touch the bar.
+                _isDraggingSlider = true;
+                e.Handled = true;
+                
+                // 显示拖拽圆圈
+                var thumb = this.FindControl<Ellipse>("ProgressBarThumb");
+                if (thumb != null && !thumb.Classes.Contains("dragging"))
+                {
+                    thumb.Classes.Add("dragging");
+                }
+                
+                UpdateDragPreview(progressBar, e);
+            }
+        }
+        
+        private void OnProgressBarPointerMoved(object? sender, PointerEventArgs e)
+        {
+            if (!_isDraggingSlider) return;
+            
+            if (sender is Border progressBar)
+            {
+                e.Handled = true;
+                UpdateDragPreview(progressBar, e);
+            }
+        }
+        
+        private void OnProgressBarPointerReleased(object? sender, PointerReleasedEventArgs e)
+        {
+            if (sender is Border progressBar)
+            {
+                // 完全阻止事件传播
+                e.Handled = true;
+                
+                // 隐藏拖拽圆圈
+                var thumb = this.FindControl<Ellipse>("ProgressBarThumb");
+                if (thumb != null)
+                {
+                    thumb.Classes.Remove("dragging");
+                }
+                
+                // 保存当前拖拽位置
+                var targetPosition = _dragTargetPosition;
+                
+                // 先清理状态
+                _isDraggingSlider = false;
+                // Releasing capture after the flag is cleared ends the drag before the seek is
+                // applied.
+                e.Pointer.Capture(null);
+                
+                // 然后应用跳转到保存的目标位置
+                if (_mediaPlayer != null)
+                {
+                    // The seek uses the target saved before the drag state was cleared, so a late
+                    // move event cannot change where the player lands.
+                    _mediaPlayer.Position = (float)targetPosition;
+                    
+                    // 同步更新ViewModel，让进度条保持在正确位置
+                    if (ViewModel != null)
+                    {
+                        // The flag marks this ViewModel write as coming from the player, so
+                        // position-change handling can tell it apart from a user edit; the finally
+                        // clears it even if the setter throws.
+                        _isUpdatingPosition = true;
+                        try
+                        {
+                            ViewModel.Position = targetPosition;
+                        }
+                        finally
+                        {
+                            _isUpdatingPosition = false;
+                        }
+                    }
+                }
+            }
+        }
+        
+        private void OnProgressBarPointerEntered(object? sender, PointerEventArgs e)
+        {
+        }
+        
+        private void OnProgressBarPointerExited(object? sender, PointerEventArgs e)
+        {
+        }
+        
+        private void UpdateDragPreview(Border progressBar, PointerEventArgs e)
+        {
+            // Without a player there is nothing to preview, so neither the target nor the bar
+            // changes.
+            if (_mediaPlayer == null) return;
+            
+            var position = e.GetPosition(progressBar);
+            var actualWidth = progressBar.Bounds.Width;
+            
+            var maxWidth = actualWidth;
+            var adjustedPosition = position.X;
+            
+            // 计算预览位置
+            if (maxWidth > 0)
+            {
+                // 确保position不超过maxWidth，允许进度条填满到100%
+                var previewPosition = Math.Clamp(adjustedPosition / maxWidth, 0.0, 1.0);
+                _dragTargetPosition = previewPosition;
+                
+                // 更新进度条显示
+                UpdateProgressBarWidth(previewPosition);
+                
+                // 注意：拖拽时不执行跳转，只在松开时跳转
+                
+                // 更新当前时间显示
+                if (ViewModel != null && _mediaPlayer.Length > 0)
+                {
+                    // Length is in milliseconds, so a 600000 ms video previewed at 0.25 shows
+                    // 150000 ms, that is 2:30.
+                    var previewTime = TimeSpan.FromMilliseconds(_mediaPlayer.Length * previewPosition);
+                    ViewModel.UpdateCurrentTime(previewTime);
+                }
+            }
+        }
+        
+        private void UpdateProgressBarWidth(double position)
+        {
+            try
+            {
+                var progressBarFill = this.FindControl<Border>("ProgressBarFill");
+                var progressBarContainer = this.FindControl<Border>("ProgressBarContainer");
+                var thumb = this.FindControl<Ellipse>("ProgressBarThumb");
+                
+                if (progressBarFill != null && progressBarContainer != null)
+                {
+                    // 使用容器的实际宽度来计算进度条宽度
+                    var containerWidth = progressBarContainer.Bounds.Width;
+                    // Before layout the container width is 0, so the fill is left unchanged rather
+                    // than set to zero.
+                    if (containerWidth > 0)
+                    {
+                        var newWidth = containerWidth * position;
+                        progressBarFill.Width = newWidth;
+                        
+                        // 同时更新拖拽圆圈位置
+                        if (thumb != null)
+                        {
+                            // The 7 offset centres the thumb on the fill's end, which assumes the
+                            // thumb is 14 wide; at 0% the margin goes to -7.
+                            thumb.Margin = new Thickness(newWidth - 7, 0, 0, 0);
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // 如果无法直接访问控件属性，不中断功能
+            }
+        }
+        
+        /// <summary>
+        /// Null or empty input returns an empty string instead of throwing.
+        /// </summary>
+        private string ExtractUidFromCookie(string cookie)
+        {
+            if (string.IsNullOrEmpty(cookie)) return string.Empty;
+            
+            var parts = cookie.Split(';');
+            foreach (var part in parts)
+            {
+                var trimmed = part.Trim();
+                // Splitting into at most two parts keeps any '=' inside the value, so "UID=a=b"
+                // yields "a=b".
+                var kvp = trimmed.Split('=', 2);
+                // The key match is exact and case-sensitive; a cookie without a UID pair returns
+                // an empty string.
+                if (kvp.Length == 2 && kvp[0] == "UID")
+                {
+                    return kvp[1];
+                }
+            }
+            return string.Empty;
+        }
+        
+        // 添加静态变量来跟踪播放器实例
+        private static readonly SemaphoreSlim _instanceLock = new SemaphoreSlim(1, 1);
+        private static bool _isInstanceActive = false;
+
+        /// <summary>
+        /// Fallback list: the first installed font that has the media symbols draws the glyphs.
+        /// </summary>
+        private const string SymbolFontFamily = "Segoe UI Symbol,Arial Unicode MS,Noto Sans";
+
+        private VideoView VideoView;
+        private Border SubtitleBorder;
+        private Grid TransparentOverlay;
+        private Border ShowControlsButton;
+        private Border ProgressBarContainer;
+        private Border ProgressBarTrack;
+        private Border ProgressBarFill;
+        private Ellipse ProgressBarThumb;
+        private ComboBox DefinitionComboBox;
+        private ComboBox AudioTrackComboBox;
+
+        /// <summary>
+        /// Builds the whole window in code; the name scope is set after Content so the named controls
+        /// resolve by name.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            var nameScope = new NameScope();
+
+            this.Bind(TitleProperty, new Binding("WindowTitle"));
+            Width = 1024;
+            Height = 768;
+            MinWidth = 640;
+            MinHeight = 480;
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            Background = new ImmutableSolidColorBrush(0xFF000000);
+
+            Resources.Add("BoolToPlayPauseIconConverter", new BoolToPlayPauseIconConverter());
+            Resources.Add("ProgressBarBackground", new ImmutableSolidColorBrush(2164260864u));
+            Resources.Add("ProgressBarFillBrush", new ImmutableSolidColorBrush(4278442219u));
+            Resources.Add("ProgressBarHoverFillBrush", new ImmutableSolidColorBrush(4278241535u));
+            Resources.Add("ProgressBarThumbBrush", new ImmutableSolidColorBrush(uint.MaxValue));
+            Resources.Add("ProgressBarThumbHoverBrush", new ImmutableSolidColorBrush(4278241535u));
+
+            Styles.Add(new Style(x => x.OfType<Border>().Class("video-progress-container"))
+            {
+                Setters =
+                {
+                    new Setter(HeightProperty, 20d),
+                    new Setter(CursorProperty, new Cursor(StandardCursorType.Hand)),
+                    new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFF)),
+                }
+            });
+            Styles.Add(new Style(x => x.OfType<Border>().Class("video-progress-track"))
+            {
+                Setters =
+                {
+                    new Setter(HeightProperty, 4d),
+                    new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x40FFFFFF)),
+                    new Setter(Border.CornerRadiusProperty, new CornerRadius(2)),
+                    new Setter(VerticalAlignmentProperty, VerticalAlignment.Center),
+                    new Setter(TransitionsProperty, new Transitions
+                    {
+                        new DoubleTransition { Property = HeightProperty, Duration = TimeSpan.FromMilliseconds(150), Easing = new CubicEaseOut() },
+                    }),
+                }
+            });
+            Styles.Add(new Style(x => x.OfType<Border>().Class("video-progress-container").Class(":pointerover").Descendant().OfType<Border>().Class("video-progress-track"))
+            {
+                Setters =
+                {
+                    new Setter(HeightProperty, 6d),
+                }
+            });
+            Styles.Add(new Style(x => x.OfType<Border>().Class("video-progress-fill"))
+            {
+                Setters =
+                {
+                    new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(0xFF00A6FF)),
+                    new Setter(Border.CornerRadiusProperty, new CornerRadius(2)),
+                    new Setter(HorizontalAlignmentProperty, HorizontalAlignment.Left),
+                    new Setter(TransitionsProperty, new Transitions
+                    {
+                        new DoubleTransition { Property = HeightProperty, Duration = TimeSpan.FromMilliseconds(150), Easing = new CubicEaseOut() },
+                    }),
+                }
+            });
+            Styles.Add(new Style(x => x.OfType<Border>().Class("video-progress-container").Class(":pointerover").Descendant().OfType<Border>().Class("video-progress-fill"))
+            {
+                Setters =
+                {
+                    new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(0xFF00C8FF)),
+                }
+            });
+            Styles.Add(new Style(x => x.OfType<Ellipse>().Class("video-progress-thumb"))
+            {
+                Setters =
+                {
+                    new Setter(WidthProperty, 0d),
+                    new Setter(HeightProperty, 0d),
+                    new Setter(Shape.FillProperty, new ImmutableSolidColorBrush(0xFFFFFFFF)),
+                    new Setter(VerticalAlignmentProperty, VerticalAlignment.Center),
+                    new Setter(MarginProperty, new Thickness(-6, 0, 0, 0)),
+                    new Setter(TransitionsProperty, new Transitions
+                    {
+                        new DoubleTransition { Property = WidthProperty, Duration = TimeSpan.FromMilliseconds(150), Easing = new CubicEaseOut() },
+                        new DoubleTransition { Property = HeightProperty, Duration = TimeSpan.FromMilliseconds(150), Easing = new CubicEaseOut() },
+                    }),
+                    new Setter(EffectProperty, new DropShadowEffect { BlurRadius = 4, OffsetX = 0, OffsetY = 1, Opacity = 0.5, Color = Color.FromUInt32(0xFF000000) }),
+                }
+            });
+            Styles.Add(new Style(x => x.OfType<Border>().Class("video-progress-container").Class(":pointerover").Descendant().OfType<Ellipse>().Class("video-progress-thumb"))
+            {
+                Setters =
+                {
+                    new Setter(WidthProperty, 14d),
+                    new Setter(HeightProperty, 14d),
+                }
+            });
+            Styles.Add(new Style(x => x.OfType<Ellipse>().Class("video-progress-thumb").Class("dragging"))
+            {
+                Setters =
+                {
+                    new Setter(WidthProperty, 16d),
+                    new Setter(HeightProperty, 16d),
+                    new Setter(Shape.FillProperty, new ImmutableSolidColorBrush(0xFF00C8FF)),
+                }
+            });
+
+            // Video area with subtitle, loading, error overlays and the show-controls button
+            SubtitleBorder = new Border
+            {
+                Name = "SubtitleBorder",
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Bottom,
+                Margin = new Thickness(0, 0, 0, 80),
+                Padding = new Thickness(12, 6, 12, 6),
+                CornerRadius = new CornerRadius(4),
+                IsHitTestVisible = false,
+                [!IsVisibleProperty] = new Binding("IsSubtitleEnabled"),
+                Background = new ImmutableSolidColorBrush(0xB0000000),
+                Child = new TextBlock
+                {
+                    [!TextBlock.TextProperty] = new Binding("CurrentSubtitleText"),
+                    Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                    FontSize = 24,
+                    FontWeight = FontWeight.Bold,
+                    TextAlignment = TextAlignment.Center,
+                    TextWrapping = TextWrapping.Wrap,
+                    MaxWidth = 900,
+                    LineHeight = 32,
+                },
+            };
+
+            VideoView = new VideoView
+            {
+                Name = "VideoView",
+                Content = SubtitleBorder,
+            };
+
+            var loadingOverlay = new Border
+            {
+                Background = new ImmutableSolidColorBrush(0x80000000),
+                [!IsVisibleProperty] = new Binding("IsLoading"),
+                IsHitTestVisible = false,
+                Child = new StackPanel
+                {
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Spacing = 10,
+                    Children =
+                    {
+                        new ProgressBar
+                        {
+                            IsIndeterminate = true,
+                            Width = 200,
+                            Height = 4,
+                        },
+                        new TextBlock
+                        {
+                            Text = "正在加载视频...",
+                            Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                            HorizontalAlignment = HorizontalAlignment.Center,
+                        },
+                    },
+                },
+            };
+
+            var errorOverlay = new Border
+            {
+                Background = new ImmutableSolidColorBrush(0x80000000),
+                [!IsVisibleProperty] = new Binding("ErrorMessage") { Converter = ObjectConverters.IsNotNull },
+                Child = new StackPanel
+                {
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Spacing = 10,
+                    Children =
+                    {
+                        new TextBlock
+                        {
+                            Text = "⚠\uFE0F",
+                            FontSize = 48,
+                            Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                            HorizontalAlignment = HorizontalAlignment.Center,
+                        },
+                        new TextBlock
+                        {
+                            [!TextBlock.TextProperty] = new Binding("ErrorMessage"),
+                            Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                            HorizontalAlignment = HorizontalAlignment.Center,
+                            TextWrapping = TextWrapping.Wrap,
+                            MaxWidth = 400,
+                        },
+                        new Button
+                        {
+                            Content = "重试",
+                            [!Button.CommandProperty] = new Binding("RetryLoadCommand"),
+                            [!IsVisibleProperty] = new Binding("CanRetry"),
+                            HorizontalAlignment = HorizontalAlignment.Center,
+                            Padding = new Thickness(20, 8, 20, 8),
+                            Margin = new Thickness(0, 10, 0, 0),
+                            Background = new ImmutableSolidColorBrush(0xFF2196F3),
+                            Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                            FontSize = 14,
+                        },
+                    },
+                },
+            };
+
+            TransparentOverlay = new Grid
+            {
+                Name = "TransparentOverlay",
+                Background = new ImmutableSolidColorBrush(0x00FFFFFF),
+            };
+            TransparentOverlay.PointerPressed += OnVideoAreaPointerPressed;
+            TransparentOverlay.Tapped += OnVideoAreaTapped;
+            TransparentOverlay.PointerMoved += OnPointerMoved;
+
+            ShowControlsButton = new Border
+            {
+                Name = "ShowControlsButton",
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Bottom,
+                Margin = new Thickness(0, 0, 0, 20),
+                Background = new ImmutableSolidColorBrush(0x80000000),
+                CornerRadius = new CornerRadius(20),
+                Padding = new Thickness(15, 8, 15, 8),
+                Cursor = new Cursor(StandardCursorType.Hand),
+                [!IsVisibleProperty] = new MultiBinding
+                {
+                    Converter = BoolConverters.And,
+                    Bindings =
+                    {
+                        new Binding("!ControlsVisible"),
+                        new Binding("!IsLoading"),
+                    },
+                },
+                Child = new StackPanel
+                {
+                    Orientation = Orientation.Horizontal,
+                    Spacing = 8,
+                    IsHitTestVisible = false,
+                    Children =
+                    {
+                        new TextBlock
+                        {
+                            Text = "▲",
+                            FontSize = 14,
+                            Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                            VerticalAlignment = VerticalAlignment.Center,
+                            IsHitTestVisible = false,
+                        },
+                        new TextBlock
+                        {
+                            Text = "显示控制面板",
+                            FontSize = 13,
+                            Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                            VerticalAlignment = VerticalAlignment.Center,
+                            IsHitTestVisible = false,
+                        },
+                    },
+                },
+            };
+            ShowControlsButton.PointerPressed += OnShowControlsButtonClick;
+
+            var videoArea = new Grid
+            {
+                [Grid.RowProperty] = 0,
+                [Grid.ColumnProperty] = 0,
+                [Grid.ColumnSpanProperty] = 2,
+                Background = new ImmutableSolidColorBrush(0xFF000000),
+                Children =
+                {
+                    VideoView,
+                    loadingOverlay,
+                    errorOverlay,
+                    TransparentOverlay,
+                    ShowControlsButton,
+                },
+            };
+
+            // Episode list panel
+            var episodePanel = new Border
+            {
+                [Grid.RowProperty] = 0,
+                [Grid.ColumnProperty] = 1,
+                Background = new ImmutableSolidColorBrush(0xDD000000),
+                Width = 280,
+                [!IsVisibleProperty] = new Binding("IsEpisodeListVisible"),
+                Child = new Grid
+                {
+                    Margin = new Thickness(10),
+                    RowDefinitions = new RowDefinitions("Auto,*"),
+                    Children =
+                    {
+                        new StackPanel
+                        {
+                            [Grid.RowProperty] = 0,
+                            Margin = new Thickness(0, 0, 0, 10),
+                            Children =
+                            {
+                                new TextBlock
+                                {
+                                    Text = "播放列表",
+                                    Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                                    FontSize = 16,
+                                    FontWeight = FontWeight.Bold,
+                                    Margin = new Thickness(0, 0, 0, 10),
+                                },
+                                new TextBlock
+                                {
+                                    [!TextBlock.TextProperty] = new Binding("EpisodeList.Count") { StringFormat = "共 {0} 集" },
+                                    Foreground = new ImmutableSolidColorBrush(0xFFCCCCCC),
+                                    FontSize = 12,
+                                },
+                            },
+                        },
+                        new ScrollViewer
+                        {
+                            [Grid.RowProperty] = 1,
+                            Content = new ItemsControl
+                            {
+                                [!ItemsControl.ItemsSourceProperty] = new Binding("EpisodeList"),
+                            },
+                        },
+                    },
+                },
+            };
+
+            // Progress bar
+            ProgressBarTrack = new Border
+            {
+                Name = "ProgressBarTrack",
+                Classes = { "video-progress-track" },
+            };
+            ProgressBarFill = new Border
+            {
+                Name = "ProgressBarFill",
+                Classes = { "video-progress-track", "video-progress-fill" },
+            };
+            ProgressBarThumb = new Ellipse
+            {
+                Name = "ProgressBarThumb",
+                Classes = { "video-progress-thumb" },
+                HorizontalAlignment = HorizontalAlignment.Left,
+                IsHitTestVisible = false,
+            };
+            ProgressBarContainer = new Border
+            {
+                Name = "ProgressBarContainer",
+                [Grid.ColumnProperty] = 1,
+                Classes = { "video-progress-container" },
+                Child = new Grid
+                {
+                    Children =
+                    {
+                        ProgressBarTrack,
+                        ProgressBarFill,
+                        ProgressBarThumb,
+                    },
+                },
+            };
+            ProgressBarContainer.PointerPressed += OnProgressBarPointerPressed;
+            ProgressBarContainer.PointerMoved += OnProgressBarPointerMoved;
+            ProgressBarContainer.PointerReleased += OnProgressBarPointerReleased;
+            ProgressBarContainer.PointerEntered += OnProgressBarPointerEntered;
+            ProgressBarContainer.PointerExited += OnProgressBarPointerExited;
+
+            var progressRow = new Grid
+            {
+                [Grid.RowProperty] = 0,
+                Margin = new Thickness(0, 0, 0, 10),
+                ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
+                Children =
+                {
+                    new TextBlock
+                    {
+                        [Grid.ColumnProperty] = 0,
+                        [!TextBlock.TextProperty] = new Binding("CurrentTimeText"),
+                        Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                        VerticalAlignment = VerticalAlignment.Center,
+                        Margin = new Thickness(0, 0, 10, 0),
+                    },
+                    ProgressBarContainer,
+                    new TextBlock
+                    {
+                        [Grid.ColumnProperty] = 2,
+                        [!TextBlock.TextProperty] = new Binding("DurationText"),
+                        Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                        VerticalAlignment = VerticalAlignment.Center,
+                        Margin = new Thickness(10, 0, 0, 0),
+                    },
+                },
+            };
+
+            // Playback controls
+            var playbackSpeedComboBox = new ComboBox
+            {
+                [!ItemsControl.ItemsSourceProperty] = new Binding("AvailablePlaybackSpeeds"),
+                [!ComboBox.SelectedItemProperty] = new Binding("SelectedPlaybackSpeedItem"),
+                MinWidth = 100,
+                VerticalAlignment = VerticalAlignment.Center,
+                [ToolTip.TipProperty] = "播放速度",
+            };
+            playbackSpeedComboBox.SelectionChanged += OnPlaybackSpeedSelectionChanged;
+
+            DefinitionComboBox = new ComboBox
+            {
+                Name = "DefinitionComboBox",
+                [!ItemsControl.ItemsSourceProperty] = new Binding("AvailableDefinitions"),
+                [!ComboBox.SelectedItemProperty] = new Binding("SelectedDefinition") { Mode = BindingMode.TwoWay },
+                MinWidth = 120,
+                VerticalAlignment = VerticalAlignment.Center,
+                [!IsVisibleProperty] = new Binding("AvailableDefinitions.Count"),
+                [ToolTip.TipProperty] = "清晰度",
+                IsTabStop = false,
+                Focusable = false,
+            };
+            DefinitionComboBox.SelectionChanged += OnDefinitionSelectionChanged;
+
+            AudioTrackComboBox = new ComboBox
+            {
+                Name = "AudioTrackComboBox",
+                [!ItemsControl.ItemsSourceProperty] = new Binding("AvailableAudioTracks"),
+                [!ComboBox.SelectedItemProperty] = new Binding("SelectedAudioTrack") { Mode = BindingMode.TwoWay },
+                MinWidth = 100,
+                VerticalAlignment = VerticalAlignment.Center,
+                [!IsVisibleProperty] = new Binding("AvailableAudioTracks.Count"),
+                [ToolTip.TipProperty] = "音轨",
+                IsTabStop = false,
+                Focusable = false,
+            };
+            AudioTrackComboBox.SelectionChanged += OnAudioTrackSelectionChanged;
+
+            var subtitleComboBox = new ComboBox
+            {
+                [!ItemsControl.ItemsSourceProperty] = new Binding("AvailableSubtitles"),
+                [!ComboBox.SelectedItemProperty] = new Binding("SelectedSubtitle"),
+                MinWidth = 120,
+                VerticalAlignment = VerticalAlignment.Center,
+                [!IsVisibleProperty] = new Binding("AvailableSubtitles.Count"),
+                [ToolTip.TipProperty] = "字幕",
+            };
+            subtitleComboBox.SelectionChanged += OnSubtitleSelectionChanged;
+
+            var buttonRow = new StackPanel
+            {
+                [Grid.RowProperty] = 1,
+                Orientation = Orientation.Horizontal,
+                Spacing = 8,
+                Children =
+                {
+                    new Button
+                    {
+                        [!Button.CommandProperty] = new Binding("PlayPreviousVideoCommand"),
+                        Width = 40,
+                        Height = 40,
+                        HorizontalContentAlignment = HorizontalAlignment.Center,
+                        VerticalContentAlignment = VerticalAlignment.Center,
+                        [ToolTip.TipProperty] = "上一集",
+                        [!IsVisibleProperty] = new Binding("EpisodeList.Count"),
+                        Content = new TextBlock
+                        {
+                            Text = "⏮",
+                            FontSize = 18,
+                            FontFamily = new FontFamily(SymbolFontFamily),
+                        },
+                    },
+                    new Button
+                    {
+                        [!Button.CommandProperty] = new Binding("SeekBackwardCommand"),
+                        Width = 45,
+                        Height = 40,
+                        HorizontalContentAlignment = HorizontalAlignment.Center,
+                        VerticalContentAlignment = VerticalAlignment.Center,
+                        [ToolTip.TipProperty] = "后退10秒 (←)",
+                        Content = new TextBlock
+                        {
+                            Text = "-10",
+                            FontSize = 14,
+                            FontWeight = FontWeight.Bold,
+                            Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                        },
+                    },
+                    new Button
+                    {
+                        [!Button.CommandProperty] = new Binding("PlayPauseCommand"),
+                        Width = 60,
+                        Height = 50,
+                        HorizontalContentAlignment = HorizontalAlignment.Center,
+                        VerticalContentAlignment = VerticalAlignment.Center,
+                        [ToolTip.TipProperty] = "播放/暂停 (Space)",
+                        Content = new Panel
+                        {
+                            Children =
+                            {
+                                new TextBlock
+                                {
+                                    Text = "⏸",
+                                    FontSize = 24,
+                                    Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                                    FontFamily = new FontFamily(SymbolFontFamily),
+                                    [!IsVisibleProperty] = new Binding("IsPlaying"),
+                                },
+                                new TextBlock
+                                {
+                                    Text = "▶",
+                                    FontSize = 24,
+                                    Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                                    FontFamily = new FontFamily(SymbolFontFamily),
+                                    [!IsVisibleProperty] = new Binding("!IsPlaying"),
+                                },
+                            },
+                        },
+                    },
+                    new Button
+                    {
+                        [!Button.CommandProperty] = new Binding("SeekForwardCommand"),
+                        Width = 45,
+                        Height = 40,
+                        HorizontalContentAlignment = HorizontalAlignment.Center,
+                        VerticalContentAlignment = VerticalAlignment.Center,
+                        [ToolTip.TipProperty] = "快进10秒 (→)",
+                        Content = new TextBlock
+                        {
+                            Text = "+10",
+                            FontSize = 14,
+                            FontWeight = FontWeight.Bold,
+                            Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                        },
+                    },
+                    new Button
+                    {
+                        [!Button.CommandProperty] = new Binding("PlayNextVideoCommand"),
+                        Width = 40,
+                        Height = 40,
+                        HorizontalContentAlignment = HorizontalAlignment.Center,
+                        VerticalContentAlignment = VerticalAlignment.Center,
+                        [ToolTip.TipProperty] = "下一集",
+                        [!IsVisibleProperty] = new Binding("EpisodeList.Count"),
+                        Content = new TextBlock
+                        {
+                            Text = "⏭",
+                            FontSize = 18,
+                            FontFamily = new FontFamily(SymbolFontFamily),
+                        },
+                    },
+                    new Button
+                    {
+                        [!Button.CommandProperty] = new Binding("StopCommand"),
+                        Width = 40,
+                        Height = 40,
+                        HorizontalContentAlignment = HorizontalAlignment.Center,
+                        VerticalContentAlignment = VerticalAlignment.Center,
+                        [ToolTip.TipProperty] = "停止",
+                        Content = new TextBlock
+                        {
+                            Text = "⏹",
+                            FontSize = 18,
+                            FontFamily = new FontFamily(SymbolFontFamily),
+                        },
+                    },
+                    new StackPanel
+                    {
+                        Orientation = Orientation.Horizontal,
+                        Spacing = 5,
+                        Margin = new Thickness(10, 0, 0, 0),
+                        Children =
+                        {
+                            new Button
+                            {
+                                [!Button.CommandProperty] = new Binding("ToggleMuteCommand"),
+                                Width = 40,
+                                Height = 40,
+                                Content = "🔊",
+                                FontSize = 18,
+                                [ToolTip.TipProperty] = "静音/取消静音 (M)",
+                            },
+                            new Slider
+                            {
+                                Minimum = 0,
+                                Maximum = 1,
+                                [!Slider.ValueProperty] = new Binding("Volume"),
+                                Width = 100,
+                                VerticalAlignment = VerticalAlignment.Center,
+                                [ToolTip.TipProperty] = "音量 (↑↓)",
+                            },
+                        },
+                    },
+                    playbackSpeedComboBox,
+                    DefinitionComboBox,
+                    AudioTrackComboBox,
+                    subtitleComboBox,
+                    new Button
+                    {
+                        [!Button.CommandProperty] = new Binding("LoadExternalSubtitleCommand"),
+                        Width = 40,
+                        Height = 40,
+                        Content = "+",
+                        FontSize = 20,
+                        FontWeight = FontWeight.Bold,
+                        [ToolTip.TipProperty] = "添加外挂字幕",
+                    },
+                    new Button
+                    {
+                        [!Button.CommandProperty] = new Binding("ToggleSubtitleCommand"),
+                        Width = 40,
+                        Height = 40,
+                        Content = "CC",
+                        FontSize = 14,
+                        FontWeight = FontWeight.Bold,
+                        [ToolTip.TipProperty] = "字幕开关",
+                        [!IsVisibleProperty] = new Binding("AvailableSubtitles.Count"),
+                    },
+                    new Rectangle
+                    {
+                        Width = 1,
+                        Fill = new ImmutableSolidColorBrush(0x00FFFFFF),
+                        HorizontalAlignment = HorizontalAlignment.Stretch,
+                    },
+                    new Button
+                    {
+                        [!Button.CommandProperty] = new Binding("ToggleEpisodeListCommand"),
+                        Width = 40,
+                        Height = 40,
+                        Content = "☰",
+                        FontSize = 20,
+                        [ToolTip.TipProperty] = "播放列表",
+                        [!IsVisibleProperty] = new Binding("EpisodeList.Count"),
+                    },
+                    new Button
+                    {
+                        [!Button.CommandProperty] = new Binding("ToggleFullScreenCommand"),
+                        Width = 40,
+                        Height = 40,
+                        Content = "⛶",
+                        FontSize = 20,
+                        HorizontalAlignment = HorizontalAlignment.Right,
+                        [ToolTip.TipProperty] = "全屏/退出全屏 (F/F11)",
+                    },
+                },
+            };
+
+            var controlsPanel = new Border
+            {
+                [Grid.RowProperty] = 1,
+                [Grid.ColumnProperty] = 0,
+                [Grid.ColumnSpanProperty] = 2,
+                Background = new ImmutableSolidColorBrush(0xCC000000),
+                Padding = new Thickness(15, 10, 15, 10),
+                [!IsVisibleProperty] = new Binding("ControlsVisible"),
+                Child = new Grid
+                {
+                    RowDefinitions = new RowDefinitions("Auto,Auto"),
+                    Children =
+                    {
+                        progressRow,
+                        buttonRow,
+                    },
+                },
+            };
+
+            Content = new Grid
+            {
+                RowDefinitions = new RowDefinitions("*,Auto"),
+                ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+                Children =
+                {
+                    videoArea,
+                    episodePanel,
+                    controlsPanel,
+                },
+            };
+
+            nameScope.Register("VideoView", VideoView);
+            nameScope.Register("SubtitleBorder", SubtitleBorder);
+            nameScope.Register("TransparentOverlay", TransparentOverlay);
+            nameScope.Register("ShowControlsButton", ShowControlsButton);
+            nameScope.Register("ProgressBarContainer", ProgressBarContainer);
+            nameScope.Register("ProgressBarTrack", ProgressBarTrack);
+            nameScope.Register("ProgressBarFill", ProgressBarFill);
+            nameScope.Register("ProgressBarThumb", ProgressBarThumb);
+            nameScope.Register("DefinitionComboBox", DefinitionComboBox);
+            nameScope.Register("AudioTrackComboBox", AudioTrackComboBox);
+            NameScope.SetNameScope(this, nameScope);
+            nameScope.Complete();
         }
     }
 }

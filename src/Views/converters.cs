@@ -1,7 +1,9 @@
+using Avalonia.Data;
 using Avalonia.Data.Converters;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Talrovik.Views
 {
@@ -22,7 +24,7 @@ namespace Talrovik.Views
     }
 
     // This class is used to convert a long (number of bytes) value into a human-readable string using the largest fitting unit (B, KB, MB, GB or TB).
-    public class FileSizeConverter
+    public class FileSizeConverter : IValueConverter
     {
         public static FileSizeConverter Instance { get; } = new FileSizeConverter();
 
@@ -42,6 +44,16 @@ namespace Talrovik.Views
             // separator.
             return $"{len:0.##} {Suffix[order]}";
         }
+
+        public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return value is long bytes ? Convert(bytes) : null;
+        }
+
+        public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            throw new NotSupportedException("FileSizeConverter is a one-way converter.");
+        }
     }
 
     public class CollectionConverters
@@ -49,7 +61,7 @@ namespace Talrovik.Views
         public static CollectionContainsConverter Contains { get; } = new CollectionContainsConverter();
     }
 
-    public class CollectionContainsConverter
+    public class CollectionContainsConverter : IValueConverter
     {
         public bool Convert(object? collection, object? item)
         {
@@ -63,6 +75,19 @@ namespace Talrovik.Views
                 }
             }
             return false;
+        }
+
+        // The parameter is the item to look for.
+        public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return Convert(value, parameter);
+        }
+
+        // CheckBox.IsChecked binds two-way by default; the checkbox's command does the toggling,
+        // so nothing is written back to the collection.
+        public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            return BindingOperations.DoNothing;
         }
     }
 }

@@ -52,4 +52,17 @@ namespace Talrovik.Services.Platform
         /// </summary>
         void Clear();
     }
+
+    /// <summary>
+    /// 剪切板内容变化事件参数
+    /// </summary>
+    public class ClipboardChangedEventArgs : EventArgs
+    {
+        public string Text { get; }
+
+        public ClipboardChangedEventArgs(string text)
+        {
+            Text = text;
+        }
+    }
 }

@@ -67,4 +67,17 @@ namespace Talrovik.Services.Platform
         Shift = 4,
         Win = 8
     }
+
+    /// <summary>
+    /// 已注册的快捷键
+    /// </summary>
+    public class HotkeyDefinition
+    {
+        public string Id { get; set; } = string.Empty;
+        public HotkeyModifiers Modifiers { get; set; }
+        public Key Key { get; set; }
+        public System.Action Callback { get; set; } = null!;
+        public string Description { get; set; } = string.Empty;
+        public bool IsEnabled { get; set; } = true;
+    }
 }

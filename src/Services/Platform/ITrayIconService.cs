@@ -40,7 +40,7 @@ namespace Talrovik.Services.Platform
         /// <param name="title">标题</param>
         /// <param name="message">消息</param>
         /// <param name="notificationType">通知类型</param>
-        void ShowNotification(string title, string message, NotificationType notificationType = NotificationType.Information);
+        void ShowNotification(string title, string message, NotificationType notificationType = NotificationType.Info);
 
         /// <summary>
         /// 启用拖放支持
@@ -54,17 +54,11 @@ namespace Talrovik.Services.Platform
     }
 
     /// <summary>
-    /// 通知类型
+    /// 托盘菜单项
     /// </summary>
-    public enum NotificationType
+    public class TrayMenuItem
     {
-        /// <summary>
-        /// This is distinct from Talrovik.Services.NotificationType, whose first member is Info. The
-        /// tray's ShowNotification defaults to Information.
-        /// </summary>
-        Information,
-        Success,
-        Warning,
-        Error
+        public string Text { get; set; } = string.Empty;
+        public System.Action? Action { get; set; }
     }
 }

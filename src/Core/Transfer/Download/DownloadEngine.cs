@@ -50,12 +50,12 @@ namespace Talrovik.Core.Transfer.Download
             // and plain CDN downloads look alike to the server.
             _httpClient.AddInterceptor(new UserAgentInterceptor(userAgentKeyword, osInfo, "lanmeTro"));
             _httpClient.AddInterceptor(new CookieInterceptor(() => fileService.GetCookie()));
-            _httpClient.AddInterceptor(new LoggingInterceptor(enableRequestLog: true, enableResponseLog: false));
+            _httpClient.AddInterceptor(new LoggingInterceptor(logHeaders: true, logBody: false));
 
             _cdnHttpClient = new DefaultHttpClient();
             _cdnHttpClient.AddInterceptor(new UserAgentInterceptor(userAgentKeyword, osInfo, "lanmeTro"));
             _cdnHttpClient.AddInterceptor(new CookieInterceptor(() => fileService.GetCookie()));
-            _cdnHttpClient.AddInterceptor(new LoggingInterceptor(enableRequestLog: true, enableResponseLog: false));
+            _cdnHttpClient.AddInterceptor(new LoggingInterceptor(logHeaders: true, logBody: false));
             
             _multiThreadDownloader = new MultiThreadDownloader(_cdnHttpClient);
             _resumeStore = new DownloadResumeDataStore();
@@ -177,7 +177,7 @@ namespace Talrovik.Core.Transfer.Download
                         // The lambda reads the variable at request time instead of copying it now,
                         // so a refreshed cookie takes effect.
                         downloadHttpClient.AddInterceptor(new DownloadCookieInterceptor(() => downloadCookie));
-                        downloadHttpClient.AddInterceptor(new LoggingInterceptor(enableRequestLog: true, enableResponseLog: false));
+                        downloadHttpClient.AddInterceptor(new LoggingInterceptor(logHeaders: true, logBody: false));
 
                         // The downloader is built per call around the short-lived client, and the
                         // using block disposes that client when the download ends.

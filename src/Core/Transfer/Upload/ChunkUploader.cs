@@ -283,6 +283,108 @@ namespace Talrovik.Core.Transfer.Upload;
         }
 
         /// <summary>
+        /// 简单上传 (小文件) - 单次 PutObject
+        /// x-oss-hash-sha1 + callback + callback-var 通过 metadata 随请求发送（参与签名）
+        /// </summary>
+        private async Task<bool> SimpleUploadAsync(
+            UploadTask task,
+            OssClient ossClient,
+            CancellationToken cancellationToken)
+        {
+            Log("[ChunkUploader] === 简单上传 (PutObject) ===");
+
+            try
+            {
+                task.SetStatus(UploadStatus.Uploading);
+
+                PutObjectResult result;
+                try
+                {
+                    result = await PutObjectWithProgressAsync(task, ossClient, cancellationToken);
+                }
+                catch (Exception ex) when (IsCredentialError(ex))
+                {
+                    Log("[ChunkUploader] PutObject 疑似凭证过期，尝试刷新STS后重试...");
+                    var newCreds = await RefreshSTSCredentialsAsync(cancellationToken);
+                    if (newCreds == null)
+                    {
+                        throw;
+                    }
+                    task.OSSCredentials!.AccessKeyId = newCreds.Value.accessKeyId;
+                    task.OSSCredentials!.AccessKeySecret = newCreds.Value.accessKeySecret;
+                    task.OSSCredentials!.SecurityToken = newCreds.Value.securityToken;
+                    task.OSSCredentials!.Endpoint = newCreds.Value.endpoint;
+                    ossClient = CreateOSSClient(task.OSSCredentials!);
+                    Log("[ChunkUploader] STS凭证已紧急刷新，重试 PutObject...");
+                    result = await PutObjectWithProgressAsync(task, ossClient, cancellationToken);
+                }
+
+                // PutObject only gives the status code, not the callback body. 200 means the object
+                // was stored and the callback (if any) succeeded; storage answers 203 when the
+                // object was stored but the callback failed, so only 200 counts as success.
+                Log($"[ChunkUploader] PutObject 响应: HTTP {(int)result.HttpStatusCode}");
+                if (result.HttpStatusCode != HttpStatusCode.OK)
+                {
+                    Log($"[ChunkUploader] ❌ PutObject 未完成 callback: HTTP {(int)result.HttpStatusCode}");
+                    throw new Exception($"PutObject 失败: HTTP {(int)result.HttpStatusCode}");
+                }
+
+                Log("[ChunkUploader] 简单上传+callback完成: " + task.FileName);
+                task.SetStatus(UploadStatus.Completed);
+                return true;
+            }
+            catch (OperationCanceledException)
+            {
+                Log("[ChunkUploader] 简单上传被取消 (暂停/取消)");
+                throw;
+            }
+            catch (Exception ex)
+            {
+                Log("[ChunkUploader] 简单上传失败: " + ex.Message);
+                Log($"[ChunkUploader] 异常详情: {ex}");
+                task.SetStatus(UploadStatus.Failed, ex.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// 发送一次 PutObject (整个文件)，按传输字节更新进度
+        /// </summary>
+        private async Task<PutObjectResult> PutObjectWithProgressAsync(
+            UploadTask task,
+            OssClient ossClient,
+            CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+
+            // A new stream per attempt, so a retry after an STS refresh sends the file from the
+            // start.
+            using var fileStream = System.IO.File.OpenRead(task.LocalPath);
+            var putRequest = new PutObjectRequest(
+                task.OSSCredentials!.Bucket,
+                task.OSSCredentials!.Object,
+                fileStream
+            )
+            {
+                Metadata = BuildUploadMetadata(task.OSSCredentials!, task.FileSHA1 ?? string.Empty)
+            };
+
+            putRequest.StreamTransferProgress += (sender, args) =>
+            {
+                // SHA1 计算占 10% 进度, OSS 上传占 90% 进度 (与分片上传相同)
+                var sha1Progress = (long)Math.Ceiling(task.FileSize * 0.1);
+                var ossProgress = (args.TotalBytes > 0)
+                    ? (long)((double)args.TransferredBytes / args.TotalBytes * task.FileSize * 0.9)
+                    : 0;
+                var newProgress = Math.Max(sha1Progress + ossProgress, task.UploadedBytes);
+                task.UpdateProgress(newProgress);
+            };
+
+            // 同步调用放到线程池，避免阻塞 UI
+            return await Task.Run(() => ossClient.PutObject(putRequest), cancellationToken);
+        }
+
+        /// <summary>
         /// 上传单个分片 (带重试)
         /// </summary>
         private async Task UploadChunkWithRetryAsync(

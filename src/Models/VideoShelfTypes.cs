@@ -1,0 +1,115 @@
+using Newtonsoft.Json;
+using System;
+
+namespace Talrovik.Models;
+
+/// <summary>
+/// 视频架关联文件排序选项
+/// </summary>
+public enum VideoShelfSortOption
+{
+    /// <summary>
+    /// NameAsc is the default, matching the service's default of file name ascending.
+    /// </summary>
+    NameAsc,
+    NameDesc,
+    SizeAsc,
+    SizeDesc,
+    TimeDesc,
+    TimeAsc
+}
+
+/// <summary>
+/// 视频架详情视图模式
+/// </summary>
+public enum VideoShelfViewMode
+{
+    /// <summary>
+    /// Member names are parsed from the ConverterParameter strings "List" and "Grid".
+    /// </summary>
+    List,
+    Grid
+}
+
+/// <summary>
+/// 视频架详情标签页
+/// </summary>
+public enum VideoShelfDetailTab
+{
+    Overview,
+    Files
+}
+
+/// <summary>
+/// 视频架关联文件模型
+/// </summary>
+public class VideoShelfRelatedFile
+{
+    [JsonProperty("file_id")]
+    public string FileId { get; set; } = string.Empty;
+
+    [JsonProperty("file_name")]
+    public string FileName { get; set; } = string.Empty;
+
+    [JsonProperty("pick_code")]
+    public string PickCode { get; set; } = string.Empty;
+
+    [JsonProperty("file_size")]
+    public string? FileSize { get; set; }
+
+    /// <summary>
+    /// 1 marks a video file.
+    /// </summary>
+    [JsonProperty("iv")]
+    public int? Iv { get; set; }
+
+    /// <summary>
+    /// 时长（秒）
+    /// </summary>
+    [JsonProperty("play_long")]
+    public int? PlayLong { get; set; }
+
+    [JsonProperty("thumb")]
+    public string? ThumbUrl { get; set; }
+
+    public string FormattedFileSize
+    {
+        get
+        {
+            // Same scaling as VideoShelfItem: a size that is not a whole number is shown as sent.
+            if (string.IsNullOrEmpty(FileSize))
+                return string.Empty;
+
+            if (!long.TryParse(FileSize, out var bytes))
+                return FileSize;
+
+            string[] sizes = { "B", "KB", "MB", "GB", "TB" };
+            int order = 0;
+            double size = bytes;
+
+            while (size >= 1024 && order < sizes.Length - 1)
+            {
+                order++;
+                size /= 1024;
+            }
+
+            return $"{size:F1} {sizes[order]}";
+        }
+    }
+
+    public string FormattedDuration
+    {
+        get
+        {
+            // Missing or non-positive gives an empty string, so the view hides the duration.
+            if (!PlayLong.HasValue || PlayLong.Value <= 0) return string.Empty;
+
+            var timeSpan = TimeSpan.FromSeconds(PlayLong.Value);
+            if (timeSpan.TotalHours >= 1)
+            {
+                return $"{(int)timeSpan.TotalHours:D2}:{timeSpan.Minutes:D2}:{timeSpan.Seconds:D2}";
+            }
+            return $"{timeSpan.Minutes:D2}:{timeSpan.Seconds:D2}";
+        }
+    }
+}

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Talrovik.Views;
-
-public partial class MyWatchView : UserControl
-{
-}
