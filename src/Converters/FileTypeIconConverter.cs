@@ -75,7 +75,7 @@ namespace Talrovik.Converters
                 try
                 {
                     var basePath = AppDomain.CurrentDomain.BaseDirectory;
-                    var relativePath = iconPath.Replace("avares://115Life/", "").Replace("/", Path.DirectorySeparatorChar.ToString());
+                    var relativePath = iconPath.Replace("avares://Talrovik/", "").Replace("/", Path.DirectorySeparatorChar.ToString());
                     var fullPath = Path.Combine(basePath, relativePath);
                     
                     // Every call decodes a new Bitmap; nothing is cached, unlike

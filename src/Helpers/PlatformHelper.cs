@@ -21,13 +21,13 @@ namespace Talrovik.Helpers
         }
 
         /// <summary>
-        /// 获取客户端 User-Agent（与 UserAgentInterceptor 的格式一致）
+        /// 获取客户端 User-Agent（HttpClient 默认请求头会校验格式，系统信息放在括号里）
         /// </summary>
         public static string GetUserAgent(string appVersion)
         {
             var v = Environment.OSVersion.Version;
-            var osInfo = IsMacOS ? $"Mac OS X/{v.Major}.{v.Minor}" : $"Windows NT/{v.Major}.{v.Minor}";
-            return $"Mozilla/5.0; {osInfo}; lanmeTro/{appVersion}";
+            var osInfo = IsMacOS ? $"Macintosh; Mac OS X {v.Major}.{v.Minor}" : $"Windows NT {v.Major}.{v.Minor}";
+            return $"Mozilla/5.0 ({osInfo}) lanmeTro/{appVersion}";
         }
 
         /// <summary>

@@ -466,7 +466,7 @@ public partial class AllFilesView : UserControl
         }
     }
 
-    private const string StarImageUri = "avares://115Life/Assets/Images/Storage/Star.png";
+    private const string StarImageUri = "avares://Talrovik/Assets/Images/Storage/Star.png";
 
     private void AddConverterResources()
     {

@@ -263,7 +263,7 @@ public partial class FamilyShareView : UserControl
         Grid.SetColumn(actions, 0);
         actions.Children.Add(new Image
         {
-            Source = new Bitmap(AssetLoader.Open(new Uri("avares://115Life/Assets/Images/Storage/FamilyShareList.png"))),
+            Source = new Bitmap(AssetLoader.Open(new Uri("avares://Talrovik/Assets/Images/Storage/FamilyShareList.png"))),
             Width = 20,
             Height = 20,
             VerticalAlignment = VerticalAlignment.Center,

@@ -170,7 +170,7 @@ public partial class MyListenView : UserControl
 
         var defaultImage = new Image
         {
-            Source = new Bitmap(AssetLoader.Open(new Uri("avares://lanmeTro/Assets/Images/videoshelf_default_thumbnail_vertical.png"))),
+            Source = new Bitmap(AssetLoader.Open(new Uri("avares://Talrovik/Assets/Images/videoshelf_default_thumbnail_vertical.png"))),
             Stretch = Stretch.UniformToFill,
             Opacity = 0.5
         };
@@ -372,7 +372,7 @@ public partial class MyListenView : UserControl
 
             var placeholderImage = new Image
             {
-                Source = new Bitmap(AssetLoader.Open(new Uri("avares://lanmeTro/Assets/Images/videoshelf_default_thumbnail_vertical.png"))),
+                Source = new Bitmap(AssetLoader.Open(new Uri("avares://Talrovik/Assets/Images/videoshelf_default_thumbnail_vertical.png"))),
                 Stretch = Stretch.UniformToFill,
                 Opacity = 0.5
             };

@@ -168,7 +168,7 @@ public partial class MyWatchView : UserControl
                                         },
                                         new Image
                                         {
-                                            Source = new Bitmap(AssetLoader.Open(new Uri("avares://115Life/Assets/Images/videoshelf_default_thumbnail_vertical.png"))),
+                                            Source = new Bitmap(AssetLoader.Open(new Uri("avares://Talrovik/Assets/Images/videoshelf_default_thumbnail_vertical.png"))),
                                             Stretch = Stretch.UniformToFill,
                                             Opacity = 0.5,
                                             [!Visual.IsVisibleProperty] = new Binding("!CoverUrl") { Converter = StringConverters.IsNotNullOrEmpty }
@@ -368,7 +368,7 @@ public partial class MyWatchView : UserControl
 
         var defaultImage = new Image
         {
-            Source = new Bitmap(AssetLoader.Open(new Uri("avares://lanmeTro/Assets/Images/videoshelf_default_thumbnail_vertical.png"))),
+            Source = new Bitmap(AssetLoader.Open(new Uri("avares://Talrovik/Assets/Images/videoshelf_default_thumbnail_vertical.png"))),
             Stretch = Stretch.UniformToFill,
             Opacity = 0.5
         };
