@@ -10,6 +10,7 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
+using Talrovik.Services;
 
 namespace Talrovik.Controls;
 
@@ -146,7 +147,9 @@ public class PlatformWebView : NativeControlHost
     {
         try
         {
-            return CreateWindowsWebView(parent);
+            // Without WebView2 (PlatformCapabilities.SupportsWebView) an empty native child stands in;
+            // such pages open in the system browser (OpenInSystemBrowserWhenShown).
+            return PlatformCapabilities.SupportsWebView ? CreateWindowsWebView(parent) : base.CreateNativeControlCore(parent);
         }
         catch (Exception ex)
         {
@@ -172,6 +175,38 @@ public class PlatformWebView : NativeControlHost
         {
             System.Diagnostics.Debug.WriteLine($"[PlatformWebView] Error destroying web view: {ex}");
         }
+    }
+
+    /// <summary>
+    /// Where there is no embedded web view (PlatformCapabilities.SupportsWebView: macOS, Linux),
+    /// hides this control (its native child would only show an empty area) and opens Url in the
+    /// system browser each time its parent comes into view, reporting the page as loaded. Does
+    /// nothing where WebView2 shows the page itself.
+    /// </summary>
+    public void OpenInSystemBrowserWhenShown()
+    {
+        if (PlatformCapabilities.SupportsWebView)
+            return;
+
+        IsVisible = false;
+        var shown = false;
+        LayoutUpdated += (_, _) =>
+        {
+            var visible = (Parent as Visual)?.IsEffectivelyVisible == true;
+            if (shown == visible || !(shown = visible) || string.IsNullOrEmpty(Url))
+                return;
+            try
+            {
+                var startInfo = new System.Diagnostics.ProcessStartInfo(OperatingSystem.IsMacOS() ? "open" : "xdg-open");
+                startInfo.ArgumentList.Add(Url);
+                System.Diagnostics.Process.Start(startInfo);
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Debug.WriteLine($"[PlatformWebView] Could not open {Url} in the system browser: {ex.Message}");
+            }
+            PageLoadCompleted?.Invoke(this, EventArgs.Empty);
+        };
     }
 
     /// <summary>

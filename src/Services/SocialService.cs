@@ -492,13 +492,31 @@ namespace Talrovik.Services
                     };
                 }
 
-                // 这个功能暂时不支持，因为需要通过聊天接口发送文件消息
-                await Task.Delay(500);
+                // 通过聊天接口发送文件消息，文件按请求给出的 ID 引用
+                var messageBody = new JObject
+                {
+                    ["b"] = request.Message ?? "",
+                    ["file"] = new JArray(request.FileIds.Select(id => new JObject { ["fid"] = id }))
+                };
 
+                var parameters = new Dictionary<string, string>
+                {
+                    { "contact_id", request.FriendUserId },
+                    { "from", "0" },
+                    { "message", messageBody.ToString(Formatting.None) },
+                    { "session_id", await GetOrRefreshSessionIdAsync() }
+                };
+
+                var response = await _apiService.PostFormAsync<JObject>(
+                    "https://pmsg.115.com/api/1.0/wechatmini/5.0.5/chat/send",
+                    parameters);
+
+                var state = response.Success && (response.Data?["state"]?.Value<bool>() ?? false);
                 return new ApiResponse<bool>
                 {
-                    Success = true,
-                    Data = true
+                    Success = state,
+                    Data = state,
+                    ErrorMessage = state ? null : response.Data?["message"]?.Value<string>() ?? response.ErrorMessage ?? "发送文件失败"
                 };
             }
             catch (Exception ex)

@@ -206,6 +206,11 @@ public partial class LoginViewModel : ObservableObject
             // after the code is shown, not immediately.
             await Task.Delay(currentDelay);
 
+            // Leaving QR mode ends this loop, so it no longer overwrites the other modes' status
+            // messages; switching back starts a new code and loop.
+            if (LoginMode != "QRCode")
+                return;
+
             // Every attempt counts toward maxAttempts, whether it succeeds or fails.
             attempt++;
 
@@ -799,13 +804,12 @@ public partial class LoginViewModel : ObservableObject
                         loginWindowInstance.MarkAsLoginSuccessClose();
                     }
 
-                    // 先关闭登录窗口
-                    loginWindow?.Close();
-
-                    // 然后设置并显示主窗口
+                    // 先设置并显示主窗口，再关闭登录窗口（最后一个窗口关闭时应用会退出）
                     desktop.MainWindow = mainWindow;
 
                     mainWindow.Show();
+
+                    loginWindow?.Close();
                 }
             });
         }

@@ -67,9 +67,12 @@ public partial class PhoneBindingViewModel : ObservableObject
     /// </summary>
     public Task<bool> WaitForResultAsync()
     {
-        // Each call replaces the completion source, so only the most recent waiter receives a
-        // result from SetResult.
-        _resultTcs = new TaskCompletionSource<bool>();
+        // The caller that shows the window and the window itself both wait, so they share the
+        // pending completion source; only a wait after a result starts a new one.
+        if (_resultTcs == null || _resultTcs.Task.IsCompleted)
+        {
+            _resultTcs = new TaskCompletionSource<bool>();
+        }
         return _resultTcs.Task;
     }
 

@@ -87,8 +87,15 @@ public partial class CaptchaWindow : Window
         // 监听ViewModel结果（不等待）
         MonitorCaptchaResultAsync();
 
-        // 初始化 WebView
-        await InitializeWindowsWebView();
+        // 初始化 WebView（没有 WebView 的平台在系统浏览器中打开验证码）
+        if (PlatformCapabilities.SupportsWebView)
+        {
+            await InitializeWindowsWebView();
+        }
+        else
+        {
+            ShowBrowserFallback();
+        }
         
         await Task.CompletedTask;
     }

@@ -22,6 +22,7 @@ public partial class ChatView : UserControl
         if (_webView != null)
         {
             _webView.PageLoadCompleted += OnPageLoadCompleted;
+            _webView.OpenInSystemBrowserWhenShown();
         }
     }
 

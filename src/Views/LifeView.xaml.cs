@@ -21,6 +21,7 @@ public partial class LifeView : UserControl
             // Only a finished load hides the placeholder, so the spinner stays up over the page
             // when no WebView is found or the event never fires.
             _webView.PageLoadCompleted += OnPageLoadCompleted;
+            _webView.OpenInSystemBrowserWhenShown();
         }
     }
 

@@ -22,6 +22,7 @@ public partial class SocialView : UserControl
             // The placeholder sits above the web view and is hidden only here, so if this control
             // is missing it stays visible.
             _webView.PageLoadCompleted += OnPageLoadCompleted;
+            _webView.OpenInSystemBrowserWhenShown();
         }
     }
 

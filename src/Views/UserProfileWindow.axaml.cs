@@ -28,7 +28,8 @@ namespace Talrovik.Views
             // The null-conditional call skips saving when no transfer service is resolved.
             transferService?.SaveAllTasks();
 
-            // 关闭此窗口
+            // 关闭此窗口（先记下主窗口：关闭后 Owner 已不在）
+            var owner = Owner;
             Close();
 
             // 打开登录窗口
@@ -36,9 +37,8 @@ namespace Talrovik.Views
             loginWindow.Show();
 
             // 关闭主窗口
-            if (Owner is MainWindow mainWindow)
+            if (owner is MainWindow mainWindow)
             {
-                // Owner is read after this window has closed.
                 mainWindow.Close();
             }
         }

@@ -147,7 +147,7 @@ public sealed class Router
         if (route.NeedsSession && call.User == null)
         {
             // The answer the client takes as an expired login.
-            await context.Response.WriteAsJsonAsync(new { state = false, errno = 990001, errNo = 990001, error = "登录超时，请重新登录" });
+            await context.Response.WriteAsJsonAsync(new { state = false, errno = 990001, error = "登录超时，请重新登录" });
             return;
         }
 
