@@ -28,7 +28,8 @@ namespace Talrovik.Models
         public string DownloadUrl { get; set; } = string.Empty;
         public string PlayUrl { get; set; } = string.Empty;
         public bool IsHidden { get; set; }
-        public bool IsStarred { get; set; }
+        [ObservableProperty]
+        private bool _isStarred;
         public bool IsShared { get; set; }
         public bool IsPinned { get; set; }
         public DateTime CreateTime { get; set; }
@@ -46,12 +47,16 @@ namespace Talrovik.Models
         public List<string> Tags { get; set; } = new();
         public List<string> Labels { get; set; } = new(); // 兼容旧代码
         public List<string> LabelIds { get; set; } = new();
-        public int Rating { get; set; } // 1-5星评分
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(HasRating))]
+        private int _rating; // 1-5星评分
         
         // 备注和描述
         public string Remarks { get; set; } = string.Empty;
         public string Desc { get; set; } = string.Empty;
-        public string Note { get; set; } = string.Empty;
+        [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(HasNote))]
+        private string _note = string.Empty;
         public bool HasNote => !string.IsNullOrWhiteSpace(Note);
         public bool HasRating => Rating > 0;
         

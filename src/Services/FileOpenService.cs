@@ -442,11 +442,7 @@ namespace Talrovik.Services
         /// <returns>A task that represents the asynchronous operation.</returns>
         private async Task ShowMessageBoxAsync(string title, string message)
         {
-            // This completes without showing anything, so every message in this class, errors
-            // included, is currently not visible to the user.
-            await System.Threading.Tasks.Task.Run(delegate
-            {
-            });
+            await MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard(title, message).ShowAsync();
         }
         /// <summary>
         /// Formats a file size in bytes to a human-readable string.

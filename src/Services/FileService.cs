@@ -1862,6 +1862,7 @@ namespace Talrovik.Services
             var sha1 = item["sha"]?.Value<string>() ?? string.Empty;
             var isDirectory = !isFile;
             var isStarred = item["star"]?.Value<int>() == 1;
+            var isPinned = item["is_top"]?.Value<int>() == 1;
             // A missing time becomes Unix 0, shown in local time.
             var createTime = DateTimeOffset.FromUnixTimeSeconds(item["te"]?.Value<long>() ?? 0).LocalDateTime;
             var modifyTime = DateTimeOffset.FromUnixTimeSeconds(item["tp"]?.Value<long>() ?? 0).LocalDateTime;
@@ -1885,6 +1886,7 @@ namespace Talrovik.Services
                 Sha1 = sha1,
                 IsDirectory = isDirectory,
                 IsStarred = isStarred,
+                IsPinned = isPinned,
                 CreateTime = createTime,
                 ModifyTime = modifyTime,
                 FileExtension = icon,

@@ -56,7 +56,7 @@ public partial class FileDetailViewModel : ObservableObject
         // fetch below may replace it.
         FileNode = fileNode;
         WindowTitle = $"属性 - {fileNode.FileName}";
-        EditableRemarks = fileNode.Remarks ?? string.Empty;
+        EditableRemarks = fileNode.Desc ?? string.Empty;
         EditableRating = fileNode.Rating;
 
         IsLoading = true;
@@ -73,7 +73,7 @@ public partial class FileDetailViewModel : ObservableObject
                 // This replaces the whole node, so later edits write to the fetched object, not
                 // the one the caller holds.
                 FileNode = result.Data;
-                EditableRemarks = result.Data.Remarks ?? string.Empty;
+                EditableRemarks = result.Data.Desc ?? string.Empty;
                 EditableRating = result.Data.Rating;
             }
         }
@@ -112,7 +112,8 @@ public partial class FileDetailViewModel : ObservableObject
             var result = await _fileService.SetFileRemarksAsync(FileNode.FileId, EditableRemarks);
             if (result.Success)
             {
-                FileNode.Remarks = EditableRemarks;
+                FileNode.Desc = EditableRemarks;
+                OnPropertyChanged(nameof(DescDisplay));
                 IsEditingRemarks = false;
             }
             else
@@ -137,7 +138,7 @@ public partial class FileDetailViewModel : ObservableObject
         {
             // Restores the last saved remarks; with no node the edited text is kept but editing
             // still ends.
-            EditableRemarks = FileNode.Remarks ?? string.Empty;
+            EditableRemarks = FileNode.Desc ?? string.Empty;
         }
         IsEditingRemarks = false;
     }

@@ -29,6 +29,7 @@ public partial class MainViewModel : ObservableObject
     private readonly IDialogService _dialogService;
     private readonly ILabelService _labelService;
     private readonly IShareService _shareService;
+    private readonly IHiddenModeService _hiddenModeService;
     private readonly OfflineDownloadViewModel _offlineDownloadViewModel;
     private readonly RecentOperationViewModel _recentOperationViewModel;
     private readonly RecentUploadViewModel _recentUploadViewModel;
@@ -231,6 +232,11 @@ public partial class MainViewModel : ObservableObject
     public bool IsNotesSelected => CurrentModule == NavigationModule.Notes;
 
     /// <summary>
+    /// 搜索页是否选中
+    /// </summary>
+    public bool IsSearchSelected => CurrentModule == NavigationModule.Search;
+
+    /// <summary>
     /// 是否显示存储文件工具面板：Backup 和 Credentials 是工作台，不占用主列右侧。
     /// </summary>
     public bool IsStorageFilesPanel =>
@@ -268,6 +274,30 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     [ObservableProperty]
     private FileTypeFilterExtended _currentFileFilter = FileTypeFilterExtended.All;
+
+    /// <summary>
+    /// 日期筛选（按修改日期，含首尾两天；未设置时不筛选）
+    /// </summary>
+    [ObservableProperty]
+    private DateTime? _dateFilterStart;
+
+    [ObservableProperty]
+    private DateTime? _dateFilterEnd;
+
+    /// <summary>
+    /// 文件夹是否排在文件前面
+    /// </summary>
+    [ObservableProperty]
+    private bool _isFolderPinnedToTop = true;
+
+    /// <summary>
+    /// 当前视图模式（列表/网格）
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsGridView))]
+    private ViewMode _currentViewMode = ViewMode.List;
+
+    public bool IsGridView => CurrentViewMode == ViewMode.Grid;
 
     /// <summary>
     /// 筛选排序后的文件列表（用于显示）
@@ -562,6 +592,7 @@ public partial class MainViewModel : ObservableObject
         IDialogService dialogService,
         ILabelService labelService,
         IShareService shareService,
+        IHiddenModeService hiddenModeService,
         OfflineDownloadViewModel offlineDownloadViewModel,
         RecentOperationViewModel recentOperationViewModel,
         RecentUploadViewModel recentUploadViewModel,
@@ -596,6 +627,7 @@ public partial class MainViewModel : ObservableObject
         _dialogService = dialogService;
         _labelService = labelService;
         _shareService = shareService;
+        _hiddenModeService = hiddenModeService;
         _offlineDownloadViewModel = offlineDownloadViewModel;
         _recentOperationViewModel = recentOperationViewModel;
         _recentUploadViewModel = recentUploadViewModel;
@@ -821,10 +853,16 @@ public partial class MainViewModel : ObservableObject
                 // 更新文件列表
                 Files.Clear();
                 // Files is replaced only on a successful response. A failed call leaves the
-                // current page as it was.
+                // current page as it was. Hidden files stay out while hidden mode is set up and
+                // locked.
+                var hideHidden = await _hiddenModeService.IsEnabledAsync() && !await _hiddenModeService.IsUnlockedAsync();
                 foreach (var file in response.Data.Files)
                 {
-                    Files.Add(file);
+                    file.IsHidden = await _hiddenModeService.IsFileHiddenAsync(file.FileId);
+                    if (!(hideHidden && file.IsHidden))
+                    {
+                        Files.Add(file);
+                    }
                 }
 
                 // 更新总文件数
@@ -983,7 +1021,13 @@ public partial class MainViewModel : ObservableObject
             var viewModel = new FilterPanelDialogViewModel
             {
                 SelectedSortOption = CurrentSortOption,
-                SelectedFileFilter = CurrentFileFilter
+                SelectedFileFilter = CurrentFileFilter,
+                StartDate = DateFilterStart,
+                EndDate = DateFilterEnd,
+                HasDateFilter = DateFilterStart.HasValue && DateFilterEnd.HasValue,
+                CurrentViewMode = CurrentViewMode,
+                IsFolderPinnedToTop = IsFolderPinnedToTop,
+                IsHiddenModeEnabled = await _hiddenModeService.IsUnlockedAsync()
             };
 
             var dialog = new FilterPanelDialog(viewModel);
@@ -994,6 +1038,11 @@ public partial class MainViewModel : ObservableObject
             {
                 CurrentSortOption = viewModel.SelectedSortOption;
                 CurrentFileFilter = viewModel.SelectedFileFilter;
+                DateFilterStart = viewModel.HasDateFilter ? viewModel.StartDate : null;
+                DateFilterEnd = viewModel.HasDateFilter ? viewModel.EndDate : null;
+                CurrentViewMode = viewModel.CurrentViewMode;
+                IsFolderPinnedToTop = viewModel.IsFolderPinnedToTop;
+                await SwitchHiddenModeAsync(viewModel.IsHiddenModeEnabled);
 
                 // 重置到第一页
                 CurrentPage = 1;
@@ -1018,18 +1067,25 @@ public partial class MainViewModel : ObservableObject
     {
         try
         {
-            // Every sort option first orders directories (key 0) ahead of files (key 1), then
-            // applies the chosen key within each group. Unknown options fall back to newest
-            // modified first, matching the default sort.
+            // Every sort option first orders pinned items ahead of the rest and, while folders are
+            // pinned to the top, directories (key 0) ahead of files (key 1), then applies the
+            // chosen key within each group. Unknown options fall back to newest modified first,
+            // matching the default sort. A date filter keeps the items modified from its first
+            // day through its last.
+            var grouped = Files
+                .Where(f => DateFilterStart == null || DateFilterEnd == null
+                            || (f.ModifyTime.Date >= DateFilterStart.Value.Date && f.ModifyTime.Date <= DateFilterEnd.Value.Date))
+                .OrderByDescending(f => f.IsPinned)
+                .ThenBy(f => IsFolderPinnedToTop && !f.IsDirectory ? 1 : 0);
             IOrderedEnumerable<FileNode> sorted = CurrentSortOption switch
             {
-                FileSortOption.NameAscending => Files.OrderBy(f => f.IsDirectory ? 0 : 1).ThenBy(f => f.FileName),
-                FileSortOption.NameDescending => Files.OrderBy(f => f.IsDirectory ? 0 : 1).ThenByDescending(f => f.FileName),
-                FileSortOption.SizeAscending => Files.OrderBy(f => f.IsDirectory ? 0 : 1).ThenBy(f => f.FileSize),
-                FileSortOption.SizeDescending => Files.OrderBy(f => f.IsDirectory ? 0 : 1).ThenByDescending(f => f.FileSize),
-                FileSortOption.DateAscending => Files.OrderBy(f => f.IsDirectory ? 0 : 1).ThenBy(f => f.ModifyTime),
-                FileSortOption.DateDescending => Files.OrderBy(f => f.IsDirectory ? 0 : 1).ThenByDescending(f => f.ModifyTime),
-                _ => Files.OrderBy(f => f.IsDirectory ? 0 : 1).ThenByDescending(f => f.ModifyTime)
+                FileSortOption.NameAscending => grouped.ThenBy(f => f.FileName),
+                FileSortOption.NameDescending => grouped.ThenByDescending(f => f.FileName),
+                FileSortOption.SizeAscending => grouped.ThenBy(f => f.FileSize),
+                FileSortOption.SizeDescending => grouped.ThenByDescending(f => f.FileSize),
+                FileSortOption.DateAscending => grouped.ThenBy(f => f.ModifyTime),
+                FileSortOption.DateDescending => grouped.ThenByDescending(f => f.ModifyTime),
+                _ => grouped.ThenByDescending(f => f.ModifyTime)
             };
 
             // 取消订阅旧项的 PropertyChanged
@@ -1114,6 +1170,15 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(IsSingleFileSelected));
     }
 
+    /// <summary>
+    /// Another folder starts at its first page.
+    /// </summary>
+    partial void OnCurrentFolderIdChanged(string value)
+    {
+        CurrentPage = 1;
+        CurrentOffset = 0;
+    }
+
     partial void OnIsLoadingChanged(bool value)
     {
         OnPropertyChanged(nameof(IsEmptyFolder));
@@ -1153,6 +1218,7 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(IsBackupSelected));
         OnPropertyChanged(nameof(IsCredentialsSelected));
         OnPropertyChanged(nameof(IsNotesSelected));
+        OnPropertyChanged(nameof(IsSearchSelected));
         OnPropertyChanged(nameof(IsStorageFilesPanel));
         OnPropertyChanged(nameof(MainContentGridColumn));
         OnPropertyChanged(nameof(MainContentGridColumnSpan));
@@ -2395,6 +2461,71 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
+    /// 隐藏/取消隐藏文件（未设置隐藏模式时先设置密码）
+    /// </summary>
+    [RelayCommand]
+    private async Task ToggleHideFileAsync(FileNode? file)
+    {
+        if (file == null) return;
+
+        try
+        {
+            if (!await _hiddenModeService.IsEnabledAsync() && !await ShowHiddenModeDialogAsync(setup: true))
+                return;
+
+            if (file.IsHidden)
+            {
+                await _hiddenModeService.UnhideFileAsync(file.FileId);
+                _notificationService.ShowSuccess($"已取消隐藏：{file.FileName}", 3.0);
+            }
+            else
+            {
+                await _hiddenModeService.HideFileAsync(file.FileId, file.FileName, file.IsDirectory);
+                _notificationService.ShowSuccess($"已隐藏：{file.FileName}", 3.0);
+            }
+            await LoadFilesAsync();
+        }
+        catch (Exception ex)
+        {
+            _notificationService.ShowError($"操作失败：{ex.Message}", 3.0);
+        }
+    }
+
+    /// <summary>
+    /// 开启隐藏模式（显示隐藏文件）：未设置密码时先设置，已设置时输入密码解锁；关闭时重新锁定
+    /// </summary>
+    private async Task SwitchHiddenModeAsync(bool show)
+    {
+        if (show == await _hiddenModeService.IsUnlockedAsync())
+            return;
+
+        if (!show)
+        {
+            await _hiddenModeService.LockAsync();
+        }
+        else
+        {
+            await ShowHiddenModeDialogAsync(setup: !await _hiddenModeService.IsEnabledAsync());
+        }
+    }
+
+    /// <summary>
+    /// 显示隐藏模式的设置或解锁对话框，返回是否成功
+    /// </summary>
+    private async Task<bool> ShowHiddenModeDialogAsync(bool setup)
+    {
+        var mainWindow = (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+        if (mainWindow == null)
+            return false;
+
+        Window dialog = setup ? new HiddenModeSetupDialog() : new HiddenModeUnlockDialog();
+        dialog.DataContext = setup
+            ? new HiddenModeSetupViewModel(_hiddenModeService, dialog)
+            : new HiddenModeUnlockViewModel(_hiddenModeService, dialog);
+        return await dialog.ShowDialog<bool>(mainWindow);
+    }
+
+    /// <summary>
     /// 执行搜索命令
     /// </summary>
     [RelayCommand]
@@ -2635,6 +2766,9 @@ public partial class MainViewModel : ObservableObject
                 await _notesViewModel.InitializeAsync();
                 break;
             case NavigationModule.Search:
+                // The "current folder" scope of the search page is the folder open in All Files.
+                _searchViewModel.DirectoryId = _savedAllFilesFolderId ?? "0";
+                await _searchViewModel.InitializeAsync();
                 break;
             case NavigationModule.Settings:
                 break;
@@ -2707,7 +2841,7 @@ public partial class MainViewModel : ObservableObject
             {
                 Breadcrumbs.Clear();
                 Breadcrumbs.Add(new BreadcrumbItem("0", "我的文件"));
-                foreach (var ancestor in pathResponse.Data.path)
+                foreach (var ancestor in pathResponse.Data.path.Skip(1)) // path[0] is the root, the first crumb
                 {
                     Breadcrumbs.Add(new BreadcrumbItem(ancestor.FileId, ancestor.FileName));
                 }
@@ -2765,7 +2899,7 @@ public partial class MainViewModel : ObservableObject
                 {
                     Breadcrumbs.Clear();
                     Breadcrumbs.Add(new BreadcrumbItem("0", "我的文件"));
-                    foreach (var ancestor in pathResponse.Data.path)
+                    foreach (var ancestor in pathResponse.Data.path.Skip(1)) // path[0] is the root, the first crumb
                     {
                         Breadcrumbs.Add(new BreadcrumbItem(ancestor.FileId, ancestor.FileName));
                     }

@@ -100,7 +100,7 @@ public partial class SearchViewModel : ObservableObject
                 PageSize,
                 SortField,
                 SortAscending,
-                DirectoryId);
+                SearchScope == "全盘" ? null : DirectoryId);
 
 
             // The collection is refilled in place rather than replaced, so OnSearchResultsChanged
@@ -311,18 +311,9 @@ public partial class SearchViewModel : ObservableObject
     [RelayCommand]
     private void ToggleSearchScope()
     {
-        // Switching back to the whole drive clears DirectoryId so the next search is not limited
-        // to the last folder; switching to the current folder keeps whatever DirectoryId was
-        // already set.
-        if (SearchScope == "全盘")
-        {
-            SearchScope = "当前目录";
-        }
-        else
-        {
-            SearchScope = "全盘";
-            DirectoryId = null;
-        }
+        // DirectoryId is kept either way; only the "当前目录" scope passes it to the search, so
+        // switching back and forth keeps limiting to the same folder.
+        SearchScope = SearchScope == "全盘" ? "当前目录" : "全盘";
     }
 
     /// <summary>切换搜索历史展示</summary>
@@ -330,6 +321,12 @@ public partial class SearchViewModel : ObservableObject
     private void ToggleHistory()
     {
         IsHistoryVisible = !IsHistoryVisible;
+        // Searches made since the page opened are in the stored history, so it is reread on
+        // showing.
+        if (IsHistoryVisible)
+        {
+            LoadSearchHistory();
+        }
     }
 
     [RelayCommand]

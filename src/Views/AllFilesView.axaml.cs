@@ -431,6 +431,20 @@ public partial class AllFilesView : UserControl
     }
 
     /// <summary>
+    /// 网格视图中单击打开文件（点复选框只切换选择）
+    /// </summary>
+    private void OnGridTapped(object? sender, TappedEventArgs e)
+    {
+        var source = e.Source as Control;
+        if (FindParent<CheckBox>(source) == null && source?.DataContext is Talrovik.Models.FileNode file
+            && DataContext is MainViewModel mainVm)
+        {
+            mainVm.OpenFileCommand.Execute(file);
+            e.Handled = true;
+        }
+    }
+
+    /// <summary>
     /// 查找父控件
     /// </summary>
     private static T? FindParent<T>(Control? control) where T : Control

@@ -19,6 +19,8 @@ public partial class DocumentViewerWindow : Window
     public DocumentViewerWindow()
     {
         InitializeComponent();
+        // Without an embedded web view the preview page opens in the system browser.
+        this.FindControl<Talrovik.Controls.PlatformWebView>("DocumentWebView")?.OpenInSystemBrowserWhenShown();
 
         this.KeyDown += OnKeyDown;
     }
