@@ -142,6 +142,7 @@ public partial class App : Application
         services.AddTransient<RecycleBinViewModel>();
         services.AddTransient<SocialViewModel>();
         services.AddTransient<ChatViewModel>();
+        services.AddTransient<FriendsViewModel>();
         services.AddTransient<LifeViewModel>();
         services.AddTransient<HelpViewModel>();
         services.AddTransient<TransferViewModel>();

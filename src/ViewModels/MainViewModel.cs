@@ -44,6 +44,7 @@ public partial class MainViewModel : ObservableObject
     private readonly RecycleBinViewModel _recycleBinViewModel;
     private readonly SocialViewModel _socialViewModel;
     private readonly ChatViewModel _chatViewModel;
+    private readonly FriendsViewModel _friendsViewModel;
     private readonly LifeViewModel _lifeViewModel;
     private readonly HelpViewModel _helpViewModel;
     private readonly TransferViewModel _transferViewModel;
@@ -531,6 +532,11 @@ public partial class MainViewModel : ObservableObject
     public ChatViewModel ChatViewModel => _chatViewModel;
 
     /// <summary>
+    /// 好友与聊天 ViewModel
+    /// </summary>
+    public FriendsViewModel FriendsViewModel => _friendsViewModel;
+
+    /// <summary>
     /// 吃喝玩乐模块管理器
     /// </summary>
     public LifeViewModel LifeViewModel => _lifeViewModel;
@@ -607,6 +613,7 @@ public partial class MainViewModel : ObservableObject
         RecycleBinViewModel recycleBinViewModel,
         SocialViewModel socialViewModel,
         ChatViewModel chatViewModel,
+        FriendsViewModel friendsViewModel,
         LifeViewModel lifeViewModel,
         HelpViewModel helpViewModel,
         TransferViewModel transferViewModel,
@@ -642,6 +649,7 @@ public partial class MainViewModel : ObservableObject
         _recycleBinViewModel = recycleBinViewModel;
         _socialViewModel = socialViewModel;
         _chatViewModel = chatViewModel;
+        _friendsViewModel = friendsViewModel;
         _lifeViewModel = lifeViewModel;
         _helpViewModel = helpViewModel;
         _transferViewModel = transferViewModel;
@@ -2775,6 +2783,7 @@ public partial class MainViewModel : ObservableObject
             case NavigationModule.StorageHome:
                 break;
             case NavigationModule.Chat:
+                await _friendsViewModel.InitializeAsync();
                 break;
             default:
                 break;
