@@ -16,6 +16,7 @@ namespace Talrovik.Services
             string order = "user_utime",
             bool asc = false,
             int? fileType = null);
+        Task<ApiResponse<bool>> SetFileLabelsAsync(string fileId, string labelIds);
         Task<ApiResponse<FileListResponse>> GetStarredFilesAsync(int offset = 0, int limit = 100);
         Task<ApiResponse<FileListResponse>> GetRecentUploadFilesAsync(int offset = 0, int limit = 40);
         Task<ApiResponse<FileListResponse>> GetRecentReceiveFilesAsync(int offset = 0, int limit = 40);

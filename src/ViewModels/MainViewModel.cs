@@ -702,9 +702,41 @@ public partial class MainViewModel : ObservableObject
     {
         // Only reacts while the Labels page is shown and the label has an ID. A missing color
         // falls back to a neutral grey.
-        if (CurrentModule == NavigationModule.Labels && label != null && !string.IsNullOrEmpty(label.Id))
+        if (IsLabelsSelected && label != null && !string.IsNullOrEmpty(label.Id))
         {
             await _labelFilesViewModel.LoadLabelFilesAsync(label.Id, label.Name, label.Color ?? "#999999");
+        }
+    }
+
+    /// <summary>
+    /// 为选中的文件设置标签
+    /// </summary>
+    [RelayCommand]
+    private async Task SetLabelOnSelectedFilesAsync(Talrovik.Models.Label? label)
+    {
+        var selectedFiles = FilteredAndSortedFiles.Where(f => f.IsSelected).ToList();
+        if (selectedFiles.Count == 0 && SelectedFile != null)
+        {
+            selectedFiles.Add(SelectedFile);
+        }
+        // The label bar's list starts with its "全部" entry, which has no id and is no label.
+        if (label == null || string.IsNullOrEmpty(label.Id))
+        {
+            return;
+        }
+        if (selectedFiles.Count == 0)
+        {
+            _notificationService.ShowWarning("请先选择要操作的文件", 3.0);
+            return;
+        }
+        var response = await _fileService.SetFileLabelsAsync(string.Join(",", selectedFiles.Select(f => f.FileId)), label.Id);
+        if (response.Success)
+        {
+            _notificationService.ShowSuccess($"已为 {selectedFiles.Count} 个文件设置标签：{label.Name}", 3.0);
+        }
+        else
+        {
+            _notificationService.ShowError($"设置标签失败：{response.ErrorMessage ?? "未知错误"}", 3.0);
         }
     }
 
@@ -2739,6 +2771,7 @@ public partial class MainViewModel : ObservableObject
                 break;
             case NavigationModule.Labels:
                 await _labelManagerViewModel.InitializeAsync();
+                await _labelFilterViewModel.InitializeAsync();
                 break;
             case NavigationModule.LabelFiles:
                 await _labelFilesViewModel.InitializeAsync();

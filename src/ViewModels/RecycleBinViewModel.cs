@@ -94,6 +94,7 @@ namespace Talrovik.ViewModels
                     TotalPages = (int)Math.Ceiling(TotalCount / (double)PageSize);
                     // Kept from every successful load and replaced by the next one.
                     _rbPass = response.Data.RbPass;
+                    UpdateSelectAllState();
 
                     StatusText = $"共 {TotalCount} 个项目";
                 }
@@ -271,6 +272,8 @@ namespace Talrovik.ViewModels
                     // Cleared straight away so stale rows vanish even if the reload then fails.
                     Items.Clear();
                     SelectedItems.Clear();
+                    // An empty bin has only its first page.
+                    CurrentPage = 1;
                     await LoadFilesAsync();
                 }
                 else
@@ -346,14 +349,13 @@ namespace Talrovik.ViewModels
         [RelayCommand]
         private void ToggleSelectAll()
         {
-            if (IsAllSelected)
+            var selectAll = !IsAllSelected;
+            SelectedItems.Clear();
+            foreach (var item in Items)
             {
-                SelectedItems.Clear();
-            }
-            else
-            {
-                SelectedItems.Clear();
-                foreach (var item in Items)
+                // The rows' check boxes show IsSelected, so it follows the selection.
+                item.IsSelected = selectAll;
+                if (selectAll)
                 {
                     SelectedItems.Add(item);
                 }
@@ -362,8 +364,8 @@ namespace Talrovik.ViewModels
         }
 
         /// <summary>
-        /// Nothing else keeps this flag current. Loads clear SelectedItems without calling this, so
-        /// the flag can stay true after a page change.
+        /// Nothing else keeps this flag current; the selection commands and every successful load
+        /// call this.
         /// </summary>
         private void UpdateSelectAllState()
         {

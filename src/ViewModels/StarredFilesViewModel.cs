@@ -672,11 +672,11 @@ public partial class StarredFilesViewModel : ObservableObject
         set
         {
             // Index values outside 0–5 are ignored and keep the current filter. Values in range
-            // are cast straight to FileTypeFilter, so this range and the enum order must stay in
-            // step.
+            // are cast straight to FileTypeFilter and applied, so this range and the enum order
+            // must stay in step.
             if (value >= 0 && value <= 5)
             {
-                SelectedFileType = (FileTypeFilter)value;
+                FilterByType((FileTypeFilter)value);
             }
         }
     }

@@ -29,6 +29,7 @@ public partial class LabelsView : UserControl
         if (result.Item1)
         {
             await viewModel.LabelManagerViewModel.AddLabelAsync(result.Item2, result.Item3);
+            await viewModel.LabelFilterViewModel.LoadLabelsCommand.ExecuteAsync(null);
         }
     }
 
@@ -45,7 +46,16 @@ public partial class LabelsView : UserControl
         if (result.Item1)
         {
             await viewModel.LabelManagerViewModel.EditLabelAsync(label, result.Item2, result.Item3);
+            await viewModel.LabelFilterViewModel.LoadLabelsCommand.ExecuteAsync(null);
         }
+    }
+
+    private async void OnDeleteLabelClick(object? sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { Tag: Models.Label label } || DataContext is not MainViewModel viewModel) return;
+        await viewModel.LabelManagerViewModel.DeleteLabelCommand.ExecuteAsync(label);
+        // The label bar keeps its own list, so it is reloaded after every change.
+        await viewModel.LabelFilterViewModel.LoadLabelsCommand.ExecuteAsync(null);
     }
 
     private async void OnLabelDoubleClick(object? sender, TappedEventArgs e)

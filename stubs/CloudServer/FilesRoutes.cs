@@ -314,6 +314,7 @@ public static class FilesRoutes
         {
             return Fail("图片不存在");
         }
+        OperationsStore.Record(call.Store, call.User!.UserId, record);
         var url = BlobBase(call) + record.PickCode;
         return new JsonObject
         {
@@ -333,6 +334,7 @@ public static class FilesRoutes
         {
             return new { state = false, msg = "文件不存在" };
         }
+        OperationsStore.Record(call.Store, call.User!.UserId, record);
         return new JsonObject
         {
             ["state"] = true,
