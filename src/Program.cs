@@ -59,6 +59,8 @@ internal static class Program
                 await using var server = new NamedPipeServerStream(InstancePipeName, PipeDirection.In, 1,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 await server.WaitForConnectionAsync();
+                // Read the second start's byte before closing, or its write fails and it starts anyway.
+                await server.ReadAsync(new byte[1]);
                 ActivationRequested?.Invoke(null, EventArgs.Empty);
             }
             catch (Exception)

@@ -107,6 +107,9 @@ public partial class ToastControl : UserControl
         {
             Duration = TimeSpan.FromSeconds(0.3),
             Easing = new CubicEaseOut(),
+            // Keeps the final opacity once the run ends; without it the toast falls back to the
+            // 0 set in the constructor and vanishes during the hold.
+            FillMode = FillMode.Forward,
             Children =
             {
                 new KeyFrame { Cue = new Cue(0), Setters = { new Setter(OpacityProperty, 0.0) } },
@@ -128,6 +131,7 @@ public partial class ToastControl : UserControl
         {
             Duration = TimeSpan.FromSeconds(0.3),
             Easing = new CubicEaseIn(),
+            FillMode = FillMode.Forward,
             Children =
             {
                 new KeyFrame { Cue = new Cue(0), Setters = { new Setter(OpacityProperty, 1.0) } },

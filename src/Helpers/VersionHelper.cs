@@ -80,6 +80,24 @@ namespace Talrovik.Helpers
         }
 
         /// <summary>
+        /// 比较两个版本号(如 "1.0.1" 与 "1.0.0.0")，按段比较数字，缺少的段按 0 计
+        /// </summary>
+        /// <returns>a 较旧时小于 0，相同时为 0，a 较新时大于 0</returns>
+        public static int CompareVersions(string a, string b)
+        {
+            var left = a.Trim().TrimStart('v', 'V').Split('.');
+            var right = b.Trim().TrimStart('v', 'V').Split('.');
+            for (var i = 0; i < Math.Max(left.Length, right.Length); i++)
+            {
+                int.TryParse(i < left.Length ? left[i] : "0", out var x);
+                int.TryParse(i < right.Length ? right[i] : "0", out var y);
+                if (x != y)
+                    return x.CompareTo(y);
+            }
+            return 0;
+        }
+
+        /// <summary>
         /// 获取文件版本号(从Assembly获取)
         /// </summary>
         public static string GetFileVersion()

@@ -36,10 +36,9 @@ namespace Talrovik.Services
                 // A missing or null log starts a fresh list, so the first submission creates the
                 // log with one entry.
                 List<FeedbackSubmission> feedbackLog = await _settingsService.GetSettingAsync<List<FeedbackSubmission>>("FeedbackLog") ?? new List<FeedbackSubmission>();
-                // Timestamp and system details are stamped here, overwriting any values the caller
-                // set on the submission.
+                // The timestamp is stamped here; the system details are the caller's, empty when
+                // the user chose not to include them.
                 feedback.SubmittedAt = DateTime.Now;
-                feedback.SystemInfo = GetSystemInfo();
                 feedbackLog.Add(feedback);
                 // The whole log is rewritten on every submission, so it grows by one entry each
                 // time and is never trimmed here.

@@ -2,6 +2,10 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System;
 using System.Reflection;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Talrovik.Helpers;
+using Talrovik.Services;
 
 namespace Talrovik.ViewModels;
 
@@ -130,8 +134,23 @@ public partial class AboutViewModel : ObservableObject
         }
     }
 
+    /// <summary>
+    /// 检查更新的结果文字
+    /// </summary>
+    [ObservableProperty]
+    private string _updateStatus = "";
+
+    /// <summary>
+    /// 向服务端查询最新版本并与当前版本比较
+    /// </summary>
     [RelayCommand]
-    private void CheckForUpdates()
+    private async Task CheckForUpdatesAsync()
     {
+        UpdateStatus = "正在检查更新...";
+        var response = await App.GetService<IApiService>()!.GetAsync<JObject>(ApiServer.WebApi, "/app/version");
+        var latest = response.Success ? response.Data?["version"]?.ToString() : null;
+        UpdateStatus = string.IsNullOrEmpty(latest)
+            ? "检查更新失败，请稍后重试"
+            : VersionHelper.CompareVersions(latest, Version) > 0 ? $"发现新版本 {latest}" : "当前已是最新版本";
     }
 }

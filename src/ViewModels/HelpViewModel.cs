@@ -47,6 +47,11 @@ public partial class HelpViewModel : ObservableObject
     private ObservableCollection<HelpTopic> _searchResults = new();
 
     /// <summary>
+    /// 帮助窗口“关于”页的内容
+    /// </summary>
+    public AboutViewModel About { get; } = new();
+
+    /// <summary>
     /// All help content is built synchronously here, so the topics exist before any view binds to
     /// them.
     /// </summary>

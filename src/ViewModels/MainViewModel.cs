@@ -3122,6 +3122,18 @@ public partial class MainViewModel : ObservableObject
                     ClearSearchCommand.Execute(null);
                 }
                 break;
+
+            case ShortcutAction.Star:
+                if (SelectedFile != null) StarFileCommand.Execute(SelectedFile);
+                break;
+
+            case ShortcutAction.SelectAll:
+                ToggleSelectAllCommand.Execute(null);
+                break;
+
+            case ShortcutAction.Preferences:
+                OpenSettingsCommand.Execute(null);
+                break;
         }
     }
 
@@ -3190,7 +3202,7 @@ public partial class MainViewModel : ObservableObject
 
             var helpWindow = new Talrovik.Views.HelpWindow
             {
-                DataContext = this
+                DataContext = _helpViewModel
             };
             helpWindow.ShowDialog(mainWindow);
         }

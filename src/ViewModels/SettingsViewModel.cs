@@ -27,6 +27,7 @@ namespace Talrovik.ViewModels
         private readonly IBackupService _backupService;
         private readonly IDialogService _dialogService;
         private readonly IFileAssociationService _fileAssociationService;
+        private readonly ISearchService _searchService;
         private Window? _ownerWindow;
 
         public SettingsViewModel(
@@ -37,6 +38,7 @@ namespace Talrovik.ViewModels
             IBackupService backupService,
             IDialogService dialogService,
             IFileAssociationService fileAssociationService,
+            ISearchService searchService,
             Window? ownerWindow = null)
         {
             _settingsService = settingsService;
@@ -46,6 +48,7 @@ namespace Talrovik.ViewModels
             _backupService = backupService;
             _dialogService = dialogService;
             _fileAssociationService = fileAssociationService;
+            _searchService = searchService;
             _ownerWindow = ownerWindow;
 
             // 初始化默认值
@@ -326,8 +329,8 @@ namespace Talrovik.ViewModels
             // 缓存统计
             CacheSize = 0;
 
-            // 搜索历史统计 - 暂时使用默认值
-            SearchHistoryCount = 0;
+            // 搜索历史统计
+            SearchHistoryCount = _searchService.GetSearchHistory().Count;
 
             // 播放历史统计 - 暂时使用默认值
             PlayHistoryCount = 0;
@@ -429,11 +432,25 @@ namespace Talrovik.ViewModels
         [RelayCommand]
         private async Task SaveSettingsAsync()
         {
+            if (await StoreSettingsAsync())
+            {
+                _notificationService.ShowSuccess("设置已保存", 3.0);
+
+                // 关闭窗口
+                _ownerWindow?.Close();
+            }
+        }
+
+        /// <summary>
+        /// 验证、保存并应用设置（不关闭窗口）
+        /// </summary>
+        private async Task<bool> StoreSettingsAsync()
+        {
             try
             {
                 // 验证设置
                 if (!ValidateSettings())
-                    return;
+                    return false;
 
                 // 保存常规设置
                 await _settingsService.SaveSettingAsync("MinimizeToTray", MinimizeToTray);
@@ -463,15 +480,12 @@ namespace Talrovik.ViewModels
 
                 // 应用设置到服务
                 ApplyTransferSettings();
-
-                _notificationService.ShowSuccess("设置已保存", 3.0);
-                
-                // 关闭窗口
-                _ownerWindow?.Close();
+                return true;
             }
             catch (Exception ex)
             {
                 _notificationService.ShowError($"保存设置失败: {ex.Message}", 3.0);
+                return false;
             }
         }
 
@@ -496,10 +510,11 @@ namespace Talrovik.ViewModels
                 if (!ValidateSettings())
                     return;
 
-                // SaveSettingsAsync repeats the validation, shows its own success message and
-                // closes the owner window, so the message below follows it.
-                await SaveSettingsAsync();
-                _notificationService.ShowSuccess("设置已应用", 3.0);
+                // StoreSettingsAsync repeats the validation and saves without closing the window.
+                if (await StoreSettingsAsync())
+                {
+                    _notificationService.ShowSuccess("设置已应用", 3.0);
+                }
             }
             catch (Exception ex)
             {
@@ -551,7 +566,7 @@ namespace Talrovik.ViewModels
         {
             try
             {
-                await Task.CompletedTask;
+                _searchService.ClearSearchHistory();
                 await UpdateStatisticsAsync();
                 _notificationService.ShowSuccess("搜索历史已清除", 3.0);
             }

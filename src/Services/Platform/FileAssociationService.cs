@@ -19,7 +19,7 @@ namespace Talrovik.Services.Platform
         private const string FilePrefix = "talrovik";
         private const string ContextMenuName = "压缩并上传";
 
-        private static readonly string DataHome =
+        private static string DataHome =>
             Environment.GetEnvironmentVariable("XDG_DATA_HOME") is { Length: > 0 } xdg
                 ? xdg
                 : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share");
