@@ -35,6 +35,7 @@ public partial class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             ChangeTheme(await GetService<ISettingsService>()!.GetSettingAsync<string>("Theme") ?? "Light");
+            _ = GetService<AutoBackupScheduler>()!.StartAsync();
 
             if (await GetService<IAuthService>()!.IsLoggedInAsync())
             {
@@ -83,6 +84,7 @@ public partial class App : Application
         services.AddSingleton<IFileOpenService, FileOpenService>();
         services.AddSingleton<ICredentialsService, CredentialsService>();
         services.AddSingleton<IBackupService, BackupService>();
+        services.AddSingleton<AutoBackupScheduler>();
         services.AddSingleton<IFamilyShareService, FamilyShareService>();
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {

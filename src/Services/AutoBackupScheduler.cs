@@ -148,8 +148,8 @@ public class AutoBackupScheduler : IDisposable
 
                 // 计算下一次备份时间
                 var nextBackupTime = _currentConfig.NextBackupTime ?? CalculateNextBackupTime();
-                // The computed time is only kept in memory here; the reload after a backup is
-                // expected to bring the next time from storage.
+                // The computed time is only kept in memory here (the reload after the wait keeps it);
+                // the reload after a backup is expected to bring the next time from storage.
                 _currentConfig.NextBackupTime = nextBackupTime;
 
                 // 计算等待时间
@@ -201,6 +201,9 @@ public class AutoBackupScheduler : IDisposable
                     _isRunning = false;
                     break;
                 }
+                // A time not yet stored would otherwise be worked out again once it has passed,
+                // which moves it to the next day and the backup never runs.
+                latestConfig.NextBackupTime ??= nextBackupTime;
                 _currentConfig = latestConfig;
             }
         }

@@ -1096,6 +1096,10 @@ public class BackupService : IBackupService
             throw new InvalidOperationException("文件夹备份正在进行中，请等待完成后再试");
         }
 
+        // A picked folder may end in a separator; the folder mapping below is keyed by the parent
+        // paths of the files, which never do.
+        localFolderPath = Path.TrimEndingDirectorySeparator(localFolderPath);
+
         if (!Directory.Exists(localFolderPath))
         {
             throw new DirectoryNotFoundException($"本地文件夹不存在: {localFolderPath}");
@@ -1248,12 +1252,14 @@ public class BackupService : IBackupService
             {
                 try
                 {
+                    // backupName and cloudFolderCid are what DownloadBackupFromCloudAsync reads back.
                     var record = new
                     {
-                        total_files = folders.Count,
+                        total_files = totalCount,
                         success_files = successCount,
                         skipped_files = skippedCount,
-                        folder_name = new DirectoryInfo(localFolderPath).Name
+                        backupName = new DirectoryInfo(localFolderPath).Name,
+                        cloudFolderCid = backupDirCid
                     };
                     var recordContent = Newtonsoft.Json.JsonConvert.SerializeObject(record);
                     await AddBackupRecordAsync(BackupType.Folder, totalSize, successCount, Environment.MachineName, false, recordContent);
@@ -2014,7 +2020,7 @@ public class BackupService : IBackupService
             var recordId = "";
             if (addResult.Success && addResult.Data != null)
             {
-                recordId = addResult.Data.ToString() ?? "";
+                recordId = (addResult.Data as JObject)?["data"]?["record_id"]?.ToString() ?? "";
             }
 
             return (true, successCount, uploadedSize, recordId, "");

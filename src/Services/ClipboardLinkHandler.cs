@@ -19,7 +19,7 @@ namespace Talrovik.Services
         // 匹配格式: /?swiatbh3kbr4- 或 /?swiatbh3kbr4- 2222
         // 其中 swiatbh3kbr4 是分享码，密码可选（可能有减号或空格分隔）
         private static readonly Regex ShareCodePattern = new(
-            @"/?(\bsw[\w\d]+)(?:[-\s]([\w\d]+))?/?",
+            @"/\?(\bsw[\w\d]+)(?:[-\s]+([\w\d]+))?/?",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         // 磁力链接正则表达式: magnet:?xt=urn:btih:开头
@@ -81,14 +81,13 @@ namespace Talrovik.Services
 
             // 尝试识别 115 分享口令（sw开头的字符串格式）
             var codeMatch = ShareCodePattern.Match(text);
-            // The code pattern matches any word starting with "sw" anywhere in the text, so
-            // ordinary words beginning with those letters are also treated as share codes and come
-            // before magnet, ed2k and HTTP checks.
+            // The code pattern needs the "/?" in front, so ordinary words beginning with "sw"
+            // (also in a magnet name or an HTTP path) are no share codes.
             if (codeMatch.Success && codeMatch.Groups[1].Success)
             {
                 string shareCode = codeMatch.Groups[1].Value;
-                // A code followed by "-" or whitespace and more word characters takes that tail as
-                // the password, e.g. "sw12ab 2222" gives code "sw12ab" and password "2222".
+                // A code followed by "-" and/or whitespace and more word characters takes that tail
+                // as the password, e.g. "/?sw12ab- 2222" gives code "sw12ab" and password "2222".
                 string? password = codeMatch.Groups.Count > 2 && codeMatch.Groups[2].Success 
                     ? codeMatch.Groups[2].Value 
                     : null;

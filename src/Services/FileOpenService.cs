@@ -150,6 +150,11 @@ namespace Talrovik.Services
                 // The image is loaded before the window is shown; a load failure lands in the
                 // catch and no window appears.
                 await imageViewerViewModel.LoadFileNodeAsync(fileNode);
+                var folderFiles = string.IsNullOrEmpty(fileNode.ParentId) ? null : (await _fileService.GetFileListAsync(fileNode.ParentId)).Data?.Files;
+                if (folderFiles != null)
+                {
+                    imageViewerViewModel.SetImageList(folderFiles.Where(f => f.IsImage).Select(f => f.FileId == fileNode.FileId ? fileNode : f), fileNode);
+                }
                 window.Show();
             }
             catch (Exception ex)
@@ -177,7 +182,8 @@ namespace Talrovik.Services
                 window.Show();
                 // Loading waits until after Show because the video surface must exist first;
                 // reversing the order breaks playback.
-                await videoPlayerViewModel.LoadVideoAsync(fileNode);
+                var siblings = string.IsNullOrEmpty(fileNode.ParentId) ? null : (await _fileService.GetFileListAsync(fileNode.ParentId)).Data?.Files;
+                await videoPlayerViewModel.InitializeAsync(fileNode, siblings);
             }
             catch (Exception ex)
             {

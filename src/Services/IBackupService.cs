@@ -17,6 +17,7 @@ namespace Talrovik.Services
         Task<ApiResponse<List<BackupListItem>>> GetWeChatFilesAsync(int offset = 0, int limit = 50);
         Task<ApiResponse<List<BackupListItem>>> GetBookmarksAsync();
         Task<ApiResponse<List<BackupListItem>>> GetFolderBackupFilesAsync(int offset = 0, int limit = 50);
+        Task<ApiResponse<List<CloudBackupRecord>>> GetBackupRecordListAsync(BackupType backupType, int offset = 0, int limit = 20);
         Task<(int successCount, int totalCount, long totalSize)> BackupFolderAsync(string localFolderPath, string? targetCid = null, IProgress<(int current, int total, string currentFile)>? progress = null, CancellationToken cancellationToken = default);
         Task<(bool success, int fileCount, string localPath, string errorMessage)> DownloadBackupFromCloudAsync(
             string cloudRecordId,

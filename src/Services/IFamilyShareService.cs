@@ -15,7 +15,9 @@ namespace Talrovik.Services
         Task<ApiResponse<bool>> CancelShareAsync(string shareId);
         Task<ApiResponse<bool>> CopySharedFilesAsync(List<string> fileIds, string targetFolderId, string shareId);
         Task<ApiResponse<List<FamilyShareMember>>> GetMembersAsync(string shareId);
+        Task<ApiResponse<bool>> UpdateMemberPermissionsAsync(string shareId, string userId, List<int> permissions);
         Task<ApiResponse<bool>> RemoveMemberAsync(string shareId, string userId, bool deleteFiles = false);
+        Task<ApiResponse<FamilyShareStatistics>> GetStatisticsAsync(string shareId);
         Task<ApiResponse<FamilyShareInviteInfo>> CreateInviteLinkAsync(string shareId);
         Task<ApiResponse<List<FamilyShareActivity>>> GetActivitiesAsync(string shareId, int offset = 0, int limit = 50);
     }

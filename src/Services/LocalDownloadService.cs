@@ -252,8 +252,7 @@ public class LocalDownloadService : ILocalDownloadService
     }
 
     /// <summary>
-    /// Starts explorer.exe directly, so this works only on Windows. Elsewhere the start throws and
-    /// the error is only logged.
+    /// On Windows explorer.exe selects the item; elsewhere the shell opens the folder holding it.
     /// </summary>
     public void ShowInExplorer(string filePath)
     {
@@ -262,12 +261,12 @@ public class LocalDownloadService : ILocalDownloadService
             if (File.Exists(filePath) || Directory.Exists(filePath))
             {
                 // 使用资源管理器打开并选中文件或文件夹
-                Process.Start(new ProcessStartInfo
+                Process.Start(OperatingSystem.IsWindows() ? new ProcessStartInfo
                 {
                     FileName = "explorer.exe",
                     Arguments = $"/select,\"{filePath}\"",
                     UseShellExecute = false
-                });
+                } : new ProcessStartInfo { FileName = Path.GetDirectoryName(filePath), UseShellExecute = true });
             }
             else
             {

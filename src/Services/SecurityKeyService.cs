@@ -31,6 +31,8 @@ namespace Talrovik.Services
         /// VerifySecurityKey clears it.
         /// </summary>
         private bool _needVerifyAgain = true;
+        /// <summary>SaveToken's background write; the settings file takes one writer at a time.</summary>
+        private Task _tokenSave = Task.CompletedTask;
 
         public bool NeedVerifyAgain => _needVerifyAgain;
 
@@ -55,13 +57,16 @@ namespace Talrovik.Services
             try
             {
                 // 使用 webapi 检查端点
-                const string url = "https://my.soldato.com/proapi/3.0/index.php?method=check_secret_token";
+                const string url = "https://my.soldato.com/proapi/3.0/index.php";
 
                 // 获取 token
                 string token = GetToken();
 
+                // method travels with the other parameters: GetAsync appends them after a "?" of
+                // its own, so a query already in the URL would swallow the first of them.
                 var parameters = new System.Collections.Generic.Dictionary<string, string>
                 {
+                    ["method"] = "check_secret_token",
                     ["token"] = token,
                     ["client"] = "windows",
                     ["column"] = type
@@ -137,6 +142,7 @@ namespace Talrovik.Services
                     // The flag is only cleared when the token is kept; with needSave false the
                     // token is returned but nothing is cached or persisted.
                     _needVerifyAgain = false;
+                    await _tokenSave;
                     await _settingsService.SaveSettingAsync(NeedVerifyKey, false);
                 }
 
@@ -275,7 +281,7 @@ namespace Talrovik.Services
             _cachedToken = token;
             _cachedRemainTime = remainTime;
             // 异步保存，不阻塞调用方
-            _ = Task.Run(async () =>
+            _tokenSave = Task.Run(async () =>
             {
                 await _settingsService.SaveSettingAsync(TokenKey, token);
                 await _settingsService.SaveSettingAsync(RemainTimeKey, remainTime.ToString("O"));

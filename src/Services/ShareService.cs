@@ -227,13 +227,15 @@ public class ShareService : IShareService
         var owner = _authService.GetCurrentUser()?.UserId ?? string.Empty;
         
         // ignore_warn=1 makes this single /share/send call create the share even when files carry
-        // warnings. Unlike PreCheckShareAsync, it omits is_asc and order. receiveCode,
-        // shareDuration, autoRenewal and accessUserIds are not sent.
+        // warnings. Unlike PreCheckShareAsync, it omits is_asc and order. autoRenewal and
+        // accessUserIds are not sent.
         var precheckParams = new Dictionary<string, string>
         {
             { "user_id", owner },
             { "file_ids", string.Join(",", fileIds) },
-            { "ignore_warn", "1" } // 忽略警告
+            { "ignore_warn", "1" }, // 忽略警告
+            { "receive_code", receiveCode },
+            { "share_duration", shareDuration.ToString() }
         };
 
         var precheckResponse = await _apiService.PostFormAsync<JObject>("/share/send", precheckParams);
@@ -292,6 +294,7 @@ public class ShareService : IShareService
             var shareItem = new Models.ShareItem
             {
                 ShareCode = shareCode,
+                ShareUrl = shareUrl,
                 ReceiveCode = returnedReceiveCode,
                 FileName = dataObj?["share_title"]?.Value<string>() ?? string.Empty,
                 ShareState = 1,
@@ -1022,6 +1025,7 @@ public class ShareService : IShareService
         var shareItem = new Models.ShareItem
         {
             ShareCode = item["share_code"]?.Value<string>() ?? string.Empty,
+            ShareUrl = item["share_url"]?.Value<string>() ?? string.Empty,
             ReceiveCode = item["receive_code"]?.Value<string>() ?? string.Empty,
             FileName = item["share_title"]?.Value<string>() ?? string.Empty,
             FileSize = item["file_size"]?.Value<long>() ?? 0,

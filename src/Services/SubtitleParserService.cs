@@ -249,8 +249,8 @@ namespace Talrovik.Services
                 return string.Empty;
             }
 
-            // 应用时间偏移
-            double adjustedTime = currentTime + syncOffset;
+            // 应用时间偏移：正数字幕延后显示，负数字幕提前显示
+            double adjustedTime = currentTime - syncOffset;
 
             // 筛选符合条件的字幕
             var result = items.FindAll(item => 

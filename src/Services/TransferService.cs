@@ -1229,6 +1229,8 @@ namespace Talrovik.Services
                     catch (Exception)
                     {
                     }
+                    // 释放SHA1引用，等待同内容的任务不再被搁置
+                    ProcessPendingSHA1Tasks(task);
                 }
 
                 NotifyTaskUpdated(task);

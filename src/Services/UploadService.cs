@@ -639,7 +639,7 @@ namespace Talrovik.Services
                 {
                     task.Status = UploadStatus.Failed;
                     task.ErrorMessage = ex.Message;
-                    task.UploadLogs = engineTask?.GetFullLogs(); // 异常时也保存日志
+                    task.UploadLogs = engineTask?.GetFullLogs() ?? ex.Data["UploadLogs"] as string; // 异常时也保存日志
                 }
 
                 return new ApiResponse<UploadTask>

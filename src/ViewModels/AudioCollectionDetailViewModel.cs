@@ -50,6 +50,7 @@ public partial class AudioCollectionDetailViewModel : ObservableObject
     private AudioDetailTab _selectedTab;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(FormattedTotalDuration))]
     private int _allAudioFilesDuration;
 
     /// <summary>

@@ -86,12 +86,14 @@ public partial class AudioPlayerViewModel : ObservableObject
     private TimeSpan _duration = TimeSpan.Zero;
     
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CurrentTimeText), nameof(PositionText))]
     private TimeSpan _currentTime = TimeSpan.Zero;
 
     [ObservableProperty]
     private bool _isMuted;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(LoopModeIcon), nameof(LoopModeTooltip))]
     private LoopMode _loopMode = LoopMode.List;
 
     [ObservableProperty]
@@ -140,16 +142,26 @@ public partial class AudioPlayerViewModel : ObservableObject
         }
     }
 
+    /// <summary>
+    /// Engine events arrive on a LibVLC thread, so the bound properties are set on the UI thread.
+    /// </summary>
     private void OnPlaybackEnded(object? sender, EventArgs e)
     {
-        IsPlaying = false;
-        _ = PlayNextTrackAsync();
+        Dispatcher.UIThread.Post(async () =>
+        {
+            IsPlaying = false;
+            await ReportPlaybackCompletionAsync();
+            await PlayNextTrackAsync();
+        });
     }
 
     private void OnPlaybackError(object? sender, string error)
     {
-        ErrorMessage = $"播放错误: {error}";
-        IsPlaying = false;
+        Dispatcher.UIThread.Post(() =>
+        {
+            ErrorMessage = $"播放错误: {error}";
+            IsPlaying = false;
+        });
     }
 
     private void OnDurationChanged(object? sender, TimeSpan duration)
@@ -384,11 +396,17 @@ public partial class AudioPlayerViewModel : ObservableObject
             return;
         }
 
-        Playlist.Clear();
-        Playlist.Add(AudioPlaylistItem.FromFileNode(fileNode));
-        
-        CurrentTrackIndex = 0;
-        CurrentTrack = Playlist[0];
+        // The reused player keeps its playlist: a file already in it plays from its place, another
+        // one is added at the end.
+        var index = Playlist.ToList().FindIndex(t => t.PickCode == fileNode.PickCode);
+        if (index < 0)
+        {
+            Playlist.Add(AudioPlaylistItem.FromFileNode(fileNode));
+            index = Playlist.Count - 1;
+        }
+
+        CurrentTrackIndex = index;
+        CurrentTrack = Playlist[index];
         
         await LoadCurrentTrackAsync();
     }
@@ -517,6 +535,7 @@ public partial class AudioPlayerViewModel : ObservableObject
             _audioPlaybackService.Play();
             IsPlaying = true;
             StartPositionTimer();
+            StartReportTimer();
             
             // The engine may not know the duration right after Play. The code waits 300 ms, then
             // retries up to 3 times at 500 ms, so it gives up after about 1.8 s.
@@ -626,16 +645,14 @@ public partial class AudioPlayerViewModel : ObservableObject
                 break;
 
             case LoopMode.Shuffle:
-                // An index counts as available if it is not in the history. Once the history holds
-                // at least as many entries as the playlist, every index is available. Because the
-                // history is capped at 20, a playlist longer than 20 never reaches that point and
-                // only avoids the last 20 tracks.
+                // An index counts as available if it is not in the history. Because the history is
+                // capped at 20, a playlist longer than 20 only avoids the last 20 tracks.
                 var availableIndices = Enumerable.Range(0, Playlist.Count)
-                    .Where(i => !_playHistory.Contains(i) || _playHistory.Count >= Playlist.Count)
+                    .Where(i => !_playHistory.Contains(i))
                     .ToList();
 
-                // Empty only when every index is already in the history but the count is still
-                // below the playlist size. Clearing the history then starts a new shuffle round.
+                // Empty once every track has played in this round. Clearing the history then starts
+                // a new shuffle round.
                 if (!availableIndices.Any())
                 {
                     _playHistory.Clear();
@@ -690,11 +707,6 @@ public partial class AudioPlayerViewModel : ObservableObject
             LoopMode.Shuffle => LoopMode.None,
             _ => LoopMode.List
         };
-        
-        // Both texts are computed from LoopMode, so they are raised by hand; loading a saved loop
-        // mode does not raise them.
-        OnPropertyChanged(nameof(LoopModeIcon));
-        OnPropertyChanged(nameof(LoopModeTooltip));
     }
 
     [RelayCommand]
@@ -905,6 +917,11 @@ public partial class AudioPlayerViewModel : ObservableObject
         }
     }
     
+    partial void OnIsMutedChanged(bool value)
+    {
+        _audioPlaybackService?.SetVolume(value ? 0 : Volume);
+    }
+
     partial void OnVolumeChanged(double value)
     {
         _audioPlaybackService?.SetVolume(value);

@@ -353,8 +353,14 @@ namespace Talrovik.ViewModels
                         StatusMessage = $"下载中: {p.CurrentFile} ({p.Current}/{p.Total})";
                     });
 
+                    // The list holds the backed-up folders, the download takes a backup record: the
+                    // newest record of the selected folder.
+                    var records = await _backupService.GetBackupRecordListAsync(BackupType.Folder, 0, 100);
+                    var record = records.Data?.OrderByDescending(r => r.CreatedAt).FirstOrDefault(r =>
+                        r.RecordContent != null && Newtonsoft.Json.Linq.JObject.Parse(r.RecordContent)["cloudFolderCid"]?.ToString() == SelectedCloudBackup.Id);
+
                     var (success, count, dest, error) = await _backupService.DownloadBackupFromCloudAsync(
-                        SelectedCloudBackup.Id,
+                        record?.Id ?? SelectedCloudBackup.Id,
                         targetPath,
                         progress);
 

@@ -302,7 +302,7 @@ public partial class CredentialsViewModel : ObservableObject
 	            var raw = "{}";
 	            var typeIndex = 1; // 默认选择 "驾驶证"
 
-	            var success = await _credentialsService.AddCertificateAsync(typeIndex, raw);
+	            var success = await _credentialsService.AddCertificateAsync(types[typeIndex], raw);
 	            if (success)
 	            {
 	                await _dialogService.ShowMessageAsync("添加成功", "证照已添加，请编辑证照信息");
@@ -516,6 +516,20 @@ public partial class CredentialsViewModel : ObservableObject
             case 1:
                 await LoadDiariesAsync();
                 break;
+            case 2:
+                await LoadPasswordsAsync();
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Opening the module runs the key check and loads the current tab, until one check succeeds.
+    /// </summary>
+    public async Task InitializeAsync()
+    {
+        if (!_securityChecked)
+        {
+            await CheckSecurityAndLoadDataAsync();
         }
     }
 
@@ -543,8 +557,7 @@ public partial class CredentialsViewModel : ObservableObject
 
     /// <summary>
     /// Data loads on a tab switch only while that tab's list is empty, so returning to a filled tab
-    /// keeps the old rows. Tab 0 is certificates and tab 1 is diaries. Passwords are never loaded
-    /// from here.
+    /// keeps the old rows. Tab 0 is certificates, tab 1 is diaries and tab 2 is passwords.
     /// </summary>
     partial void OnSelectedTabIndexChanged(int value)
     {
@@ -569,6 +582,15 @@ public partial class CredentialsViewModel : ObservableObject
                         CheckSecurityAndLoadDataAsync();
                     else
                         LoadDiariesAsync();
+                }
+                break;
+            case 2:
+                if (Passwords.Count == 0)
+                {
+                    if (!_securityChecked)
+                        CheckSecurityAndLoadDataAsync();
+                    else
+                        LoadPasswordsAsync();
                 }
                 break;
         }

@@ -304,11 +304,12 @@ public partial class DecompressDialogViewModel : ObservableObject
     [RelayCommand]
     private void ToggleSelectAll()
     {
-        // The current value of SelectAll is copied onto every entry. Each assignment also fires
-        // the per-entry handler, which can write SelectAll back.
+        // The value of SelectAll is taken once and copied onto every entry: each assignment fires
+        // the per-entry handler, which writes SelectAll back.
+        var selectAll = SelectAll;
         foreach (var file in FileList)
         {
-            file.IsSelected = SelectAll;
+            file.IsSelected = selectAll;
         }
         // This rebuilds the selection once more after the loop, so SelectedFiles is correct even
         // when no entry's IsSelected actually changed.
@@ -393,7 +394,8 @@ public partial class DecompressDialogViewModel : ObservableObject
     {
         try
         {
-            var folderPicker = new Views.FolderPickerWindow();
+            var picker = new FolderPickerViewModel(_fileService);
+            var folderPicker = new Views.FolderPickerWindow { DataContext = picker };
             var mainWindow = GetMainWindow();
             if (mainWindow == null)
             {
@@ -401,13 +403,15 @@ public partial class DecompressDialogViewModel : ObservableObject
                 return;
             }
 
-            var result = await folderPicker.ShowDialog<FileNode?>(mainWindow);
-            // A cancelled picker returns null and leaves the current target unchanged.
+            // The picker closes with the chosen folder's id; a cancelled picker returns null and
+            // leaves the current target unchanged.
+            var result = await folderPicker.ShowDialog<string?>(mainWindow);
             if (result != null)
             {
-                TargetFolderId = result.FileId;
-                // A picked folder with no name is shown with the root label.
-                TargetFolderName = string.IsNullOrEmpty(result.FileName) ? "根目录" : result.FileName;
+                TargetFolderId = result;
+                // The chosen child, else the folder being browsed; the root shows the root label.
+                var name = picker.SelectedFolder?.FileName ?? picker.Breadcrumbs.Last().FolderName;
+                TargetFolderName = string.IsNullOrEmpty(name) ? "根目录" : name;
             }
         }
         catch (Exception ex)

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Threading.Tasks;
+using Avalonia.Media.Imaging;
+using QRCoder;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Talrovik.Models;
@@ -30,6 +33,12 @@ public partial class FamilyShareManagementViewModel : ObservableObject
 
     [ObservableProperty]
     private string? _currentInviteUrl;
+
+    /// <summary>
+    /// The QR code of CurrentInviteUrl, made with it in CreateInviteLinkAsync.
+    /// </summary>
+    [ObservableProperty]
+    private Bitmap? _inviteQrCode;
 
     [ObservableProperty]
     private bool _isLoading;
@@ -104,18 +113,32 @@ public partial class FamilyShareManagementViewModel : ObservableObject
         if (member == null)
             return;
 
-        // The numbers in brackets are the flag values shown to the user; they appear only in this
-        // message text, and the method never changes the member's permissions.
+        // The permissions are typed as their flag values, comma-separated, starting from the
+        // member's current ones; the service checks them.
         var message = $"编辑成员 {member.UserName} 的权限:\n\n" +
                      $"当前权限: {member.PermissionText}\n\n" +
-                     $"请在应用中实现复选框对话框来选择权限:\n" +
-                     $"☐ 预览 (1)\n☐ 上传 (2)\n☐ 下载 (4)\n☐ 复制 (8)";
+                     $"请输入权限值，用逗号分隔:\n" +
+                     $"预览 (1)  上传 (2)  下载 (4)  复制 (8)";
 
-        await _dialogService.ShowMessageAsync(
-            "编辑权限",
-            message,
-            DialogButton.OK,
-            DialogIcon.Information);
+        var input = await _dialogService.ShowInputAsync("编辑权限", message, string.Join(",", member.UserPrivi));
+        if (input == null)
+            return;
+
+        var permissions = input.Split(new[] { ',', '，', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(p => int.TryParse(p, out var value) ? value : 0).ToList();
+        var response = await _familyShareService.UpdateMemberPermissionsAsync(ShareItem.ShareID, member.UserId, permissions);
+        if (response.Success)
+        {
+            await LoadMembersAsync();
+        }
+        else
+        {
+            await _dialogService.ShowMessageAsync(
+                "错误",
+                response.ErrorMessage ?? "修改权限失败",
+                DialogButton.OK,
+                DialogIcon.Information);
+        }
     }
 
     [RelayCommand]
@@ -199,6 +222,12 @@ public partial class FamilyShareManagementViewModel : ObservableObject
                 // show the same invite.
                 CurrentInviteCode = response.Data.InviteCode;
                 CurrentInviteUrl = response.Data.InviteUrl;
+                using (var qrGenerator = new QRCodeGenerator())
+                using (var qrCodeData = qrGenerator.CreateQrCode(CurrentInviteUrl, QRCodeGenerator.ECCLevel.Q))
+                using (var stream = new System.IO.MemoryStream(new PngByteQRCode(qrCodeData).GetGraphic(10)))
+                {
+                    InviteQrCode = new Bitmap(stream);
+                }
 
                 OnPropertyChanged(nameof(CurrentInviteLink));
 

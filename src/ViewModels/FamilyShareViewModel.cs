@@ -439,10 +439,14 @@ public partial class FamilyShareViewModel : ObservableObject
             {
                 ShareInfoDetail = null;
             }
+            // The statistics bar follows the selected share the same way.
+            var statistics = await _familyShareService.GetStatisticsAsync(shareId);
+            Statistics = statistics.Success ? statistics.Data : null;
         }
         catch (Exception)
         {
             ShareInfoDetail = null;
+            Statistics = null;
         }
     }
 
@@ -461,7 +465,8 @@ public partial class FamilyShareViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Clearing the selection clears the details synchronously, without any service call.
+    /// Clearing the selection clears the details and statistics synchronously, without any service
+    /// call.
     /// </summary>
     partial void OnSelectedShareItemChanged(FamilyShareItem? value)
     {
@@ -475,6 +480,7 @@ public partial class FamilyShareViewModel : ObservableObject
         else
         {
             ShareInfoDetail = null;
+            Statistics = null;
         }
     }
 

@@ -2806,6 +2806,9 @@ public partial class MainViewModel : ObservableObject
             case NavigationModule.Notes:
                 await _notesViewModel.InitializeAsync();
                 break;
+            case NavigationModule.Credentials:
+                await _credentialsViewModel.InitializeAsync();
+                break;
             case NavigationModule.Search:
                 // The "current folder" scope of the search page is the folder open in All Files.
                 _searchViewModel.DirectoryId = _savedAllFilesFolderId ?? "0";

@@ -219,7 +219,7 @@ public partial class MyListenViewModel : ObservableObject
         IsLoadingRecentAdd = true;
         try
         {
-            var response = await _multimediaService.GetMyListenAsync(1, 15, 0, 1, 0);
+            var response = await _multimediaService.GetMyListenAsync(1, 15, 0, 2, 0);
             if (response.State)
             {
                 if (response.Data?.List != null)

@@ -329,7 +329,9 @@ public partial class OfflineDownloadViewModel : ObservableObject
             var response = await _offlineService.ClearCompletedTasksAsync();
             if (response.Success)
             {
-                // A full reload follows, because the server decides which tasks were cleared.
+                // A full reload from the first page follows, because the server decides which
+                // tasks were cleared, and the page shown before may no longer exist.
+                CurrentPage = 1;
                 await LoadTasksAsync();
             }
         }

@@ -72,6 +72,8 @@ public partial class SecurityKeyInputDialogViewModel : ObservableObject
             else
             {
                 // 验证失败
+                // Cleared first: clearing the input clears the message, so the message comes after.
+                Password = string.Empty; // 清空密码
                 ErrorCount++;
 
                 // From the fifth failure on, only this message shows, but verification is still
@@ -86,8 +88,6 @@ public partial class SecurityKeyInputDialogViewModel : ObservableObject
                     // remaining. The count is never reset here.
                     ErrorMessage = $"密钥错误，还可以尝试 {5 - ErrorCount} 次";
                 }
-
-                Password = string.Empty; // 清空密码
             }
         }
         catch (Exception)

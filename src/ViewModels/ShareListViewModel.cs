@@ -194,6 +194,75 @@ namespace Talrovik.ViewModels
             }
         }
 
+        /// <summary>
+        /// Shares the item again: a cancelled or expired share gets a new term from its duration.
+        /// </summary>
+        [RelayCommand]
+        private async Task ShareAsync(ShareItem? share)
+        {
+            if (share == null)
+            {
+                return;
+            }
+
+            try
+            {
+                var result = await _shareService.ReShareAsync(share.ShareCode);
+                if (result.Success)
+                {
+                    await LoadSharesAsync();
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Opens the settings dialog on the item (receive code, duration, auto renewal, access
+        /// accounts, skip-login); a save reloads the list.
+        /// </summary>
+        [RelayCommand]
+        private async Task OpenSettingsAsync(ShareItem? share)
+        {
+            if (share == null || Avalonia.Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime { MainWindow: { } mainWindow })
+            {
+                return;
+            }
+
+            // The dialog's view model closes the window it is given, so it gets the dialog itself.
+            var dialog = new ShareSettingsDialog();
+            dialog.DataContext = new ShareSettingsDialogViewModel(_shareService, share, dialog);
+            if (await dialog.ShowDialog<bool>(mainWindow))
+            {
+                await LoadSharesAsync();
+            }
+        }
+
+        /// <summary>
+        /// Makes the share a long-term link: a duration of -1 days has no expiry.
+        /// </summary>
+        [RelayCommand]
+        private async Task SetLongTermLinkAsync(ShareItem? share)
+        {
+            if (share == null)
+            {
+                return;
+            }
+
+            try
+            {
+                var result = await _shareService.UpdateShareAsync(share.ShareCode, shareDuration: -1);
+                if (result.Success)
+                {
+                    await LoadSharesAsync();
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
         [RelayCommand]
         private async Task ToggleSkipLoginAsync(ShareItem? share)
         {

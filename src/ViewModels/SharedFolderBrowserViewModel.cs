@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
@@ -18,6 +19,8 @@ public partial class SharedFolderBrowserViewModel : ObservableObject
     private readonly IFileOpenService _fileOpenService;
     private readonly IDialogService _dialogService;
     private readonly IFileService _fileService;
+    private readonly ITransferService _transferService;
+    private readonly ISettingsService _settingsService;
 
     private readonly string _shareId;
     private readonly string _shareName;
@@ -57,7 +60,9 @@ public partial class SharedFolderBrowserViewModel : ObservableObject
         IFamilyShareService familyShareService,
         IFileOpenService fileOpenService,
         IDialogService dialogService,
-        IFileService fileService)
+        IFileService fileService,
+        ITransferService transferService,
+        ISettingsService settingsService)
     {
         _shareId = shareId;
         _shareName = shareName;
@@ -68,6 +73,8 @@ public partial class SharedFolderBrowserViewModel : ObservableObject
         _fileOpenService = fileOpenService;
         _dialogService = dialogService;
         _fileService = fileService;
+        _transferService = transferService;
+        _settingsService = settingsService;
 
         WindowTitle = $"共享文件浏览 - {shareName}";
         
@@ -246,7 +253,15 @@ public partial class SharedFolderBrowserViewModel : ObservableObject
 
         try
         {
-            await _dialogService.ShowInfoAsync("功能开发中", "下载功能正在开发中，敬请期待");
+            // Into the download folder of the settings, or the user's Downloads folder.
+            var directory = await _settingsService.GetSettingAsync<string>("DownloadDirectory");
+            if (string.IsNullOrEmpty(directory))
+            {
+                directory = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+            }
+            System.IO.Directory.CreateDirectory(directory);
+            _transferService.AddDownloadTask(SelectedFile, System.IO.Path.Combine(directory, SelectedFile.FileName));
+            await _dialogService.ShowInfoAsync("下载", $"已添加到下载列表：{SelectedFile.FileName}");
         }
         catch (Exception ex)
         {
@@ -265,7 +280,16 @@ public partial class SharedFolderBrowserViewModel : ObservableObject
 
         try
         {
-            await _dialogService.ShowInfoAsync("功能开发中", "复制到我的文件功能正在开发中，敬请期待");
+            // A null result means the picker was dismissed; nothing is copied.
+            var targetFolderId = await _dialogService.ShowFolderPickerAsync();
+            if (targetFolderId == null)
+                return;
+
+            var result = await _familyShareService.CopySharedFilesAsync(new List<string> { SelectedFile.FileId }, targetFolderId, _shareId);
+            if (result.Success)
+                await _dialogService.ShowInfoAsync("复制成功", $"已复制到我的文件：{SelectedFile.FileName}");
+            else
+                await _dialogService.ShowErrorAsync("复制失败", result.ErrorMessage ?? "复制失败");
         }
         catch (Exception ex)
         {

@@ -1037,7 +1037,7 @@ namespace Talrovik.ViewModels
             _subtitleItems.Clear();
             CurrentSubtitleText = string.Empty;
 
-            if (subtitle == null || string.IsNullOrEmpty(subtitle.Url))
+            if (subtitle == null || (string.IsNullOrEmpty(subtitle.Url) && string.IsNullOrEmpty(subtitle.LocalPath)))
             {
                 IsSubtitleEnabled = false;
                 return;
@@ -1045,7 +1045,10 @@ namespace Talrovik.ViewModels
 
             try
             {
-                var contentResponse = await _fileService.GetSubtitleContentAsync(subtitle.Url);
+                // A subtitle loaded from this computer is read from its LocalPath.
+                var contentResponse = string.IsNullOrEmpty(subtitle.LocalPath)
+                    ? await _fileService.GetSubtitleContentAsync(subtitle.Url)
+                    : new ApiResponse<string> { Success = true, Data = await File.ReadAllTextAsync(subtitle.LocalPath) };
                 if (contentResponse.Success && !string.IsNullOrEmpty(contentResponse.Data))
                 {
                     // 优先使用API返回的格式，如果为空则从URL推断
@@ -1234,8 +1237,8 @@ namespace Talrovik.ViewModels
                 if (result.Count > 0)
                 {
                     var file = result[0];
-                    // A local file gets LocalPath and no Url. LoadSubtitleContentAsync would treat
-                    // it as empty, so it is not called here.
+                    // A local file gets LocalPath and no Url; LoadSubtitleContentAsync reads it from
+                    // there.
                     var localPath = file.Path.LocalPath;
 
                     // 创建外部字幕信息并添加到可用列表
@@ -1251,7 +1254,7 @@ namespace Talrovik.ViewModels
 
                     AvailableSubtitles.Add(externalSubtitle);
                     SelectedSubtitle = externalSubtitle;
-                    IsSubtitleEnabled = true;
+                    await LoadSubtitleContentAsync(externalSubtitle);
                 }
             }
             catch (Exception ex)

@@ -31,7 +31,7 @@ public partial class VideoShelfDetailViewModel : ObservableObject
     [ObservableProperty] private bool _isLoadingRelatedFiles;
     [ObservableProperty] private string? _relatedFilesError;
     [ObservableProperty] private int _videoFileCount;
-    [ObservableProperty] private int _allRelatedFilesDuration;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(FormattedTotalDuration))] private int _allRelatedFilesDuration;
 
     [ObservableProperty] private VideoShelfDetailTab _selectedTab;
     [ObservableProperty] private VideoShelfViewMode _viewMode;
@@ -158,8 +158,6 @@ public partial class VideoShelfDetailViewModel : ObservableObject
     /// </summary>
     public string FormattedTotalDuration
     {
-        // FormattedTotalDuration raises no change notification, so bindings are not told when
-        // AllRelatedFilesDuration changes.
         get
         {
             var total = AllRelatedFilesDuration;

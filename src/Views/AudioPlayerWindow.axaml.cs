@@ -8,6 +8,8 @@ using Talrovik.ViewModels;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Data.Converters;
+using System.Linq;
 
 namespace Talrovik.Views;
 
@@ -20,6 +22,12 @@ public partial class AudioPlayerWindow : Window
     /// ViewModel属性，方便访问
     /// </summary>
     public AudioPlayerViewModel? ViewModel => DataContext as AudioPlayerViewModel;
+
+    /// <summary>
+    /// True when both values are the same non-null item: marks the playing track in the playlist.
+    /// </summary>
+    public static readonly IMultiValueConverter IsSameItem =
+        new FuncMultiValueConverter<object?, bool>(values => values.ToList() is [{ } item, var current] && ReferenceEquals(item, current));
 
     public AudioPlayerWindow()
     {

@@ -26,20 +26,15 @@ public partial class CredentialsView : UserControl
     }
 
     /// <summary>
-    /// The 0 and 1 written to SelectedTabIndex must match the ConverterParameter values in the
-    /// XAML.
+    /// The 0, 1 and 2 written to SelectedTabIndex must match the ConverterParameter values in the
+    /// XAML. The view model loads a tab whose list is empty when it is switched to, after the
+    /// security key check.
     /// </summary>
     private void OnCertificateTabClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if (DataContext is CredentialsViewModel viewModel)
         {
             viewModel.SelectedTabIndex = 0;
-            // Loads only when the tab's list is empty, so switching back to a filled tab keeps its
-            // items; reloading a filled list goes through the refresh button instead.
-            if (viewModel.Certificates.Count == 0)
-            {
-                viewModel.LoadCertificatesCommand.Execute(null);
-            }
         }
     }
 
@@ -48,10 +43,14 @@ public partial class CredentialsView : UserControl
         if (DataContext is CredentialsViewModel viewModel)
         {
             viewModel.SelectedTabIndex = 1;
-            if (viewModel.Diaries.Count == 0)
-            {
-                viewModel.LoadDiariesCommand.Execute(null);
-            }
+        }
+    }
+
+    private void OnPasswordTabClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        if (DataContext is CredentialsViewModel viewModel)
+        {
+            viewModel.SelectedTabIndex = 2;
         }
     }
 

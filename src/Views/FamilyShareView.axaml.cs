@@ -83,7 +83,9 @@ public partial class FamilyShareView : UserControl
                 appFamilyShareService,
                 appFileOpenService,
                 appDialogService,
-                appFileService
+                appFileService,
+                App.GetService<ITransferService>(),
+                App.GetService<ISettingsService>()
             );
             #pragma warning restore CS0618
 

@@ -17,6 +17,7 @@ using System.Linq;
 using System.Threading;
 using Avalonia;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -132,7 +133,13 @@ namespace Talrovik.Views
                 if (_mediaPlayer != null)
                 {
                     if (ViewModel!.IsPlaying)
+                    {
+                        // LibVLC keeps an ended input until it is stopped; Play alone would not
+                        // start it again.
+                        if (_mediaPlayer.State == VLCState.Ended)
+                            _mediaPlayer.Stop();
                         _mediaPlayer.Play();
+                    }
                     else
                         _mediaPlayer.Pause();
                 }
@@ -170,6 +177,10 @@ namespace Talrovik.Views
                         _mediaPlayer.Position = (float)ViewModel.Position;
                     }
                 }
+            }
+            else if (e.PropertyName == nameof(VideoPlayerViewModel.IsFullScreen))
+            {
+                WindowState = ViewModel!.IsFullScreen ? WindowState.FullScreen : WindowState.Normal;
             }
             else if (e.PropertyName == nameof(VideoPlayerViewModel.PlaybackSpeed))
             {
@@ -1379,6 +1390,22 @@ namespace Talrovik.Views
             return string.Empty;
         }
         
+        /// <summary>
+        /// Hands the video to the system's default player (SystemPlayerService downloads it first).
+        /// </summary>
+        private async void OnSystemPlayerClick(object? sender, RoutedEventArgs e)
+        {
+            if (ViewModel?.CurrentFileNode is not { } file)
+            {
+                return;
+            }
+            ViewModel.IsPlaying = false;
+            if (!await App.GetService<ISystemPlayerService>()!.OpenWithSystemPlayerAsync(file))
+            {
+                await MsBox.Avalonia.MessageBoxManager.GetMessageBoxStandard("提示", "无法用系统播放器打开此视频").ShowWindowDialogAsync(this);
+            }
+        }
+
         // 添加静态变量来跟踪播放器实例
         private static readonly SemaphoreSlim _instanceLock = new SemaphoreSlim(1, 1);
         private static bool _isInstanceActive = false;
@@ -1414,6 +1441,9 @@ namespace Talrovik.Views
             MinHeight = 480;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             Background = new ImmutableSolidColorBrush(0xFF000000);
+            // The player is black whatever the app's theme, so its controls take the dark variant
+            // (with the light one their default text and backgrounds vanish on black).
+            RequestedThemeVariant = ThemeVariant.Dark;
 
             Resources.Add("BoolToPlayPauseIconConverter", new BoolToPlayPauseIconConverter());
             Resources.Add("ProgressBarBackground", new ImmutableSolidColorBrush(2164260864u));
@@ -1536,6 +1566,9 @@ namespace Talrovik.Views
             {
                 Name = "VideoView",
                 Content = SubtitleBorder,
+                // The native video surface covers whatever lies under it, so it steps aside while an
+                // error (and its retry button) is shown.
+                [!IsVisibleProperty] = new Binding("ErrorMessage") { Converter = ObjectConverters.IsNull },
             };
 
             var loadingOverlay = new Border
@@ -1674,8 +1707,9 @@ namespace Talrovik.Views
                 {
                     VideoView,
                     loadingOverlay,
-                    errorOverlay,
                     TransparentOverlay,
+                    // Above the click-catching overlay, so its retry button can be pressed.
+                    errorOverlay,
                     ShowControlsButton,
                 },
             };
@@ -1722,6 +1756,15 @@ namespace Talrovik.Views
                             Content = new ItemsControl
                             {
                                 [!ItemsControl.ItemsSourceProperty] = new Binding("EpisodeList"),
+                                ItemTemplate = new FuncDataTemplate<FileNode>((_, _) => new Button
+                                {
+                                    [!ContentControl.ContentProperty] = new Binding("FileName"),
+                                    [!Button.CommandParameterProperty] = new Binding(),
+                                    [!Button.CommandProperty] = new Binding("DataContext.PlayEpisodeCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } },
+                                    HorizontalAlignment = HorizontalAlignment.Stretch,
+                                    Background = new ImmutableSolidColorBrush(0x00FFFFFF),
+                                    Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
+                                }),
                             },
                         },
                     },
@@ -1798,6 +1841,7 @@ namespace Talrovik.Views
             var playbackSpeedComboBox = new ComboBox
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding("AvailablePlaybackSpeeds"),
+                DisplayMemberBinding = new Binding("DisplayName"),
                 [!ComboBox.SelectedItemProperty] = new Binding("SelectedPlaybackSpeedItem"),
                 MinWidth = 100,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -1809,6 +1853,7 @@ namespace Talrovik.Views
             {
                 Name = "DefinitionComboBox",
                 [!ItemsControl.ItemsSourceProperty] = new Binding("AvailableDefinitions"),
+                DisplayMemberBinding = new Binding("DisplayName"),
                 [!ComboBox.SelectedItemProperty] = new Binding("SelectedDefinition") { Mode = BindingMode.TwoWay },
                 MinWidth = 120,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -1823,6 +1868,7 @@ namespace Talrovik.Views
             {
                 Name = "AudioTrackComboBox",
                 [!ItemsControl.ItemsSourceProperty] = new Binding("AvailableAudioTracks"),
+                DisplayMemberBinding = new Binding("Title"),
                 [!ComboBox.SelectedItemProperty] = new Binding("SelectedAudioTrack") { Mode = BindingMode.TwoWay },
                 MinWidth = 100,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -1836,6 +1882,7 @@ namespace Talrovik.Views
             var subtitleComboBox = new ComboBox
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding("AvailableSubtitles"),
+                DisplayMemberBinding = new Binding("DisplayName"),
                 [!ComboBox.SelectedItemProperty] = new Binding("SelectedSubtitle"),
                 MinWidth = 120,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -1844,11 +1891,22 @@ namespace Talrovik.Views
             };
             subtitleComboBox.SelectionChanged += OnSubtitleSelectionChanged;
 
-            var buttonRow = new StackPanel
+            var systemPlayerButton = new Button
+            {
+                Width = 40,
+                Height = 40,
+                Content = "⇱",
+                FontSize = 18,
+                [ToolTip.TipProperty] = "用系统播放器打开",
+            };
+            systemPlayerButton.Click += OnSystemPlayerClick;
+
+            // The row wraps, so every control stays reachable in a window narrower than the row.
+            var buttonRow = new WrapPanel
             {
                 [Grid.RowProperty] = 1,
-                Orientation = Orientation.Horizontal,
-                Spacing = 8,
+                ItemSpacing = 8,
+                LineSpacing = 4,
                 Children =
                 {
                     new Button
@@ -2013,6 +2071,24 @@ namespace Talrovik.Views
                         [ToolTip.TipProperty] = "字幕开关",
                         [!IsVisibleProperty] = new Binding("AvailableSubtitles.Count"),
                     },
+                    new Button
+                    {
+                        CommandParameter = -0.5,
+                        [!Button.CommandProperty] = new Binding("AdjustSubtitleSyncCommand"),
+                        Height = 40,
+                        Content = "-0.5s",
+                        [ToolTip.TipProperty] = "字幕提前0.5秒",
+                        [!IsVisibleProperty] = new Binding("AvailableSubtitles.Count"),
+                    },
+                    new Button
+                    {
+                        CommandParameter = 0.5,
+                        [!Button.CommandProperty] = new Binding("AdjustSubtitleSyncCommand"),
+                        Height = 40,
+                        Content = "+0.5s",
+                        [ToolTip.TipProperty] = "字幕延后0.5秒",
+                        [!IsVisibleProperty] = new Binding("AvailableSubtitles.Count"),
+                    },
                     new Rectangle
                     {
                         Width = 1,
@@ -2029,6 +2105,7 @@ namespace Talrovik.Views
                         [ToolTip.TipProperty] = "播放列表",
                         [!IsVisibleProperty] = new Binding("EpisodeList.Count"),
                     },
+                    systemPlayerButton,
                     new Button
                     {
                         [!Button.CommandProperty] = new Binding("ToggleFullScreenCommand"),

@@ -124,15 +124,18 @@ public sealed class Router
 
         IFormCollection? form = null;
         var body = "";
+        // Buffered, so a handler that needs the raw bytes can read the body again.
+        context.Request.EnableBuffering();
         if (context.Request.HasFormContentType)
         {
             form = await context.Request.ReadFormAsync();
         }
         else if (context.Request.ContentLength is > 0 || context.Request.Headers.TransferEncoding.Count > 0)
         {
-            using var reader = new StreamReader(context.Request.Body, Encoding.UTF8);
+            using var reader = new StreamReader(context.Request.Body, Encoding.UTF8, leaveOpen: true);
             body = await reader.ReadToEndAsync();
         }
+        context.Request.Body.Position = 0;
 
         var call = new Call(context, _store, site, form, body);
         var seid = ReadCookie(context, "SEID");

@@ -4,8 +4,11 @@
  *   FNV-1a 32: basis 0x811c9dc5, prime 0x01000193.  FNV-1a 64: basis 0xcbf29ce484222325, prime 0x100000001b3.
  *   Keystream from a 64-bit seed s (0 becomes 0x9e3779b97f4a7c15): before every 8 bytes
  *     s ^= s >> 12; s ^= s << 25; s ^= s >> 27; w = s * 0x2545f4914f6cdd1d; the bytes are w's, low first.
- *   m115:  out = nonce(4) || plain XOR keystream, nonce = fnv32(key1[32] || plain),
- *          seed = fnv64(key1[32] || nonce).  key2/keyOut are not used.
+ *   m115:  out = base64 text (standard alphabet, '=' padded) of key1[32] || nonce(4) || plain XOR keystream,
+ *          nonce = fnv32(key1[32] || plain), seed = fnv64(key1[32] || nonce). The key travels with the
+ *          data (where a real scheme would wrap it for the server), so the server answers with the
+ *          client's key; m115_decode takes such text and fails (-3) unless its key is keyIn.
+ *          key2/keyOut are not used.
  *   ec115: out = 0xEC 0x15 || uid(4) || nonce(4) || plain XOR keystream, nonce = fnv32(uid || plain),
  *          seed = fnv64(uid || nonce); token = 16 lowercase hex digits of fnv64(uid || plain).
  *   token: 16 lowercase hex digits of fnv64(uid(4) || timestamp(8) || fileSize(8) || sha1 || 0 || preId || 0 || appVersion).
@@ -14,6 +17,8 @@
  */
 #include <stdint.h>
 #include <stddef.h>
+#include <stdlib.h>
+#include <string.h>
 
 #define EXPORT __attribute__((visibility("default")))
 #define M115_KEY_LEN 32
@@ -54,19 +59,57 @@ EXPORT int ec115_init(void) { return 0; }
 
 EXPORT int m115_edinit(void) { return 0; }
 
+static const char b64[] = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/";
+
+static uint32_t b64_len(uint32_t n) { return (n + 2) / 3 * 4; }
+
+static void b64_encode(const uint8_t *in, uint32_t n, uint8_t *out)
+{
+    for (uint32_t i = 0; i < n; i += 3, out += 4) {
+        uint32_t v = (uint32_t)in[i] << 16 | (i + 1 < n ? (uint32_t)in[i + 1] << 8 : 0) | (i + 2 < n ? in[i + 2] : 0);
+        out[0] = b64[v >> 18]; out[1] = b64[v >> 12 & 63];
+        out[2] = i + 1 < n ? b64[v >> 6 & 63] : '='; out[3] = i + 2 < n ? b64[v & 63] : '=';
+    }
+}
+
+/* Decodes padded base64; returns the byte count or -1. */
+static int64_t b64_decode(const uint8_t *in, uint32_t n, uint8_t *out)
+{
+    if (n % 4) return -1;
+    uint32_t len = 0;
+    for (uint32_t i = 0; i < n; i += 4) {
+        uint32_t v = 0;
+        int pad = 0;
+        for (int j = 0; j < 4; j++) {
+            const char *c = in[i + j] == '=' ? NULL : memchr(b64, in[i + j], 64);
+            if (in[i + j] == '=' && i + 4 == n && j >= 2) { pad++; v <<= 6; continue; }
+            if (!c || pad) return -1;
+            v = v << 6 | (uint32_t)(c - b64);
+        }
+        out[len++] = (uint8_t)(v >> 16);
+        if (pad < 2) out[len++] = (uint8_t)(v >> 8);
+        if (pad < 1) out[len++] = (uint8_t)v;
+    }
+    return len;
+}
+
 EXPORT int m115_encode(const uint8_t *input, uint32_t inputLen, uint8_t *output, uint32_t *outputLen,
                        const uint8_t *key1, uint8_t *key2)
 {
     (void)key2;
     if (!input || !output || !outputLen || !key1) return -1;
-    if (*outputLen < inputLen + 4u) { *outputLen = inputLen + 4u; return -2; }
+    uint32_t rawLen = M115_KEY_LEN + 4 + inputLen, need = b64_len(rawLen);
+    if (*outputLen < need) { *outputLen = need; return -2; }
+    uint8_t *raw = malloc(rawLen);
+    if (!raw) return -1;
     uint32_t nonce = fnv32(fnv32(0x811c9dc5u, key1, M115_KEY_LEN), input, inputLen);
-    uint8_t nb[4];
-    put32(nb, nonce);
-    uint64_t seed = fnv64(fnv64(0xcbf29ce484222325ull, key1, M115_KEY_LEN), nb, 4);
-    put32(output, nonce);
-    xor_stream(seed, input, output + 4, inputLen);
-    *outputLen = inputLen + 4u;
+    memcpy(raw, key1, M115_KEY_LEN);
+    put32(raw + M115_KEY_LEN, nonce);
+    uint64_t seed = fnv64(fnv64(0xcbf29ce484222325ull, key1, M115_KEY_LEN), raw + M115_KEY_LEN, 4);
+    xor_stream(seed, input, raw + M115_KEY_LEN + 4, inputLen);
+    b64_encode(raw, rawLen, output);
+    free(raw);
+    *outputLen = need;
     return 0;
 }
 
@@ -75,13 +118,17 @@ EXPORT int m115_decode(const uint8_t *input, uint32_t inputLen, uint8_t *output,
 {
     (void)keyOut;
     if (!input || !output || !outputLen || !keyIn) return -1;
-    if (inputLen < 4) return -3;
-    uint32_t plainLen = inputLen - 4;
-    if (*outputLen < plainLen) { *outputLen = plainLen; return -2; }
-    uint32_t nonce = get32(input);
-    uint64_t seed = fnv64(fnv64(0xcbf29ce484222325ull, keyIn, M115_KEY_LEN), input, 4);
-    xor_stream(seed, input + 4, output, plainLen);
-    if (fnv32(fnv32(0x811c9dc5u, keyIn, M115_KEY_LEN), output, plainLen) != nonce) return -3;
+    uint8_t *raw = malloc(inputLen / 4 * 3 + 1);
+    if (!raw) return -1;
+    int64_t rawLen = b64_decode(input, inputLen, raw);
+    if (rawLen < M115_KEY_LEN + 4 || memcmp(raw, keyIn, M115_KEY_LEN) != 0) { free(raw); return -3; }
+    uint32_t plainLen = (uint32_t)rawLen - M115_KEY_LEN - 4;
+    if (*outputLen < plainLen) { free(raw); *outputLen = plainLen; return -2; }
+    uint64_t seed = fnv64(fnv64(0xcbf29ce484222325ull, keyIn, M115_KEY_LEN), raw + M115_KEY_LEN, 4);
+    xor_stream(seed, raw + M115_KEY_LEN + 4, output, plainLen);
+    int ok = fnv32(fnv32(0x811c9dc5u, keyIn, M115_KEY_LEN), output, plainLen) == get32(raw + M115_KEY_LEN);
+    free(raw);
+    if (!ok) return -3;
     *outputLen = plainLen;
     return 0;
 }

@@ -19,10 +19,10 @@ public class M3U8ParserTests
     }
 
     [Fact]
-    public void MediaPlaylistSegmentsCarryDurationAndSequence()
+    public void MediaPlaylistSegmentsCarryDurationAndSequenceWithOrWithoutATitle()
     {
         var text = "#EXTM3U\n#EXT-X-TARGETDURATION:10\n#EXT-X-MEDIA-SEQUENCE:5\n" +
-                   "#EXTINF:9.5,\na.ts\n#EXTINF:4,\nb.ts\n#EXT-X-ENDLIST\n";
+                   "#EXTINF:9.5,\na.ts\n#EXTINF:4,Segment two\nb.ts\n#EXT-X-ENDLIST\n";
 
         var playlist = M3U8Parser.Parse(text, "https://cdn.example/v/");
 

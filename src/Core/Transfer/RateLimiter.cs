@@ -100,8 +100,8 @@ namespace Talrovik.Core.Transfer
                         // The semaphore is held across the delay, so other consumers queue behind
                         // this one in turn.
                         await Task.Delay(waitTime, cancellationToken);
-                        RefillTokens();
                     }
+                    RefillTokens();
                 }
                 
                 _tokens -= bytes;
@@ -141,8 +141,8 @@ namespace Talrovik.Core.Transfer
                     if (waitTime > 0)
                     {
                         Thread.Sleep(waitTime);
-                        RefillTokens();
                     }
+                    RefillTokens();
                 }
                 
                 _tokens -= bytes;

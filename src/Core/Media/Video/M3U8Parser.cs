@@ -118,10 +118,9 @@ public class M3U8Parser
             // 解析分段信息
             else if (trimmed.StartsWith("#EXTINF:"))
             {
-                // Only the trailing comma is trimmed, so an EXTINF with a title after the comma
-                // will not parse.
-                var durationStr = trimmed.Substring("#EXTINF:".Length).TrimEnd(',');
-                currentDuration = double.Parse(durationStr);
+                // The duration ends at the comma; a title may follow it.
+                var durationStr = trimmed.Substring("#EXTINF:".Length).Split(',')[0];
+                currentDuration = double.Parse(durationStr, System.Globalization.CultureInfo.InvariantCulture);
             }
             // 解析分段URL（非注释行且不为空）
             else if (!trimmed.StartsWith("#") && !string.IsNullOrWhiteSpace(trimmed))

@@ -452,7 +452,7 @@ namespace Talrovik.Core.Transfer.Download
             {
                 var tempDir = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                    "lanmeTro",
+                    "115Life",
                     "DownloadTemp",
                     taskId);
                 

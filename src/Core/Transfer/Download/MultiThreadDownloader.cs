@@ -246,7 +246,13 @@ public class MultiThreadDownloader
 
         if (response.ContentStream != null)
         {
-            await response.ContentStream.CopyToAsync(fileStream, cancellationToken);
+            var buffer = new byte[81920];
+            int bytesRead;
+            while ((bytesRead = await response.ContentStream.ReadAsync(buffer, cancellationToken)) > 0)
+            {
+                await GlobalRateLimiter.DownloadLimiter.ConsumeAsync(bytesRead, cancellationToken);
+                await fileStream.WriteAsync(buffer.AsMemory(0, bytesRead), cancellationToken);
+            }
         }
         else if (response.ContentBytes != null)
         {
@@ -377,6 +383,7 @@ public class MultiThreadDownloader
                 int bytesRead;
                 while ((bytesRead = await response.ContentStream.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
                 {
+                    await GlobalRateLimiter.DownloadLimiter.ConsumeAsync(bytesRead, cancellationToken);
                     await fileStream.WriteAsync(buffer, 0, bytesRead, cancellationToken);
                     chunk.DownloadedBytes += bytesRead;
                     progressCallback?.Invoke();

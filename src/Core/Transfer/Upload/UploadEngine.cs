@@ -306,6 +306,8 @@ namespace Talrovik.Core.Transfer.Upload
                 if (task != null)
                 {
                     task.SetStatus(UploadStatus.Failed, ex.Message);
+                    // The caller gets no task from a throw, so the log travels with the exception.
+                    ex.Data["UploadLogs"] = task.GetFullLogs();
                     // Save resume data on failure
                     if (task.EnableResume && task.OSSCredentials != null)
                     {
