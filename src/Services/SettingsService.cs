@@ -14,6 +14,7 @@ namespace Talrovik.Services
     public class SettingsService : ISettingsService
     {
         private readonly string _settingsPath;
+        private static readonly SemaphoreSlim SaveLock = new(1, 1);
 
         public SettingsService()
         {
@@ -142,10 +143,11 @@ namespace Talrovik.Services
         /// </summary>
         public async Task SaveSettingAsync<T>(string key, T value)
         {
+            await SaveLock.WaitAsync();
             try
             {
-                // Read, change and write the whole file each time; concurrent saves can overwrite
-                // each other's changes because nothing serializes them.
+                // Read, change and write the whole file each time, one save at a time, so
+                // concurrent saves don't overwrite each other's changes.
                 Dictionary<string, object> settings;
 
                 // 读取现有设置
@@ -178,6 +180,10 @@ namespace Talrovik.Services
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                SaveLock.Release();
             }
         }
     }

@@ -423,6 +423,8 @@ namespace Talrovik.Services
         /// </summary>
         public async Task AddFolderUploadTaskAsync(string localPath, string remoteParentId)
         {
+            // 文件夹选择器给出的路径可能以分隔符结尾，去掉后才能取到文件夹名
+            localPath = Path.TrimEndingDirectorySeparator(localPath);
             if (!Directory.Exists(localPath))
             {
                 return;

@@ -108,6 +108,7 @@ public partial class MainViewModel : ObservableObject
         or NavigationModule.LabelFiles
         or NavigationModule.LocalDownload
         or NavigationModule.ShareList
+        or NavigationModule.ReceivedShare
         or NavigationModule.FamilyShare
         or NavigationModule.RecycleBin
         or NavigationModule.Backup
@@ -196,6 +197,11 @@ public partial class MainViewModel : ObservableObject
     /// 分享列表是否选中
     /// </summary>
     public bool IsShareListSelected => CurrentModule == NavigationModule.ShareList;
+
+    /// <summary>
+    /// 接收的分享是否选中
+    /// </summary>
+    public bool IsReceivedShareSelected => CurrentModule == NavigationModule.ReceivedShare;
 
     /// <summary>
     /// 亲属账号共享是否选中
@@ -512,6 +518,11 @@ public partial class MainViewModel : ObservableObject
     public ShareListViewModel ShareListViewModel => _shareListViewModel;
 
     /// <summary>
+    /// 接收的分享管理器
+    /// </summary>
+    public ReceivedShareViewModel ReceivedShareViewModel { get; }
+
+    /// <summary>
     /// 亲属账号共享管理器
     /// </summary>
     public FamilyShareViewModel FamilyShareViewModel => _familyShareViewModel;
@@ -645,6 +656,7 @@ public partial class MainViewModel : ObservableObject
         _labelFilterViewModel = labelFilterViewModel;
         _localDownloadViewModel = localDownloadViewModel;
         _shareListViewModel = shareListViewModel;
+        ReceivedShareViewModel = new ReceivedShareViewModel(shareService);
         _familyShareViewModel = familyShareViewModel;
         _recycleBinViewModel = recycleBinViewModel;
         _socialViewModel = socialViewModel;
@@ -1251,6 +1263,7 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(IsLabelsSelected));
         OnPropertyChanged(nameof(IsLocalDownloadSelected));
         OnPropertyChanged(nameof(IsShareListSelected));
+        OnPropertyChanged(nameof(IsReceivedShareSelected));
         OnPropertyChanged(nameof(IsFamilyShareSelected));
         OnPropertyChanged(nameof(IsRecycleBinSelected));
         OnPropertyChanged(nameof(IsMyListenSelected));
@@ -2781,6 +2794,9 @@ public partial class MainViewModel : ObservableObject
                 break;
             case NavigationModule.ShareList:
                 await _shareListViewModel.InitializeAsync();
+                break;
+            case NavigationModule.ReceivedShare:
+                await ReceivedShareViewModel.InitializeAsync();
                 break;
             case NavigationModule.FamilyShare:
                 await _familyShareViewModel.InitializeAsync();

@@ -34,6 +34,7 @@ namespace Talrovik.ViewModels
         MyListen = 20,
         MyWatch = 21,
         Search = 22,
-        Settings = 23
+        Settings = 23,
+        ReceivedShare = 26
     }
 }
