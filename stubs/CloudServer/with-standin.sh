@@ -17,5 +17,6 @@ for _ in $(seq 1 100); do
 done
 export HTTPS_PROXY="http://127.0.0.1:$port" HTTP_PROXY="http://127.0.0.1:$port"
 export https_proxy="$HTTPS_PROXY" http_proxy="$HTTP_PROXY" NO_PROXY="localhost,127.0.0.1" no_proxy="localhost,127.0.0.1"
+export AVALONIA_TELEMETRY_OPTOUT=1
 export SSL_CERT_FILE="$data/ca.pem" SSL_CERT_DIR="$data" STANDIN_URL="http://127.0.0.1:$port"
 "$@"
