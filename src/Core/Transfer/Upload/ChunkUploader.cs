@@ -380,6 +380,7 @@ namespace Talrovik.Core.Transfer.Upload;
                 task.UpdateProgress(newProgress);
             };
 
+            await GlobalRateLimiter.UploadLimiter.ConsumeAsync(task.FileSize, cancellationToken);
             // 同步调用放到线程池，避免阻塞 UI
             return await Task.Run(() => ossClient.PutObject(putRequest), cancellationToken);
         }
@@ -394,6 +395,7 @@ namespace Talrovik.Core.Transfer.Upload;
             CancellationToken cancellationToken)
         {
             var attempt = 1;
+            await GlobalRateLimiter.UploadLimiter.ConsumeAsync(chunk.Size, cancellationToken);
 
             // Each part gets at most three attempts here. The OSS client also retries on its own
             // according to MaxErrorRetry.
