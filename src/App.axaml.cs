@@ -36,6 +36,7 @@ public partial class App : Application
         {
             ChangeTheme(await GetService<ISettingsService>()!.GetSettingAsync<string>("Theme") ?? "Light");
             _ = GetService<AutoBackupScheduler>()!.StartAsync();
+            desktop.ShutdownRequested += (_, _) => GetService<ITransferService>()?.SaveAllTasksForShutdown();
 
             if (await GetService<IAuthService>()!.IsLoggedInAsync())
             {
@@ -170,6 +171,7 @@ public partial class App : Application
         services.AddTransient<MainWindow>();
         services.AddTransient<LoginWindow>();
         services.AddTransient<DocumentViewerWindow>();
+        services.AddTransient<TransferWindow>();
 
         return services.BuildServiceProvider();
     }

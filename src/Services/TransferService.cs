@@ -629,7 +629,11 @@ namespace Talrovik.Services
                                 {
                                     // 更新当前文件的进度
                                     var currentFileProgress = (long)(currentFileNode.FileSize * percent / 100.0);
-                                    fileProgressDict[currentFileNode.LocalPath] = currentFileProgress;
+                                    // 文件完成后才到达的进度已计入已完成大小，不再记入
+                                    if (!fileProgressDict.TryUpdate(currentFileNode.LocalPath, currentFileProgress, fileProgressDict.GetValueOrDefault(currentFileNode.LocalPath)))
+                                    {
+                                        return;
+                                    }
 
                                     // 计算总进度：已完成的文件总大小 + 所有文件正在上传的进度
                                     lock (progressLock)
@@ -654,7 +658,7 @@ namespace Talrovik.Services
                                 lock (progressLock)
                                 {
                                     // 清理该文件的进度记录
-                                    fileProgressDict[currentFileNode.LocalPath] = 0;
+                                    fileProgressDict.TryRemove(currentFileNode.LocalPath, out _);
                                     // 更新已完成文件的总大小
                                     completedUploadedSize += currentFileNode.FileSize;
                                     // ✅ 更新总进度（已完成文件 + 正在上传文件）
@@ -715,6 +719,8 @@ namespace Talrovik.Services
                         return;
                     }
 
+                    // 本文件开始前已完成的大小（文件完成后才到达的进度不会重复计入）
+                    var doneBeforeFile = completedUploadedSize;
                     var progress = new Progress<double>(percent =>
                     {
                         // 计算当前文件的上传大小
@@ -723,7 +729,7 @@ namespace Talrovik.Services
                         lock (progressLock)
                         {
                             // 更新总进度 = 已完成文件总大小 + 当前文件进度
-                            folderTask.TransferredSize = completedUploadedSize + currentFileSize;
+                            folderTask.TransferredSize = doneBeforeFile + currentFileSize;
                         }
                         NotifyTaskUpdated(folderTask);
                     });

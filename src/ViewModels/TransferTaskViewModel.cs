@@ -374,15 +374,13 @@ public partial class TransferTaskViewModel : ObservableObject
                 {
                     try
                     {
-                        // 获取MainViewModel实例
-                        var mainViewModel = App.GetService<MainViewModel>();
-                        if (mainViewModel != null)
+                        // 获取主窗口的MainViewModel实例（注册为瞬态，另取一个不会显示）
+                        var lifetime = Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime;
+                        if (lifetime?.MainWindow?.DataContext is MainViewModel mainViewModel)
                         {
-                            // 激活主窗口
-                            var lifetime = Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime;
                             // Brings the main window forward before navigating, since this action
                             // may be triggered from a separate transfer window.
-                            lifetime?.MainWindow?.Activate();
+                            lifetime.MainWindow.Activate();
                             
                             // 跳转到云端文件夹
                             await mainViewModel.NavigateToCloudFolderAsync(RemotePath);
