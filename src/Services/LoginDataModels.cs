@@ -3,43 +3,22 @@ namespace Talrovik.Services
     /// <summary>
     /// 二维码登录数据
     /// </summary>
-    public class QRCodeLoginData
+    public class QRCodeLoginData : AccountLoginData
     {
-        public CookieInfo? Cookie { get; set; }
-        public int User_Id { get; set; }
-        public string? User_Name { get; set; }
-        public string? Email { get; set; }
-        public string? Mobile { get; set; }
-        public FaceInfo? Face { get; set; }
-        public int Mark { get; set; }
     }
 
     /// <summary>
     /// 短信验证码登录数据
     /// </summary>
-    public class SmsLoginData
+    public class SmsLoginData : AccountLoginData
     {
-        public CookieInfo? Cookie { get; set; }
-        public int User_Id { get; set; }
-        public string? User_Name { get; set; }
-        public string? Email { get; set; }
-        public string? Mobile { get; set; }
-        public FaceInfo? Face { get; set; }
-        public int Mark { get; set; }
     }
 
     /// <summary>
     /// 两步验证登录数据
     /// </summary>
-    public class TwoStepLoginData
+    public class TwoStepLoginData : AccountLoginData
     {
-        public CookieInfo? Cookie { get; set; }
-        public int User_Id { get; set; }
-        public string? User_Name { get; set; }
-        public string? Email { get; set; }
-        public string? Mobile { get; set; }
-        public FaceInfo? Face { get; set; }
-        public int Mark { get; set; }
     }
 
     /// <summary>
