@@ -91,8 +91,10 @@ namespace Talrovik.Services
                     await OpenAudioPlayerAsync(fileNode, sourceModule);
                     break;
                 case FileType.Document:
-                case FileType.Text:
                     await OpenDocumentViewerAsync(fileNode);
+                    break;
+                case FileType.Text:
+                    await OpenTextViewerAsync(fileNode);
                     break;
                 case FileType.Archive:
                     await OpenArchiveExtractorAsync(fileNode);
@@ -332,6 +334,17 @@ namespace Talrovik.Services
             {
                 await ShowMessageBoxAsync("错误", "打开文档预览失败: " + ex.Message);
             }
+        }
+        /// <summary>
+        /// Opens a text file in the document viewer's text mode: downloaded and shown with font size controls.
+        /// </summary>
+        private async Task OpenTextViewerAsync(FileNode fileNode)
+        {
+            var documentViewerViewModel = App.GetService<DocumentViewerViewModel>();
+            var window = App.GetService<DocumentViewerWindow>();
+            window.DataContext = documentViewerViewModel;
+            window.Show();
+            await documentViewerViewModel.LoadDocumentAsync(fileNode);
         }
         /// <summary>
         /// Opens a file in the archive extractor window.

@@ -100,9 +100,10 @@ namespace Talrovik.ViewModels
 
             try
             {
-                // The extension keeps its leading dot, so the type lists below match values like
-                // ".txt". Lower-casing makes ".TXT" and ".txt" equal.
-                var extension = fileNode.FileExtension.ToLower();
+                // Taken from the file name with its leading dot (FileExtension from the file list
+                // has none), so the type lists below match values like ".txt". Lower-casing makes
+                // ".TXT" and ".txt" equal.
+                var extension = Path.GetExtension(fileNode.FileName).ToLower();
 
                 // 判断文件类型
                 if (IsTextFile(extension))

@@ -285,6 +285,18 @@ public class MediaTests
     }
 
     [Fact]
+    public async Task DocumentViewerDownloadsAListedTextFileAndShowsItsGbkTextInTextMode()
+    {
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        var put = await PutAsync("readme.txt", Encoding.GetEncoding("GBK").GetBytes("中文说明\nsecond line"));
+        var listed = (await _files.GetFileListAsync(put.ParentId)).Data!.Files.Single(f => f.FileName == "readme.txt");
+        var viewer = new DocumentViewerViewModel(_files, null!);
+
+        await viewer.LoadDocumentAsync(listed);
+        Assert.Equal((DocumentViewerViewModel.DocumentViewerMode.Text, "中文说明\nsecond line"), (viewer.ViewerMode, viewer.TextContent));
+    }
+
+    [Fact]
     public void SegmentCacheEvictsTheLeastRecentlyUsedSegment()
     {
         var cache = new SegmentCache(2);
