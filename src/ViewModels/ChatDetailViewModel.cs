@@ -27,8 +27,8 @@ namespace Talrovik.ViewModels
         private Friend? _friend;
 
         /// <summary>
-        /// The dependent properties are raised only when the collection is replaced, not when items
-        /// are added or removed.
+        /// The dependent properties are raised when the collection is replaced and when items are
+        /// added or removed.
         /// </summary>
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(HasMessages))]
@@ -52,6 +52,11 @@ namespace Talrovik.ViewModels
         {
             _socialService = socialService;
             _notificationService = notificationService;
+            Messages.CollectionChanged += (_, _) =>
+            {
+                OnPropertyChanged(nameof(HasMessages));
+                OnPropertyChanged(nameof(IsEmpty));
+            };
         }
 
         /// <summary>

@@ -20,6 +20,7 @@ public partial class FriendsViewModel : ObservableObject
 {
     private readonly ISocialService _socialService;
     private readonly INotificationService _notificationService;
+    private readonly IDialogService _dialogService;
     private readonly ChatDetailViewModel _chat;
 
     /// <summary>
@@ -47,10 +48,11 @@ public partial class FriendsViewModel : ObservableObject
     [ObservableProperty]
     private bool _isEmojiPickerVisible;
 
-    public FriendsViewModel(ISocialService socialService, INotificationService notificationService)
+    public FriendsViewModel(ISocialService socialService, INotificationService notificationService, IDialogService dialogService)
     {
         _socialService = socialService;
         _notificationService = notificationService;
+        _dialogService = dialogService;
         _chat = new ChatDetailViewModel(socialService, notificationService);
         _chat.PropertyChanged += (_, e) =>
         {
@@ -159,6 +161,66 @@ public partial class FriendsViewModel : ObservableObject
         Friends = new ObservableCollection<Friend>(_chatFilter is ChatFilterType.All or ChatFilterType.PrivateChat
             ? _loadedFriends
             : Enumerable.Empty<Friend>());
+    }
+
+    /// <summary>
+    /// Asks a user the search found to be friends, with the typed message; asking a user who has
+    /// asked me accepts their request.
+    /// </summary>
+    [RelayCommand]
+    private async Task SendFriendRequestAsync(Friend? user)
+    {
+        var message = user == null ? null : await _dialogService.ShowInputAsync("添加好友", $"发给 {user.DisplayName} 的验证消息", "您好，我想加您为好友");
+        if (message == null)
+        {
+            return;
+        }
+
+        var response = await _socialService.SendFriendRequestAsync(user!.Fid, message);
+        if (!response.Success)
+        {
+            _notificationService.ShowError(response.ErrorMessage ?? "发送好友请求失败", 3);
+            return;
+        }
+        _notificationService.ShowSuccess("好友请求已发送", 3);
+        await InitializeAsync();
+    }
+
+    /// <summary>
+    /// Changes a friend's note name, which the list shows instead of the user name.
+    /// </summary>
+    [RelayCommand]
+    private async Task EditFriendRemarkAsync(Friend? friend)
+    {
+        var remark = friend == null ? null : await _dialogService.ShowInputAsync("修改备注", $"{friend.FriendName} 的备注", friend.NoteName);
+        if (remark == null)
+        {
+            return;
+        }
+
+        var response = await _socialService.UpdateFriendRemarkAsync(friend!.Fid, remark.Trim());
+        if (!response.Success)
+        {
+            _notificationService.ShowError(response.ErrorMessage ?? "修改备注失败", 3);
+            return;
+        }
+        await InitializeAsync();
+    }
+
+    /// <summary>
+    /// Opens the chat with a friend in a window of its own.
+    /// </summary>
+    [RelayCommand]
+    private void OpenChatWindow(Friend? friend)
+    {
+        if (friend == null)
+        {
+            return;
+        }
+
+        var window = new Views.ChatDetailWindow { DataContext = new ChatDetailViewModel(_socialService, _notificationService) };
+        window.Show();
+        window.Initialize(friend);
     }
 
     [RelayCommand]

@@ -258,18 +258,4 @@ public class FilesTests
         Assert.Equal("png bytes", await new HttpClient().GetStringAsync(url));
         Assert.True((await _files.GetDocumentPreviewUrlAsync(document.PickCode)).Success);
     }
-
-    private sealed class FakeDialogs : IDialogService
-    {
-        public string? Input { get; set; }
-        public string? Folder { get; set; }
-
-        public Task<DialogResult> ShowMessageAsync(string title, string message, DialogButton button = DialogButton.OK, DialogIcon icon = DialogIcon.Information) =>
-            Task.FromResult(DialogResult.OK);
-        public Task<bool> ShowConfirmAsync(string title, string message) => Task.FromResult(true);
-        public Task ShowErrorAsync(string title, string message) => Task.CompletedTask;
-        public Task ShowInfoAsync(string title, string message) => Task.CompletedTask;
-        public Task<string?> ShowInputAsync(string title, string message, string defaultValue = "") => Task.FromResult(Input);
-        public Task<string?> ShowFolderPickerAsync() => Task.FromResult(Folder);
-    }
 }

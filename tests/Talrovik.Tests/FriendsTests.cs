@@ -23,23 +23,28 @@ public class FriendsTests
     }
 
     [Fact]
-    public async Task SearchARequestAcceptedAndTheChatFilters()
+    public async Task SearchARequestAcceptedARemarkAndTheChatFilters()
     {
         var run = Guid.NewGuid().ToString("N")[..8];
         var ((meId, me), (otherId, other)) = (await UserAsync("fa" + run), await UserAsync("fb" + run));
-        var page = new FriendsViewModel(me, App.GetService<INotificationService>()!);
+        var dialogs = new FakeDialogs { Input = "hi" };
+        var page = new FriendsViewModel(me, App.GetService<INotificationService>()!, dialogs);
         await page.InitializeAsync();
         Assert.Empty(page.Friends);
 
         page.SearchKeyword = "fb" + run;
         await page.InitializeAsync();
         Assert.Equal((otherId, 0), (Assert.Single(page.Friends).Fid, page.Friends[0].Status));
-
-        Assert.True((await me.SendFriendRequestAsync(otherId, "hi")).Success);
-        Assert.True((await other.SendFriendRequestAsync(meId, "ok")).Success);
+        await page.SendFriendRequestCommand.ExecuteAsync(page.Friends[0]);
+        var theirs = new FriendsViewModel(other, App.GetService<INotificationService>()!, dialogs) { SearchKeyword = "fa" + run };
+        await theirs.InitializeAsync();
+        await theirs.SendFriendRequestCommand.ExecuteAsync(theirs.Friends[0]);
         page.SearchKeyword = "";
         await page.InitializeAsync();
         Assert.Equal((otherId, 1), (Assert.Single(page.Friends).Fid, page.Friends[0].Status));
+        dialogs.Input = " Bob ";
+        await page.EditFriendRemarkCommand.ExecuteAsync(page.Friends[0]);
+        Assert.Equal("Bob", Assert.Single(page.Friends).DisplayName);
 
         page.SwitchChatFilterCommand.Execute(ChatFilterType.GroupChat);
         Assert.True(page.IsGroupChatTabSelected && page.Friends.Count == 0);

@@ -31,21 +31,6 @@ public class NotesTests
     private static SecurityKeyService Keys(ApiService api) =>
         new(api, new AuthService(api, new SettingsService(), new CacheService()), new SettingsService(), new AppConfigService());
 
-    private sealed class Dialogs : IDialogService
-    {
-        public List<string> Titles { get; } = new();
-        public Task<DialogResult> ShowMessageAsync(string title, string message, DialogButton button = DialogButton.OK, DialogIcon icon = DialogIcon.Information)
-        {
-            Titles.Add(title);
-            return Task.FromResult(DialogResult.OK);
-        }
-        public Task<bool> ShowConfirmAsync(string title, string message) => Task.FromResult(true);
-        public Task ShowErrorAsync(string title, string message) => Task.CompletedTask;
-        public Task ShowInfoAsync(string title, string message) => Task.CompletedTask;
-        public Task<string?> ShowInputAsync(string title, string message, string defaultValue = "") => Task.FromResult<string?>(null);
-        public Task<string?> ShowFolderPickerAsync() => Task.FromResult<string?>(null);
-    }
-
     [Fact]
     public async Task NotesAreCreatedListedSearchedFilteredPagedEditedViewedAndDeleted()
     {
@@ -98,7 +83,7 @@ public class NotesTests
         var starred = (string)JsonNode.Parse(await GetAsync("/standin/vault_add?user=demo&starred=1"))!["id"]!;
         var plain = (string)JsonNode.Parse(await GetAsync("/standin/vault_add?user=demo"))!["id"]!;
         var service = new CredentialsService(api);
-        var vm = new CredentialsViewModel(service, new Dialogs());
+        var vm = new CredentialsViewModel(service, new FakeDialogs());
         await vm.LoadPasswordsCommand.ExecuteAsync(null);
         var item = vm.Passwords.Single(p => p.Id == plain);
         Assert.Equal($"密码 {plain[..8]}...", item.DecryptedTitle);
@@ -108,7 +93,7 @@ public class NotesTests
         Assert.All(vm.Passwords, p => Assert.True(p.Starred));
 
         await vm.TogglePasswordStarCommand.ExecuteAsync(item);
-        var detail = new PasswordDetailViewModel(service, new Dialogs());
+        var detail = new PasswordDetailViewModel(service, new FakeDialogs());
         await detail.InitializeAsync(item);
         Assert.True(detail.Starred);
         Assert.Equal(plain, detail.Id);
@@ -120,10 +105,10 @@ public class NotesTests
     public async Task CertificatesAreAddedShownEditedAndDeleted()
     {
         var service = new CredentialsService(await SessionAsync());
-        var dialogs = new Dialogs();
+        var dialogs = new FakeDialogs();
         var vm = new CredentialsViewModel(service, dialogs);
         await vm.AddCertificateCommand.ExecuteAsync(null);
-        Assert.Equal("添加成功", dialogs.Titles.Single());
+        Assert.Equal("添加成功", dialogs.Shown.Single().Title);
         var card = vm.Certificates.OrderByDescending(c => c.Id).First();
         Assert.Equal("驾驶证", card.TypeName);
 
@@ -152,7 +137,7 @@ public class NotesTests
         await editor.SaveCommand.ExecuteAsync(null);
         Assert.True(editor.DialogResult);
 
-        var dialogs = new Dialogs();
+        var dialogs = new FakeDialogs();
         var vm = new CredentialsViewModel(service, dialogs);
         await vm.LoadDiariesCommand.ExecuteAsync(null);
         var diary = vm.Diaries.Single(d => d.Info!.Subject == $"day {tag}");
@@ -168,7 +153,7 @@ public class NotesTests
         await detail.InitializeAsync(diary);
         Assert.Equal(($"trip {tag}", "<p>by the sea</p>", "sea"), (detail.Subject, detail.HtmlContent, detail.Tags));
         await vm.DeleteDiaryCommand.ExecuteAsync(diary);
-        Assert.Equal(new[] { "保存成功", "删除成功" }, dialogs.Titles);
+        Assert.Equal(new[] { "保存成功", "删除成功" }, dialogs.Shown.Select(s => s.Title));
         Assert.False((await Notes(api).GetDiaryDetailAsync(diary.Info.DiaryId))!.State);
     }
 
@@ -242,7 +227,7 @@ public class NotesTests
         var name = "c" + Guid.NewGuid().ToString("N")[..8];
         await GetAsync($"/standin/backup_item?user=demo&category=contacts&name={name}&detail=13900000001");
         await GetAsync($"/standin/backup_item?user=demo&category=bookmarks&name={name}&detail=https://example.org/");
-        var vm = new BackupViewModel((await BackupAsync()).Backup, new Dialogs(), App.GetService<INotificationService>()!);
+        var vm = new BackupViewModel((await BackupAsync()).Backup, new FakeDialogs(), App.GetService<INotificationService>()!);
         vm.SelectedCategory = vm.Categories.Single(c => c.Key == "contacts");
         await vm.RefreshCommand.ExecuteAsync(null);
         Assert.Equal("13900000001", vm.CloudBackupRecords.Single(r => r.Name == name).SubText);

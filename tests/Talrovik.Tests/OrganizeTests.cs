@@ -54,17 +54,6 @@ public class OrganizeTests
         }
     }
 
-    private sealed class Dialogs : IDialogService
-    {
-        public Task<DialogResult> ShowMessageAsync(string title, string message, DialogButton button = DialogButton.OK, DialogIcon icon = DialogIcon.Information) =>
-            Task.FromResult(DialogResult.OK);
-        public Task<bool> ShowConfirmAsync(string title, string message) => Task.FromResult(true);
-        public Task ShowErrorAsync(string title, string message) => Task.CompletedTask;
-        public Task ShowInfoAsync(string title, string message) => Task.CompletedTask;
-        public Task<string?> ShowInputAsync(string title, string message, string defaultValue = "") => Task.FromResult<string?>(null);
-        public Task<string?> ShowFolderPickerAsync() => Task.FromResult<string?>(null);
-    }
-
     [Fact]
     public async Task RecycleBinPagesRestoresIntoTheFolderAndRemovesWithTheSecurityKey()
     {
@@ -80,7 +69,7 @@ public class OrganizeTests
         Assert.Empty(await NamesInAsync(folder));
 
         var service = new RecycleBinService(_api);
-        var bin = new RecycleBinViewModel(service, _notices, new Dialogs());
+        var bin = new RecycleBinViewModel(service, _notices, new FakeDialogs());
         await bin.InitializeAsync();
         Assert.Equal((40, 42, 2), (bin.Items.Count, bin.TotalCount, bin.TotalPages));
         Assert.Equal("box", bin.Items[0].OriginalPath);
@@ -121,7 +110,7 @@ public class OrganizeTests
     public async Task RecycleBinSelectAllFollowsTheRowsAndEndsWithEveryLoad()
     {
         var service = new FakeBin();
-        var bin = new RecycleBinViewModel(service, _notices, new Dialogs());
+        var bin = new RecycleBinViewModel(service, _notices, new FakeDialogs());
         await bin.RestoreCommand.ExecuteAsync(null);
         Assert.Equal((0, "请选择要还原的文件"), (service.Restores, _messages.Single()));
         await bin.InitializeAsync();
@@ -222,7 +211,7 @@ public class OrganizeTests
         var opener = ActivatorUtilities.CreateInstance<FileOpenService>(App.Services, _files, _api);
         FileNode? opened = null;
         opener.FolderNavigationRequested += (_, f) => opened = f;
-        var vm = new StarredFilesViewModel(_files, opener, _notices, new Dialogs());
+        var vm = new StarredFilesViewModel(_files, opener, _notices, new FakeDialogs());
         await vm.InitializeAsync();
         Assert.Equal(5, vm.TotalCount);
         vm.SortByNameCommand.Execute(null);
@@ -255,7 +244,7 @@ public class OrganizeTests
         var (second, _) = await PutAsync("/work/two.txt");
         var labels = new LabelService(_api);
         var opener = ActivatorUtilities.CreateInstance<FileOpenService>(App.Services, _files, _api);
-        var main = ActivatorUtilities.CreateInstance<MainViewModel>(App.Services, _files, new Dialogs(), opener, labels,
+        var main = ActivatorUtilities.CreateInstance<MainViewModel>(App.Services, _files, new FakeDialogs(), opener, labels,
             new LabelManagerViewModel(labels), new LabelFilesViewModel(labels, opener), new LabelFilterViewModel(labels));
         var manager = main.LabelManagerViewModel;
         await manager.InitializeAsync();

@@ -199,7 +199,7 @@ public class SharesTests
     [Fact]
     public async Task FamilyShareMineAndOthersBrowseCopyAndCancel()
     {
-        var (demo, friend, dialogs) = (await SignInAsync("demo"), await SignInAsync("friend"), new Dialogs());
+        var (demo, friend, dialogs) = (await SignInAsync("demo"), await SignInAsync("friend"), new FakeDialogs());
         var (shareId, _) = await FamilyShareAsync(demo);
         var mine = new FamilyShareViewModel(demo.Family, dialogs, demo.Files);
         await mine.ShowMyShareCommand.ExecuteAsync(null);
@@ -231,7 +231,7 @@ public class SharesTests
     [Fact]
     public async Task FamilyManagementMembersPermissionsInviteAndActivities()
     {
-        var (demo, friend, dialogs) = (await SignInAsync("demo"), await SignInAsync("friend"), new Dialogs());
+        var (demo, friend, dialogs) = (await SignInAsync("demo"), await SignInAsync("friend"), new FakeDialogs());
         var (shareId, firstCode) = await FamilyShareAsync(demo);
         var manage = new FamilyShareManagementViewModel(new FamilyShareItem { ShareID = shareId }, demo.Family, dialogs);
         Avalonia.Skia.SkiaPlatform.Initialize(); // the QR code is a bitmap
@@ -251,32 +251,14 @@ public class SharesTests
         await browser.InitializeAsync();
         (browser.SelectedFile, dialogs.Folder) = (browser.Files[1], "0");
         await browser.CopyToMyFilesCommand.ExecuteAsync(null);
-        Assert.Equal("没有复制权限", dialogs.Messages.Last());
+        Assert.Equal("没有复制权限", dialogs.Shown.Last().Message);
 
         await manage.RemoveMemberCommand.ExecuteAsync(manage.Members.Single(m => m.IsCreator));
-        Assert.Equal(("不能移除创建者", 2), (dialogs.Messages.Last(), manage.Members.Count));
+        Assert.Equal(("不能移除创建者", 2), (dialogs.Shown.Last().Message, manage.Members.Count));
         await manage.RemoveMemberCommand.ExecuteAsync(manage.Members.Single(m => m.UserId == "100002"));
         Assert.True(Assert.Single(manage.Members).IsCreator);
         await manage.RefreshActivitiesCommand.ExecuteAsync(null);
         Assert.Equal(new[] { "移除了成员 friend", "修改了 friend 的权限", "生成了邀请链接", "通过邀请加入了共享", "生成了邀请链接", "创建了共享" },
             manage.Activities.Select(a => a.ActionDetail));
-    }
-
-    private sealed class Dialogs : IDialogService
-    {
-        public List<string> Messages { get; } = new();
-        public string? Input { get; set; }
-        public string? Folder { get; set; }
-
-        public Task<DialogResult> ShowMessageAsync(string title, string message, DialogButton button = DialogButton.OK, DialogIcon icon = DialogIcon.Information)
-        {
-            Messages.Add(message);
-            return Task.FromResult(DialogResult.OK);
-        }
-        public Task<bool> ShowConfirmAsync(string title, string message) => Task.FromResult(false);
-        public Task ShowErrorAsync(string title, string message) => ShowMessageAsync(title, message);
-        public Task ShowInfoAsync(string title, string message) => ShowMessageAsync(title, message);
-        public Task<string?> ShowInputAsync(string title, string message, string defaultValue = "") => Task.FromResult(Input);
-        public Task<string?> ShowFolderPickerAsync() => Task.FromResult(Folder);
     }
 }

@@ -98,8 +98,10 @@ public class SocialTests
         Assert.False((await demo.MarkMessagesAsReadAsync(FriendId, new List<string> { mine.MessageId })).Success);
         Assert.False((await demo.MarkMessagesAsReadAsync(FriendId, new List<string>())).Success);
 
+        var announced = new List<string?>();
+        chat.PropertyChanged += (_, e) => announced.Add(e.PropertyName);
         await chat.ClearHistoryCommand.ExecuteAsync(null);
-        Assert.Empty(chat.Messages);
+        Assert.True(chat.Messages.Count == 0 && chat.IsEmpty && announced.Contains(nameof(chat.IsEmpty)));
         await chat.RefreshCommand.ExecuteAsync(null);
         Assert.Equal(reply.MessageId, chat.Messages[^1].MessageId);
     }
