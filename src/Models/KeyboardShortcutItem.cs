@@ -6,7 +6,7 @@ namespace Talrovik.Models
     public class KeyboardShortcutItem
     {
         public string Action { get; }
-        public string Shortcut { get; }
+        public string Shortcut { get; set; }
         public string Description { get; }
 
         public KeyboardShortcutItem(string action, string shortcut, string description)

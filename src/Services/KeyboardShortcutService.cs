@@ -25,6 +25,29 @@ public class KeyboardShortcutService : IKeyboardShortcutService
     }
 
     /// <summary>
+    /// The defaults, then the shortcuts changed in the settings (action name and key combination,
+    /// such as "Ctrl+J"), each of which replaces every default combination of its action.
+    /// </summary>
+    public KeyboardShortcutService(ISettingsService settingsService) : this()
+    {
+        var changed = Task.Run(() => settingsService.GetSettingAsync<Dictionary<string, string>>("KeyboardShortcuts")).Result;
+        foreach (var (name, combo) in changed ?? new())
+        {
+            if (!Enum.TryParse<ShortcutAction>(name, out var action))
+            {
+                continue;
+            }
+            var title = GetShortcut(action)?.Title ?? name;
+            foreach (var key in _shortcutsByKey.Where(s => s.Value.Action == action).Select(s => s.Key).ToList())
+            {
+                _shortcutsByKey.Remove(key);
+            }
+            var gesture = KeyGesture.Parse(combo);
+            RegisterShortcut(new ShortcutInfo(action, gesture.Key, gesture.KeyModifiers, title));
+        }
+    }
+
+    /// <summary>
     /// 注册默认快捷键
     /// </summary>
     public void RegisterDefaultShortcuts()

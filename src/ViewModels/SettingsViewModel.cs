@@ -7,6 +7,7 @@ using CommunityToolkit.Mvvm.Input;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input;
 using Avalonia.Platform.Storage;
 using Talrovik.Models;
 using Talrovik.Services;
@@ -28,6 +29,23 @@ namespace Talrovik.ViewModels
         private readonly IDialogService _dialogService;
         private readonly IFileAssociationService _fileAssociationService;
         private readonly ISearchService _searchService;
+
+        /// <summary>
+        /// The shortcut list's rows by the action each one names (stored under the action's name).
+        /// </summary>
+        private static readonly Dictionary<string, ShortcutAction> ShortcutRowActions = new()
+        {
+            ["打开文件"] = ShortcutAction.Open, ["删除"] = ShortcutAction.Delete, ["重命名"] = ShortcutAction.Rename,
+            ["文件详情"] = ShortcutAction.ShowInfo, ["复制文件"] = ShortcutAction.Duplicate, ["星标"] = ShortcutAction.Star,
+            ["后退"] = ShortcutAction.GoBack, ["上级目录"] = ShortcutAction.GoToParent, ["刷新"] = ShortcutAction.Refresh,
+            ["搜索"] = ShortcutAction.Search, ["清除搜索"] = ShortcutAction.ClearSearch, ["关闭窗口"] = ShortcutAction.CloseWindow,
+            ["最小化"] = ShortcutAction.Minimize
+        };
+
+        /// <summary>
+        /// Each row's default key combination; only rows changed from it are stored.
+        /// </summary>
+        private readonly Dictionary<string, string> _defaultShortcuts;
         private Window? _ownerWindow;
 
         public SettingsViewModel(
@@ -56,6 +74,7 @@ namespace Talrovik.ViewModels
             
             // 初始化快捷键列表
             InitializeKeyboardShortcuts();
+            _defaultShortcuts = KeyboardShortcuts.ToDictionary(s => s.Action, s => s.Shortcut);
         }
 
         /// <summary>
@@ -306,6 +325,17 @@ namespace Talrovik.ViewModels
                 if (UploadSpeedLimit == 0) UploadSpeedLimit = 1024;
                 SkipExistingFiles = await _settingsService.GetSettingAsync<bool>("SkipExistingFiles");
 
+                // 快捷键设置: the rows changed in an earlier save
+                var savedShortcuts = await _settingsService.GetSettingAsync<Dictionary<string, string>>("KeyboardShortcuts") ?? new();
+                for (var i = 0; i < KeyboardShortcuts.Count; i++)
+                {
+                    var row = KeyboardShortcuts[i];
+                    if (savedShortcuts.TryGetValue(ShortcutRowActions[row.Action].ToString(), out var combo))
+                    {
+                        KeyboardShortcuts[i] = new KeyboardShortcutItem(row.Action, combo, row.Description);
+                    }
+                }
+
                 // 更新统计信息
                 await UpdateStatisticsAsync();
                 
@@ -477,6 +507,10 @@ namespace Talrovik.ViewModels
                 await _settingsService.SaveSettingAsync("LimitUploadSpeed", LimitUploadSpeed);
                 await _settingsService.SaveSettingAsync("UploadSpeedLimit", UploadSpeedLimit);
                 await _settingsService.SaveSettingAsync("SkipExistingFiles", SkipExistingFiles);
+
+                // 保存快捷键: the changed rows replace their action's default shortcuts on the next start
+                await _settingsService.SaveSettingAsync("KeyboardShortcuts", KeyboardShortcuts.Where(s => s.Shortcut != _defaultShortcuts[s.Action])
+                    .ToDictionary(s => ShortcutRowActions[s.Action].ToString(), s => s.Shortcut));
 
                 // 应用设置到服务
                 ApplyTransferSettings();
@@ -775,6 +809,20 @@ namespace Talrovik.ViewModels
             {
                 _notificationService.ShowError("上传速度限制必须大于0", 3.0);
                 return false;
+            }
+
+            // 验证快捷键: a changed row must be a key combination such as "Ctrl+Shift+K"
+            foreach (var shortcut in KeyboardShortcuts.Where(s => s.Shortcut != _defaultShortcuts[s.Action]))
+            {
+                try
+                {
+                    KeyGesture.Parse(shortcut.Shortcut);
+                }
+                catch (Exception)
+                {
+                    _notificationService.ShowError($"快捷键格式无效: {shortcut.Action} {shortcut.Shortcut}", 3.0);
+                    return false;
+                }
             }
 
             return true;

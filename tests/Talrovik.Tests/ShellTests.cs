@@ -80,6 +80,32 @@ public class ShellTests
     }
 
     [Fact]
+    public async Task AShortcutChangedInTheSettingsReplacesItsDefaultsOnTheNextStartUntilReset()
+    {
+        var store = App.GetService<ISettingsService>()!;
+        var settings = await OpenSettings();
+        var back = settings.KeyboardShortcuts.Single(s => s.Action == "后退");
+        back.Shortcut = "Ctrl+Nothing";
+        await settings.ApplySettingsCommand.ExecuteAsync(null);
+        Assert.True(new KeyboardShortcutService(store).IsRegistered(Key.Left, KeyModifiers.Alt));
+
+        back.Shortcut = "Ctrl+J";
+        await settings.ApplySettingsCommand.ExecuteAsync(null);
+        var next = await OpenSettings();
+        Assert.Equal("Ctrl+J", next.KeyboardShortcuts.Single(s => s.Action == "后退").Shortcut);
+        var started = new KeyboardShortcutService(store);
+        var fired = new List<ShortcutAction>();
+        started.ShortcutTriggered += (_, action) => fired.Add(action);
+        Assert.True(started.HandleKeyDown(Key.J, KeyModifiers.Control));
+        Assert.False(started.HandleKeyDown(Key.Left, KeyModifiers.Alt));
+        Assert.Equal(new[] { ShortcutAction.GoBack }, fired);
+
+        next.ResetDefaultShortcutsCommand.Execute(null);
+        await next.ApplySettingsCommand.ExecuteAsync(null);
+        Assert.True(new KeyboardShortcutService(store).IsRegistered(Key.Left, KeyModifiers.Alt));
+    }
+
+    [Fact]
     public async Task ContextMenuEntryIsWrittenForTheFileManagersAndRemovedAgain()
     {
         var dataHome = Directory.CreateTempSubdirectory("talrovik-data-").FullName;
