@@ -2323,13 +2323,15 @@ public partial class MainViewModel : ObservableObject
 
         try
         {
-            var defaultDownloadPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+            var savedDownloadPath = await App.GetService<ISettingsService>()!.GetSettingAsync<string>("DownloadDirectory");
+            var defaultDownloadPath = string.IsNullOrEmpty(savedDownloadPath) ? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads") : savedDownloadPath;
             System.IO.Directory.CreateDirectory(defaultDownloadPath);
 
             // 如果包含文件夹，打开选择对话框
             bool hasDirectory = selectedFiles.Any(f => f.IsDirectory);
-            // Plain files go to the Downloads folder under the user profile without a prompt. A
-            // folder picker is shown only when a directory is in the selection.
+            // Plain files go to the settings' download folder (the Downloads folder under the user
+            // profile when none is set) without a prompt. A folder picker is shown only when a
+            // directory is in the selection.
             string targetPath = defaultDownloadPath;
 
             if (hasDirectory)

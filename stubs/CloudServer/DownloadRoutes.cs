@@ -66,10 +66,11 @@ public static class DownloadRoutes
         return null;
     }
 
-    /// <summary>The user's live file with that pick code, or null.</summary>
+    /// <summary>The user's live file with that pick code, or one a family share lets the user download; else null.</summary>
     private static FileRecord? OwnFile(Call call, string pickCode) =>
-        FilesStore.FindByPickCode(call.Store, pickCode) is { } f && f.UserId == call.User!.UserId && !f.Record.IsFolder
-        && FilesStore.IsLive(call.Store, f.UserId, f.Record) ? f.Record : null;
+        FilesStore.FindByPickCode(call.Store, pickCode) is { } f && !f.Record.IsFolder && FilesStore.IsLive(call.Store, f.UserId, f.Record)
+        && (f.UserId == call.User!.UserId || FamilyShareStore.MayReach(call.Store, call.User.UserId, f.UserId, f.Record, FamilyShareStore.Download))
+            ? f.Record : null;
 
     private static object Address(Call call)
     {

@@ -77,6 +77,19 @@ public class FilesTests
     }
 
     [Fact]
+    public async Task TheToolbarDownloadsSelectedFilesIntoTheSettingsDownloadFolder()
+    {
+        var folder = Directory.CreateTempSubdirectory("settings-downloads").FullName;
+        await App.GetService<ISettingsService>()!.SaveSettingAsync("DownloadDirectory", folder);
+        var (_, parent) = await PutAsync(NewRoot() + "/get.txt");
+        var vm = Main();
+        await vm.NavigateToCloudFolderAsync(parent);
+        vm.FilteredAndSortedFiles.Single().IsSelected = true;
+        await vm.DownloadSelectedFilesCommand.ExecuteAsync(null);
+        Assert.Equal(Path.Combine(folder, "get.txt"), App.GetService<ITransferService>()!.GetAllTasks().Last().LocalPath);
+    }
+
+    [Fact]
     public async Task PagesHold115AndAnotherFolderStartsOnItsFirstPage()
     {
         var root = NewRoot();

@@ -218,6 +218,8 @@ public class SharesTests
         Assert.Equal(new[] { ("album", true, 0L), ("top.txt", false, 1L) }, browser.Files.Select(f => (f.FileName, f.IsDirectory, f.FileSize)));
         await browser.OpenFileCommand.ExecuteAsync(browser.Files[0]);
         Assert.Equal((true, "deep.txt"), (browser.CanGoBack, Assert.Single(browser.Files).FileName));
+        var deep = (await friend.Files.GetDownloadUrlAsync(browser.Files[0].PickCode)).Data!;
+        Assert.Equal("x", await new HttpClient().GetStringAsync(deep));
         browser.SelectedFile = browser.Files[0];
         dialogs.Folder = await PutAsync("friend", NewRoot() + "/keep.txt");
         await browser.CopyToMyFilesCommand.ExecuteAsync(null);
