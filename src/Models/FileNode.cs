@@ -195,12 +195,14 @@ namespace Talrovik.Models
         }
         
         /// <summary>
-        /// The media checks below compare FileExtension with a leading dot, so a value stored
-        /// without the dot never matches any of them.
+        /// The media checks below compare the extension with a leading dot; the file list gives
+        /// FileExtension without one (the service's "ico"), so the dot is added when missing.
         /// </summary>
+        private string DottedExtension => "." + FileExtension.TrimStart('.').ToLower();
+
         private bool IsVideoFile()
         {
-            var ext = FileExtension.ToLower();
+            var ext = DottedExtension;
             // ".ts" is treated as video here; the icon table instead maps TS to the source-code
             // icon.
             return ext is ".mp4" or ".avi" or ".mkv" or ".mov" or ".flv" or ".wmv" or ".m4v" or ".ts";
@@ -208,25 +210,25 @@ namespace Talrovik.Models
         
         private bool IsAudioFile()
         {
-            var ext = FileExtension.ToLower();
+            var ext = DottedExtension;
             return ext is ".mp3" or ".wav" or ".m4a" or ".wma" or ".aac" or ".ogg" or ".ape" or ".flac";
         }
         
         private bool IsImageFile()
         {
-            var ext = FileExtension.ToLower();
+            var ext = DottedExtension;
             return ext is ".jpg" or ".png" or ".gif" or ".bmp" or ".svg" or ".jpeg" or ".webp";
         }
         
         private bool IsDocumentFile()
         {
-            var ext = FileExtension.ToLower();
+            var ext = DottedExtension;
             return ext is ".pdf" or ".doc" or ".xls" or ".ppt" or ".txt" or ".docx" or ".xlsx" or ".pptx";
         }
         
         private bool IsArchiveFile()
         {
-            var ext = FileExtension.ToLower();
+            var ext = DottedExtension;
             // ".xz" counts as an archive here but has no icon entry, and ".iso" uses its own icon
             // rather than the archive one.
             return ext is ".zip" or ".rar" or ".tar" or ".bz2" or ".iso" or ".7z" or ".gz" or ".xz";

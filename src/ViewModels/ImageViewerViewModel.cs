@@ -415,7 +415,9 @@ public partial class ImageViewerViewModel : ObservableObject, IDisposable
 
     #region 幻灯片放映命令
 
-    [RelayCommand]
+    // Concurrent runs allowed: the command that started the slideshow is still running when the
+    // same button stops it.
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task ToggleSlideshowAsync()
     {
         if (IsSlideshowPlaying)

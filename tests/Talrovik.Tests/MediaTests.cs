@@ -2,6 +2,9 @@ using System.Buffers.Binary;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
+using Avalonia;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
 using Talrovik.Core.Media.Video;
 using Talrovik.Models;
 using Talrovik.Services;
@@ -282,6 +285,46 @@ public class MediaTests
         await _files.DeleteFilesAsync(new List<string> { video.FileId });
         Assert.Equal(stream, await Plain.GetByteArrayAsync(segment));
         Assert.Equal(HttpStatusCode.NotFound, (await Plain.GetAsync(url)).StatusCode);
+    }
+
+    [Fact]
+    public async Task ImageViewerFitsZoomsRotatesStepsThroughTheFolderImagesAndPlaysASlideshow()
+    {
+        Avalonia.Skia.SkiaPlatform.Initialize();
+        byte[] Png(int width, int height)
+        {
+            using var bitmap = new WriteableBitmap(new PixelSize(width, height), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
+            using var stream = new MemoryStream();
+            bitmap.Save(stream);
+            return stream.ToArray();
+        }
+        var first = await PutAsync("photos/a.png", Png(800, 600));
+        await PutAsync("photos/b.png", Png(100, 100));
+        await PutAsync("photos/c.txt", Encoding.UTF8.GetBytes("not a picture"));
+        var images = (await _files.GetFileListAsync(first.ParentId, 0, 115, "file_name", true)).Data!.Files.Where(f => f.IsImage).ToList();
+        var viewer = new ImageViewerViewModel(_api, _files) { ViewportWidth = 420, ViewportHeight = 320 };
+        await viewer.LoadFileNodeAsync(images[0]);
+        viewer.SetImageList(images, images[0]);
+        Assert.Equal((800, 0.5, "1 / 2"), (viewer.CurrentImage!.PixelSize.Width, viewer.ZoomLevel, viewer.NavigationInfo));
+
+        viewer.ZoomInCommand.Execute(null);
+        Assert.Equal(0.625, viewer.ZoomLevel);
+        viewer.ZoomToActualSizeCommand.Execute(null);
+        viewer.RotateLeftCommand.Execute(null);
+        Assert.Equal((1.0, 270.0), (viewer.ZoomLevel, viewer.Rotation));
+        await viewer.ShowNextImageCommand.ExecuteAsync(null);
+        Assert.Equal(("b.png", 100, false), (viewer.CurrentFileNode!.FileName, viewer.CurrentImage!.PixelSize.Width, viewer.CanNavigateNext));
+
+        viewer.SlideshowInterval = 0;
+        var slideshow = viewer.ToggleSlideshowCommand.ExecuteAsync(null);
+        for (var wait = 0; wait < 100 && viewer.CurrentImageIndex != 0; wait++)
+        {
+            await Task.Delay(50);
+        }
+        Assert.True(viewer.ToggleSlideshowCommand.CanExecute(null));
+        await viewer.ToggleSlideshowCommand.ExecuteAsync(null);
+        await slideshow;
+        Assert.False(viewer.IsSlideshowPlaying);
     }
 
     [Fact]
