@@ -273,11 +273,13 @@ public partial class ImageViewerViewModel : ObservableObject, IDisposable
         CurrentImageIndex = ImageFiles.IndexOf(currentFile);
         if (CurrentImageIndex < 0) CurrentImageIndex = 0;
 
-        // The derived navigation properties have no backing fields, so listeners are told
-        // explicitly after the list and index change.
+        // The derived navigation properties have no backing fields, so listeners (and the
+        // previous/next buttons) are told explicitly after the list and index change.
         OnPropertyChanged(nameof(HasMultipleImages));
         OnPropertyChanged(nameof(CanNavigatePrevious));
         OnPropertyChanged(nameof(CanNavigateNext));
+        ShowPreviousImageCommand.NotifyCanExecuteChanged();
+        ShowNextImageCommand.NotifyCanExecuteChanged();
     }
 
     #region 缩放命令
@@ -386,10 +388,12 @@ public partial class ImageViewerViewModel : ObservableObject, IDisposable
         var fileNode = ImageFiles[CurrentImageIndex];
         await LoadFileNodeAsync(fileNode);
 
-        // Index changes do not raise these derived properties, so they are refreshed here after
-        // each load.
+        // Index changes do not raise these derived properties, so they (and the previous/next
+        // buttons) are refreshed here after each load.
         OnPropertyChanged(nameof(CanNavigatePrevious));
         OnPropertyChanged(nameof(CanNavigateNext));
+        ShowPreviousImageCommand.NotifyCanExecuteChanged();
+        ShowNextImageCommand.NotifyCanExecuteChanged();
     }
 
     #endregion

@@ -304,8 +304,10 @@ public class MediaTests
         var images = (await _files.GetFileListAsync(first.ParentId, 0, 115, "file_name", true)).Data!.Files.Where(f => f.IsImage).ToList();
         var viewer = new ImageViewerViewModel(_api, _files) { ViewportWidth = 420, ViewportHeight = 320 };
         await viewer.LoadFileNodeAsync(images[0]);
+        var buttonsAsked = 0;
+        viewer.ShowNextImageCommand.CanExecuteChanged += (_, _) => buttonsAsked++;
         viewer.SetImageList(images, images[0]);
-        Assert.Equal((800, 0.5, "1 / 2"), (viewer.CurrentImage!.PixelSize.Width, viewer.ZoomLevel, viewer.NavigationInfo));
+        Assert.Equal((800, 0.5, "1 / 2", 1), (viewer.CurrentImage!.PixelSize.Width, viewer.ZoomLevel, viewer.NavigationInfo, buttonsAsked));
 
         viewer.ZoomInCommand.Execute(null);
         Assert.Equal(0.625, viewer.ZoomLevel);
