@@ -1401,7 +1401,8 @@ public partial class MainViewModel : ObservableObject
             foreach (var storageFolder in result)
             {
                 var folderPath = storageFolder.Path.LocalPath;
-                var folderName = System.IO.Path.GetFileName(folderPath);
+                // The picker's folder path can end in a separator, which GetFileName would answer with "".
+                var folderName = System.IO.Path.GetFileName(folderPath.TrimEnd('/', '\\'));
 
                 // 添加上传任务
                 await _transferService.AddFolderUploadTaskAsync(folderPath, CurrentFolderId);

@@ -261,7 +261,7 @@ public static class AuthRoutes
         {
             ["state"] = true, ["userId"] = user.UserId, ["userName"] = user.UserName, ["email"] = "", ["mobile"] = user.Mobile,
             ["avatar"] = AvatarUrl(call, user, "l"),
-            ["space"] = new JsonObject { ["totalSize"] = 15L * 1024 * 1024 * 1024, ["usedSize"] = used },
+            ["space"] = new JsonObject { ["totalSize"] = FilesStore.SpaceTotal, ["usedSize"] = used },
             ["vip"] = new JsonObject { ["level"] = user.VipLevel, ["expireTime"] = 0 }, ["mark"] = user.VipLevel
         };
     }

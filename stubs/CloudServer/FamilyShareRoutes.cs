@@ -39,7 +39,7 @@ public static class FamilyShareRoutes
                 {
                     // The space is the owner's (every account may store 15 GB, as in FilesRoutes); the
                     // stand-in counts no downloads.
-                    ["total_space"] = 15L * 1024 * 1024 * 1024, ["used_space"] = records.Sum(r => r.Size),
+                    ["total_space"] = FilesStore.SpaceTotal, ["used_space"] = records.Sum(r => r.Size),
                     ["member_count"] = share.Members.Count,
                     ["total_file_count"] = records.Count(r => !r.IsFolder), ["total_folder_count"] = records.Count(r => r.IsFolder),
                     ["today_upload_count"] = records.Count(r => !r.IsFolder && DateTimeOffset.FromUnixTimeSeconds(r.Created).UtcDateTime >= today),

@@ -7,9 +7,6 @@ namespace CloudServer;
 
 public static class FilesRoutes
 {
-    /// <summary>What every account may store: the stand-in keeps all users non-members.</summary>
-    private const long SpaceTotal = 15L * 1024 * 1024 * 1024;
-
     public static void Map(Router router, IConfiguration settings)
     {
         FilesStore.DataDirectory = Path.GetFullPath(settings["DataDirectory"] ?? "data",
@@ -195,7 +192,7 @@ public static class FilesRoutes
             JsonObject Size(long bytes) => new() { ["size"] = bytes, ["size_format"] = FilesStore.SizeText(bytes) };
             var data = new JsonObject
             {
-                ["space_info"] = new JsonObject { ["all_total"] = Size(SpaceTotal), ["all_use"] = Size(used), ["all_remain"] = Size(SpaceTotal - used) }
+                ["space_info"] = new JsonObject { ["all_total"] = Size(FilesStore.SpaceTotal), ["all_use"] = Size(used), ["all_remain"] = Size(FilesStore.SpaceTotal - used) }
             };
             if (call.Arg("count_space_nums") == "1")
             {

@@ -61,6 +61,9 @@ public sealed partial class StoreData
 
 public static class FilesStore
 {
+    /// <summary>What every account may store: the stand-in keeps all users non-members.</summary>
+    public const long SpaceTotal = 15L * 1024 * 1024 * 1024;
+
     /// <summary>The data folder; set when the routes are mapped.</summary>
     public static string DataDirectory { get; set; } = "data";
 
