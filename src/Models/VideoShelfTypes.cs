@@ -72,44 +72,14 @@ public class VideoShelfRelatedFile
     [JsonProperty("thumb")]
     public string? ThumbUrl { get; set; }
 
-    public string FormattedFileSize
-    {
-        get
-        {
-            // Same scaling as VideoShelfItem: a size that is not a whole number is shown as sent.
-            if (string.IsNullOrEmpty(FileSize))
-                return string.Empty;
+    /// <summary>
+    /// Same scaling as VideoShelfItem: a size that is not a whole number is shown as sent.
+    /// </summary>
+    public string FormattedFileSize => new VideoShelfItem { FileSizeString = FileSize }.FormattedFileSize;
 
-            if (!long.TryParse(FileSize, out var bytes))
-                return FileSize;
-
-            string[] sizes = { "B", "KB", "MB", "GB", "TB" };
-            int order = 0;
-            double size = bytes;
-
-            while (size >= 1024 && order < sizes.Length - 1)
-            {
-                order++;
-                size /= 1024;
-            }
-
-            return $"{size:F1} {sizes[order]}";
-        }
-    }
-
-    public string FormattedDuration
-    {
-        get
-        {
-            // Missing or non-positive gives an empty string, so the view hides the duration.
-            if (!PlayLong.HasValue || PlayLong.Value <= 0) return string.Empty;
-
-            var timeSpan = TimeSpan.FromSeconds(PlayLong.Value);
-            if (timeSpan.TotalHours >= 1)
-            {
-                return $"{(int)timeSpan.TotalHours:D2}:{timeSpan.Minutes:D2}:{timeSpan.Seconds:D2}";
-            }
-            return $"{timeSpan.Minutes:D2}:{timeSpan.Seconds:D2}";
-        }
-    }
+    /// <summary>
+    /// Same rules as an audio file's duration: missing or non-positive gives an empty string, so
+    /// the view hides it.
+    /// </summary>
+    public string FormattedDuration => new AudioFileData { PlayLong = PlayLong }.FormattedDuration;
 }
