@@ -137,8 +137,13 @@ public class SharesTests
         Assert.True((await MineAsync(demo, code)).IsActive);
 
         Assert.True((await (await SignInAsync("friend")).Shares.CheckReceiveShareAsync(code, "cd34")).Success);
+        // The detail loads itself; a refresh while that load runs would fill the lists twice here,
+        // where no UI thread keeps the two loads apart.
         var detail = new ShareDetailViewModel(demo.Shares, share);
-        await detail.RefreshCommand.ExecuteAsync(null);
+        for (var wait = 0; wait < 50 && detail.IsLoading; wait++)
+        {
+            await Task.Delay(100);
+        }
         Assert.Equal(new[] { ("a.txt", false), ("sub", true) }, detail.FileList.Select(f => (f.FileName, f.IsDirectory)).Order().ToArray());
         Assert.Equal(("friend", 1), (Assert.Single(detail.AccessUserList).UserName, detail.VisitCount));
     }
