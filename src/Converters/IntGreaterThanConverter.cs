@@ -25,17 +25,7 @@ namespace Talrovik.Converters
     /// <summary>
     /// 整数大于参数时可见（返回 bool，绑定到 IsVisible）
     /// </summary>
-    public class IntGreaterThanToVisibilityConverter : IValueConverter
+    public class IntGreaterThanToVisibilityConverter : IntGreaterThanConverter
     {
-        public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
-        {
-            int.TryParse(parameter?.ToString(), out var threshold);
-            return value is int number && number > threshold;
-        }
-
-        public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
-        {
-            throw new NotSupportedException("IntGreaterThanToVisibilityConverter is a one-way converter.");
-        }
     }
 }

@@ -45,7 +45,7 @@ namespace Talrovik.Models
         [ObservableProperty]
         private bool _isSelected;
 
-        public string FormattedSize => FormatFileSize(Size);
+        public string FormattedSize => FileNode.FormatFileSize(Size);
 
         public string FileIcon
         {
@@ -63,21 +63,6 @@ namespace Talrovik.Models
                     _ => "📄"
                 };
             }
-        }
-
-        private static string FormatFileSize(long bytes)
-        {
-            if (bytes == 0) return "-";
-
-            string[] sizes = { "B", "KB", "MB", "GB", "TB" };
-            double len = bytes;
-            int order = 0;
-            while (len >= 1024 && order < sizes.Length - 1)
-            {
-                order++;
-                len /= 1024;
-            }
-            return $"{len:0.##} {sizes[order]}";
         }
     }
 

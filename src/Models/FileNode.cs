@@ -100,7 +100,7 @@ namespace Talrovik.Models
         /// Divides by 1024 until under 1024 or the unit is TB, then keeps at most two decimals:
         /// 1536 gives "1.5 KB", 1048576 gives "1 MB", and anything beyond the TB range stays in TB.
         /// </summary>
-        private string FormatFileSize(long bytes)
+        internal static string FormatFileSize(long bytes)
         {
             if (bytes == 0) return "-";
             

@@ -34,7 +34,7 @@ namespace Talrovik.Models
 
         private bool IsFolder => Type != "1";
 
-        public string FormattedSize => FormatFileSize(FileSize);
+        public string FormattedSize => FileNode.FormatFileSize(FileSize);
 
         public string FormattedDeleteTime => DeleteTime > 0
             ? DateTimeOffset.FromUnixTimeSeconds(DeleteTime).LocalDateTime.ToString("yyyy-MM-dd HH:mm")
@@ -52,20 +52,5 @@ namespace Talrovik.Models
 
         // 图标路径与文件列表一致
         public string FileTypeIcon => new FileNode { FileName = FileName, IsDirectory = IsFolder }.FileTypeIcon;
-
-        private static string FormatFileSize(long bytes)
-        {
-            if (bytes == 0) return "-";
-
-            string[] sizes = { "B", "KB", "MB", "GB", "TB" };
-            double len = bytes;
-            int order = 0;
-            while (len >= 1024 && order < sizes.Length - 1)
-            {
-                order++;
-                len /= 1024;
-            }
-            return $"{len:0.##} {sizes[order]}";
-        }
     }
 }

@@ -74,19 +74,28 @@ public partial class ShareItem : ObservableObject
 
     public bool IsActive => ShareState == 1 && ExpireTime > DateTime.Now;
 
-    public string StatusText => !string.IsNullOrEmpty(ShareStateText) ? ShareStateText : ShareState switch
+    public string StatusText => !string.IsNullOrEmpty(ShareStateText) ? ShareStateText
+        : ShareState == 1 && ExpireTime <= DateTime.Now ? "已过期" : StateText(ShareState);
+
+    /// <summary>
+    /// The service's share state as text (1 is a live share, whatever its expiry).
+    /// </summary>
+    public static string StateText(int state)
     {
-        0 => "已取消",
-        1 => ExpireTime > DateTime.Now ? "正常" : "已过期",
-        2 => "版权违规",
-        3 => "色情违规",
-        4 => "已取消",
-        5 => "已删除",
-        6 => "暴恐涉政",
-        7 => "已过期",
-        8 => "审核中",
-        _ => "未知状态"
-    };
+        return state switch
+        {
+            0 => "已取消",
+            1 => "正常",
+            2 => "版权违规",
+            3 => "色情违规",
+            4 => "已取消",
+            5 => "已删除",
+            6 => "暴恐涉政",
+            7 => "已过期",
+            8 => "审核中",
+            _ => "未知状态"
+        };
+    }
 
     /// <summary>
     /// 状态颜色(#RRGGBB格式)
@@ -116,21 +125,7 @@ public partial class ShareItem : ObservableObject
 internal static class SizeFormatter
 {
     /// <summary>
-    /// 1536 gives "1.5 KB"; 0 gives "-".
+    /// As the file list shows sizes (1536 gives "1.5 KB"); zero or less gives "-".
     /// </summary>
-    public static string Format(long bytes)
-    {
-        if (bytes <= 0) return "-";
-
-        string[] sizes = { "B", "KB", "MB", "GB", "TB" };
-        double len = bytes;
-        int order = 0;
-        while (len >= 1024 && order < sizes.Length - 1)
-        {
-            order++;
-            len /= 1024;
-        }
-
-        return $"{len:0.##} {sizes[order]}";
-    }
+    public static string Format(long bytes) => bytes <= 0 ? "-" : FileNode.FormatFileSize(bytes);
 }

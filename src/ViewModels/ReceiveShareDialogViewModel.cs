@@ -402,22 +402,7 @@ namespace Talrovik.ViewModels
         /// <summary>
         /// 获取分享状态描述
         /// </summary>
-        private string GetShareStateText(int state)
-        {
-            return state switch
-            {
-                0 => "已取消",
-                1 => "正常",
-                2 => "版权违规",
-                3 => "色情违规",
-                4 => "已取消",
-                5 => "已删除",
-                6 => "暴恐涉政",
-                7 => "已过期",
-                8 => "审核中",
-                _ => "未知状态"
-            };
-        }
+        private string GetShareStateText(int state) => ShareItem.StateText(state);
 
         /// <summary>
         /// 格式化过期时间
