@@ -46,6 +46,8 @@ namespace Talrovik.ViewModels
         /// Each row's default key combination; only rows changed from it are stored.
         /// </summary>
         private readonly Dictionary<string, string> _defaultShortcuts;
+
+        private IEnumerable<KeyboardShortcutItem> ChangedShortcuts => KeyboardShortcuts.Where(s => s.Shortcut != _defaultShortcuts[s.Action]);
         private Window? _ownerWindow;
 
         public SettingsViewModel(
@@ -509,7 +511,7 @@ namespace Talrovik.ViewModels
                 await _settingsService.SaveSettingAsync("SkipExistingFiles", SkipExistingFiles);
 
                 // 保存快捷键: the changed rows replace their action's default shortcuts on the next start
-                await _settingsService.SaveSettingAsync("KeyboardShortcuts", KeyboardShortcuts.Where(s => s.Shortcut != _defaultShortcuts[s.Action])
+                await _settingsService.SaveSettingAsync("KeyboardShortcuts", ChangedShortcuts
                     .ToDictionary(s => ShortcutRowActions[s.Action].ToString(), s => s.Shortcut));
 
                 // 应用设置到服务
@@ -812,7 +814,7 @@ namespace Talrovik.ViewModels
             }
 
             // 验证快捷键: a changed row must be a key combination such as "Ctrl+Shift+K"
-            foreach (var shortcut in KeyboardShortcuts.Where(s => s.Shortcut != _defaultShortcuts[s.Action]))
+            foreach (var shortcut in ChangedShortcuts)
             {
                 try
                 {
