@@ -1875,6 +1875,9 @@ namespace Talrovik.Services
             // 获取视频时长
             var duration = item["play_long"]?.Value<int>() ?? 0;
 
+            // 评分和备注（备注即 file_desc，详情窗口读 Desc，侧栏读 Note）
+            var remarks = item["fdesc"]?.Value<string>() ?? string.Empty;
+
             var fileNode = new FileNode
             {
                 FileId = fileId ?? string.Empty,
@@ -1891,7 +1894,10 @@ namespace Talrovik.Services
                 ModifyTime = modifyTime,
                 FileExtension = icon,
                 ThumbnailUrl = thumbnailUrl,
-                Duration = duration
+                Duration = duration,
+                Rating = item["score"]?.Value<int>() ?? 0,
+                Desc = remarks,
+                Note = remarks
             };
 
             return fileNode;

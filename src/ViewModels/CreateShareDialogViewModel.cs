@@ -202,12 +202,11 @@ public partial class CreateShareDialogViewModel : ObservableObject
     {
         try
         {
-            // With no desktop lifetime or no main window clipboard, nothing is copied and IsCopied
-            // stays false.
-            if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop &&
-                desktop.MainWindow?.Clipboard is IClipboard clipboard)
+            // Copied through the clipboard monitor, so its own link opens no receive dialog; without
+            // the monitor nothing is copied and IsCopied stays false.
+            if (App.GetService<Services.Platform.IClipboardMonitorService>() is { } clipboard)
             {
-                await clipboard.SetTextAsync(CopyText);
+                clipboard.SetText(CopyText);
                 IsCopied = true;
             }
         }

@@ -2430,9 +2430,10 @@ public partial class MainViewModel : ObservableObject
     /// 分享选中的文件
     /// </summary>
     [RelayCommand]
-    private async Task ShareSelectedFilesAsync()
+    private async Task ShareSelectedFilesAsync(FileNode? file)
     {
-        var selectedFiles = FilteredAndSortedFiles.Where(f => f.IsSelected).ToList();
+        // A menu passes the file it was opened on; the toolbar shares the list's selection.
+        var selectedFiles = file != null ? new List<FileNode> { file } : FilteredAndSortedFiles.Where(f => f.IsSelected).ToList();
         if (!selectedFiles.Any())
         {
             _notificationService.ShowWarning("请先选择要分享的文件", 3.0);

@@ -12,7 +12,7 @@ namespace Talrovik.ViewModels;
 /// </summary>
 public partial class RateFileDialogViewModel : ObservableObject
 {
-    private readonly IFileRatingService _fileRatingService;
+    private readonly IFileService _fileService;
     private readonly INotificationService _notificationService;
     private readonly FileNode _file;
     
@@ -35,11 +35,11 @@ public partial class RateFileDialogViewModel : ObservableObject
     public bool HasChanges => Rating != OriginalRating;
 
     public RateFileDialogViewModel(
-        IFileRatingService fileRatingService,
+        IFileService fileService,
         INotificationService notificationService,
         FileNode file)
     {
-        _fileRatingService = fileRatingService;
+        _fileService = fileService;
         _notificationService = notificationService;
         _file = file;
         
@@ -90,7 +90,9 @@ public partial class RateFileDialogViewModel : ObservableObject
         {
             // The node and OriginalRating are updated only after the service call returns, so a
             // failed save leaves both untouched and HasChanges stays true.
-            await _fileRatingService.SetRatingAsync(_file.FileId, Rating);
+            var result = await _fileService.SetFileRatingAsync(_file.FileId, Rating);
+            if (!result.Success)
+                throw new InvalidOperationException(result.ErrorMessage ?? "服务器未接受评分");
             
             // 更新文件节点
             _file.Rating = Rating;

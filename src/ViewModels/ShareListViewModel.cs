@@ -336,18 +336,8 @@ namespace Talrovik.ViewModels
                 // The copied text combines the link and the receive code on two lines.
                 string shareInfo = $"分享链接: {share.ShareUrl}\n提取码: {share.ReceiveCode}";
 
-                if (
-                    Avalonia.Application.Current?.ApplicationLifetime
-                        is IClassicDesktopStyleApplicationLifetime desktop
-                )
-                {
-                    var window = desktop.MainWindow;
-                    var clipboard = window?.Clipboard;
-                    if (clipboard != null)
-                    {
-                        await clipboard.SetTextAsync(shareInfo);
-                    }
-                }
+                // Copied through the clipboard monitor, which then knows it as the app's own text.
+                App.GetService<Services.Platform.IClipboardMonitorService>()?.SetText(shareInfo);
             }
             catch (Exception)
             {

@@ -431,7 +431,7 @@ public partial class AllFilesView : UserControl
     }
 
     /// <summary>
-    /// 网格视图中单击打开文件（点复选框只切换选择）
+    /// 网格视图中双击打开文件（点复选框只切换选择）
     /// </summary>
     private void OnGridTapped(object? sender, TappedEventArgs e)
     {

@@ -32,10 +32,10 @@ public partial class RateFileDialog : Window
             throw new ArgumentNullException(nameof(file));
         
         // 从 DI 容器获取服务
-        var ratingService = App.GetService<IFileRatingService>();
+        var fileService = App.GetService<IFileService>();
         var notificationService = App.GetService<INotificationService>();
         
-        _viewModel = new RateFileDialogViewModel(ratingService, notificationService, file);
+        _viewModel = new RateFileDialogViewModel(fileService, notificationService, file);
         DataContext = _viewModel;
     }
     

@@ -177,7 +177,6 @@ public class FilesTests
     [Fact]
     public async Task StarPinRateRemarksAndDetails()
     {
-        var ratings = new FileRatingService(new SettingsService());
         var (id, folder) = await PutAsync(NewRoot() + "/n.txt");
         var vm = Main();
         await vm.NavigateToCloudFolderAsync(folder);
@@ -192,12 +191,13 @@ public class FilesTests
         Assert.False(vm.Files.Single().IsPinned);
 
         var notifications = App.GetService<INotificationService>()!;
-        var rate = new RateFileDialogViewModel(ratings, notifications, file);
+        var rate = new RateFileDialogViewModel(_files, notifications, file);
         rate.SetRatingCommand.Execute("4");
         await rate.SaveCommand.ExecuteAsync(null);
-        Assert.Equal((4, 4), (file.Rating, (await ratings.GetAllRatingsAsync())[id]));
         var note = new FileNoteDialogViewModel(new FileNoteService(_api, _files), notifications, file) { NoteText = "备注一" };
         await note.SaveNoteCommand.ExecuteAsync(null);
+        await vm.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal((4, "备注一"), (vm.Files.Single().Rating, vm.Files.Single().Note));
         var details = new FileDetailViewModel(_files);
         await details.LoadFileDetailsAsync(file);
         Assert.Equal(("备注一", "备注一"), (details.EditableRemarks, details.DescDisplay));

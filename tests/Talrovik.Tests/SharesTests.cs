@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Talrovik.Models;
 using Talrovik.Services;
+using Talrovik.Services.Platform;
 using Talrovik.ViewModels;
 using Xunit;
 
@@ -131,6 +132,9 @@ public class SharesTests
         Assert.Equal(("cd34", 30, true), (share.ReceiveCode, share.ShareDuration, share.SkipLoginDown));
         Assert.InRange((share.ExpireTime - DateTime.UtcNow).TotalDays, 29.9, 30.1);
 
+        // One's own link goes through the clipboard monitor, which then opens no receive dialog for it.
+        await list.CopyLinkCommand.ExecuteAsync(share);
+        Assert.Equal($"分享链接: {share.ShareUrl}\n提取码: cd34", App.GetService<IClipboardMonitorService>()!.GetCurrentText());
         await list.CancelShareCommand.ExecuteAsync(share);
         Assert.Equal("已取消", (await MineAsync(demo, code)).StatusText);
         await list.ShareCommand.ExecuteAsync(share);
