@@ -35,6 +35,11 @@ namespace Talrovik.Views
             // 打开登录窗口
             var loginWindow = App.GetService<LoginWindow>();
             loginWindow.Show();
+            // 登录窗口成为应用主窗口（否则主窗口关闭时只会隐藏，之后的对话框找不到可见的主窗口）
+            if (Avalonia.Application.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime lifetime)
+            {
+                lifetime.MainWindow = loginWindow;
+            }
 
             // 关闭主窗口
             if (owner is MainWindow mainWindow)
