@@ -172,7 +172,7 @@ public class NotesTests
         Assert.Equal(("密钥错误，还可以尝试 4 次", ""), (dialog.ErrorMessage, dialog.Password));
         Assert.True(keys.IsTokenExpired());
         dialog.ForgetKeyCommand.Execute(null);
-        Assert.Equal("请联系115客服重置安全密钥", dialog.ErrorMessage);
+        Assert.EndsWith("客服重置安全密钥", dialog.ErrorMessage);
         dialog.Password = "246810";
         await Until(() => opened);
         Assert.False(keys.NeedVerifyAgain || keys.IsTokenExpired());

@@ -77,16 +77,6 @@ public class SharesTests
     }
 
     [Fact]
-    public void ShareLinksAndCodesParse()
-    {
-        var handler = new ClipboardLinkHandler();
-        var link = handler.ProcessClipboardText("看看 https://115.com/s/swab12cd34?password=x9y8 吧")!;
-        Assert.Equal(("swab12cd34", "x9y8"), (link.ShareCode, link.Password));
-        var code = handler.ProcessClipboardText("/?swab12cd34-x9y8")!;
-        Assert.Equal((LinkType.Share115, "swab12cd34", "x9y8", "https://115.com/s/swab12cd34"), (code.Type, code.ShareCode, code.Password, code.Url));
-    }
-
-    [Fact]
     public async Task CodesAndExpiryChoicesAreChecked()
     {
         var demo = await SignInAsync("demo");

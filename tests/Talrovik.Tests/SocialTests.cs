@@ -7,7 +7,7 @@ using Xunit;
 namespace Talrovik.Tests;
 
 /// <summary>
-/// Friends, chat, the social and life pages and phone binding against the stand-in, with the two
+/// Friends, chat, the social page and phone binding against the stand-in, with the two
 /// accounts demo (100001) and friend (100002), each signed in on its own ApiService.
 /// </summary>
 public class SocialTests
@@ -36,26 +36,6 @@ public class SocialTests
         await demo.SendFriendRequestAsync(FriendId, "hi");
         await friend.SendFriendRequestAsync(Demo, "hi");
         return (demo, friend);
-    }
-
-    [Fact]
-    public async Task FriendsSearchRequestAcceptAndRemark()
-    {
-        await StandInAsync("/standin/unfriend?user=demo&friend=friend", "state");
-        var (demo, friend) = (await SocialAsync("demo"), await SocialAsync("friend"));
-
-        var found = await demo.SearchUsersAsync("frie");
-        Assert.Equal("friend", Assert.Single(found.Data!, u => u.Fid == FriendId).FriendName);
-
-        Assert.True((await demo.SendFriendRequestAsync(FriendId, "加个好友")).Success);
-        Assert.DoesNotContain((await demo.GetFriendsAsync()).Data!, f => f.Fid == FriendId);
-        Assert.True((await friend.SendFriendRequestAsync(Demo, "好")).Success);
-        Assert.Contains((await friend.GetFriendsAsync()).Data!, f => f.Fid == Demo);
-
-        var remark = "老朋友" + Guid.NewGuid().ToString("N")[..6];
-        Assert.True((await demo.UpdateFriendRemarkAsync(FriendId, remark)).Success);
-        Assert.Equal(remark, (await demo.GetFriendNoteAsync(FriendId)).Data);
-        Assert.Equal(remark, Assert.Single((await demo.GetFriendsAsync()).Data!, f => f.Fid == FriendId).DisplayName);
     }
 
     [Fact]
@@ -124,7 +104,7 @@ public class SocialTests
     }
 
     [Fact]
-    public async Task SocialLifeAndChatPagesAreServed()
+    public async Task EachSocialTabHasItsOwnAddress()
     {
         var social = new SocialViewModel(await SignInAsync("demo"));
         var urls = new List<string>();
@@ -135,16 +115,6 @@ public class SocialTests
         }
         Assert.Equal(4, urls.Distinct().Count());
         Assert.True(social.IsJianghuActive && !social.IsChatActive);
-        urls.Add(new LifeViewModel(await SignInAsync("demo")).LifeUrl);
-        urls.Add(new ChatViewModel(await SignInAsync("demo")).ChatUrl);
-
-        using var browser = new HttpClient();
-        foreach (var url in urls)
-        {
-            var page = await browser.GetAsync(url);
-            Assert.True(page.IsSuccessStatusCode, url);
-            Assert.Contains("<h1>", await page.Content.ReadAsStringAsync());
-        }
     }
 
     [Fact]

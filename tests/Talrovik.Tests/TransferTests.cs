@@ -359,7 +359,9 @@ public class TransferTests
         {
             FileName = name, Type = type, Status = status, PickCode = pick, LocalPath = "/l/" + name, TotalSize = 10, TransferredSize = done
         };
-        File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "115Life", $"transfer_history_{user}.json"),
+        var service = NewTransferService();
+        var historyDir = (string)typeof(TransferService).GetField("_historyDir", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(service)!;
+        File.WriteAllText(Path.Combine(historyDir, $"transfer_history_{user}.json"),
             JsonConvert.SerializeObject(new[]
             {
                 Saved("running", TransferType.Download, TransferStatus.Running, 4),
@@ -369,7 +371,6 @@ public class TransferTests
                 Saved("failed", TransferType.Upload, TransferStatus.Failed),
                 Saved("unknown", TransferType.Download, TransferStatus.Completed, 10, pick: "")
             }));
-        var service = NewTransferService();
         service.SwitchUser(user);
 
         Assert.Equal(new[] { "running", "short", "waiting" }, service.GetAllTasks().Where(t => t.Status == TransferStatus.Paused).Select(t => t.FileName));
