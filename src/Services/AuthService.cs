@@ -231,6 +231,8 @@ public class AuthService : IAuthService
         }
 
         _currentUser = null;
+        // 聊天会话属于这次登录，下次登录重新获取
+        App.GetService<ISocialService>()?.ClearChatSession();
 
         // 清除Cookie
         _apiService.SetCookie(string.Empty);

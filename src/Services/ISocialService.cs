@@ -88,6 +88,11 @@ namespace Talrovik.Services
         /// </summary>
         Task<ApiResponse<bool>> MarkMessagesAsReadAsync(string friendId, List<string> messageIds);
         
+        /// <summary>
+        /// 丢弃聊天会话（退出登录时），下次发送重新获取 session_id
+        /// </summary>
+        void ClearChatSession();
+        
         #endregion
     }
 }

@@ -31,6 +31,8 @@ namespace Talrovik.Services
             _uploadService = uploadService;
         }
 
+        public void ClearChatSession() => _sessionId = "";
+
         /// <summary>
         /// 获取或刷新 session_id
         /// </summary>

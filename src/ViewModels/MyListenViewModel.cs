@@ -120,23 +120,33 @@ public partial class MyListenViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void ViewAllRecentListen()
-    {
-    }
+    private Task ViewAllRecentListenAsync() => LoadRestAsync(RecentListenItems, RecentListenTotalCount, offset => _multimediaService.GetMyListenAsync(1, 15, offset, 1, 0));
 
     [RelayCommand]
-    private void ViewAllCustomList()
-    {
-    }
+    private Task ViewAllCustomListAsync() => LoadRestAsync(CustomListItems, CustomListTotalCount, offset => _multimediaService.GetMyListenCollectionAsync(15, offset));
 
     [RelayCommand]
-    private void ViewAllRecentAdd()
-    {
-    }
+    private Task ViewAllRecentAddAsync() => LoadRestAsync(RecentAddItems, RecentAddTotalCount, offset => _multimediaService.GetMyListenAsync(1, 15, offset, 2, 0));
 
     [RelayCommand]
-    private void ViewAllNotListened()
+    private Task ViewAllNotListenedAsync() => LoadRestAsync(NotListenedItems, NotListenedTotalCount, offset => _multimediaService.GetMyListenAsync(1, 15, offset, 2, 2));
+
+    /// <summary>
+    /// Adds the further pages of a shelf's request to the shelf until it holds the shelf's total;
+    /// a failed or empty page stops it.
+    /// </summary>
+    private static async Task LoadRestAsync(ObservableCollection<MyListenCollection> items, int totalCount, Func<int, Task<MyListenResponse>> loadPage)
     {
+        while (items.Count < totalCount)
+        {
+            var response = await loadPage(items.Count);
+            if (!response.State || response.Data?.List == null || response.Data.List.Count == 0)
+                return;
+            foreach (var item in response.Data.List)
+            {
+                items.Add(item);
+            }
+        }
     }
 
     public async Task InitializeAsync()

@@ -83,13 +83,14 @@ public partial class MyWatchViewModel : ObservableObject
             try
             {
                 // Builds a minimal non-directory FileNode from the shelf item so the file-open
-                // service can open it by FileId and PickCode. The shelf title is used as the file
+                // service can open it by FileId and PickCode and list its folder by ParentId. The shelf title is used as the file
                 // name.
                 var fileNode = new FileNode
                 {
                     FileId = video.FileId,
                     FileName = video.DisplayTitle,
                     PickCode = video.PickCode,
+                    ParentId = video.ParentId.ToString(),
                     IsDirectory = false
                 };
                 await _fileOpenService.OpenFileAsync(fileNode);

@@ -1578,26 +1578,13 @@ namespace Talrovik.ViewModels
             var currentIndex = EpisodeList.IndexOf(EpisodeList.FirstOrDefault(f => f.FileId == CurrentFileNode?.FileId)!);
             if (currentIndex == -1) return;
 
-            var nextIndex = currentIndex + 1;
-            // 已经播放完一轮（回到最开始的视频）在自动播放时停止循环，否则重新从第一个开始
-            if (nextIndex >= EpisodeList.Count)
+            var nextIndex = (currentIndex + 1) % EpisodeList.Count;
+            // 下一个就是最开始播放的视频（不论在列表何处）时已播放完一轮，停止自动播放。
+            // For example, starting at entry 1 of 3 plays 1, 2, 0 and stops.
+            if (EpisodeList[nextIndex].FileId == FirstPlayedFile?.FileId)
             {
-                // After one completed loop, reaching the end stops auto-play instead of wrapping
-                // again.
-                if (HasCompletedOneLoop)
-                {
-                    return;  // 已经循环过一轮，停止
-                }
-                // Wrapping to the start happens at most once per run. The flag is set only when
-                // the wrapped-to first entry is the file playback began with. For example,
-                // starting at entry 0 of 3 plays 0, 1, 2, then 0 again with the flag set, and the
-                // next wrap stops.
-                nextIndex = 0;
-                // 标记首次播放的文件为循环结束
-                if (EpisodeList[nextIndex].FileId == FirstPlayedFile?.FileId)
-                {
-                    HasCompletedOneLoop = true;
-                }
+                HasCompletedOneLoop = true;
+                return;
             }
 
             var nextFile = EpisodeList[nextIndex];

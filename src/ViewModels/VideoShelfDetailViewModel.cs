@@ -184,6 +184,7 @@ public partial class VideoShelfDetailViewModel : ObservableObject
                 FileId = file.FileId,
                 FileName = file.FileName,
                 PickCode = file.PickCode,
+                ParentId = _detailId.ToString(),
                 IsDirectory = false,
                 FileSize = long.TryParse(file.FileSize, out var size) ? size : 0
             };

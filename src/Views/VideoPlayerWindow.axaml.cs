@@ -1701,7 +1701,6 @@ namespace Talrovik.Views
             {
                 [Grid.RowProperty] = 0,
                 [Grid.ColumnProperty] = 0,
-                [Grid.ColumnSpanProperty] = 2,
                 Background = new ImmutableSolidColorBrush(0xFF000000),
                 Children =
                 {

@@ -123,6 +123,14 @@ public class MediaTests
         public TimeSpan GetDuration() => TimeSpan.FromSeconds(1);
     }
 
+    /// <summary>The file-open service as the tests see it: the file last handed over.</summary>
+    private sealed class Opener : IFileOpenService
+    {
+        public FileNode? Opened { get; private set; }
+        public event EventHandler<FileNode>? FolderNavigationRequested { add { } remove { } }
+        public Task OpenFileAsync(FileNode fileNode, NavigationModule? sourceModule = null) => Task.FromResult(Opened = fileNode);
+    }
+
     /// <summary>A player holding three tracks of this test's album, opened from All Files.</summary>
     private async Task<(AudioPlayerViewModel Player, Engine Engine, FileNode[] Tracks)> PlayerAsync()
     {
@@ -160,6 +168,21 @@ public class MediaTests
         Assert.Equal((51, false, "00:51"), (detail.AudioFiles.Count, detail.HasMoreAudioFiles, detail.FormattedTotalDuration));
         Assert.Equal("50.wav", detail.AudioFiles[^1].FileName);
         Assert.Equal("Disc 2", Assert.Single(detail.ChildCollections).Title);
+    }
+
+    [Fact]
+    public async Task ViewAllLoadsTheRestOfAShelfPastItsFirstPage()
+    {
+        for (var i = 0; i < 16; i++)
+        {
+            await PutAsync($"Shelf {_tag} {i}/a.wav", Wave(1));
+        }
+        var shelves = new MyListenViewModel(_media, null!);
+        await shelves.InitializeAsync();
+        Assert.Equal(15, shelves.RecentAddItems.Count);
+        await shelves.ViewAllRecentAddCommand.ExecuteAsync(null);
+        Assert.Equal(shelves.RecentAddTotalCount, shelves.RecentAddItems.Select(a => a.Id).Distinct().Count());
+        Assert.Equal(16, shelves.RecentAddItems.Count(a => a.Title.StartsWith($"Shelf {_tag} ")));
     }
 
     [Fact]
@@ -228,6 +251,25 @@ public class MediaTests
         detail.SortOption = VideoShelfSortOption.SizeDesc;
         await Task.Delay(1000);
         Assert.Equal("ep2.mp4", detail.RelatedFiles[0].FileName);
+    }
+
+    [Fact]
+    public async Task AVideoFromMyWatchListsItsFolderAndAutoPlayFromTheLastEpisodePlaysEachOnce()
+    {
+        await PutAsync($"Serial {_tag}/ep01.mp4", Mp4(5));
+        var folder = (await PutAsync($"Serial {_tag}/ep02.mp4", Mp4(5, 1))).ParentId;
+        var opener = new Opener();
+        var detail = new VideoShelfDetailViewModel(_media, opener);
+        await detail.InitializeAsync(int.Parse(folder));
+        await detail.PlayFileCommand.ExecuteAsync(detail.RelatedFiles[1]);
+
+        var episode = opener.Opened!;
+        var player = new VideoPlayerViewModel(_files, App.GetService<IAuthService>()!, _api, new SettingsService());
+        await player.InitializeAsync(episode, (await _files.GetFileListAsync(episode.ParentId)).Data!.Files);
+        Assert.Equal(new[] { "ep01.mp4", "ep02.mp4" }, player.EpisodeList.Select(e => e.FileName));
+        await player.AutoPlayNextVideoAsync();
+        await player.AutoPlayNextVideoAsync();
+        Assert.Equal("ep01.mp4", player.CurrentFileNode!.FileName);
     }
 
     [Fact]

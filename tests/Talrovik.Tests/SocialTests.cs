@@ -107,6 +107,20 @@ public class SocialTests
     }
 
     [Fact]
+    public async Task ChatSendsAfterSigningOutAndInAsAnotherUserAndBack()
+    {
+        await FriendsAsync();
+        var (api, social) = (App.GetService<IApiService>()!, App.GetService<ISocialService>()!);
+        var auth = new AuthService(api, new SettingsService(), new CacheService());
+        foreach (var (user, to) in new[] { ("demo", FriendId), ("friend", Demo), ("demo", FriendId) })
+        {
+            await auth.LoginWithPasswordAsync(user, user + "123");
+            Assert.True((await social.SendMessageAsync(to, "又登录了 " + user)).Success);
+            await auth.LogoutAsync();
+        }
+    }
+
+    [Fact]
     public async Task FilesSentToAFriendShowInTheirHistory()
     {
         var (demo, friend) = await FriendsAsync();
