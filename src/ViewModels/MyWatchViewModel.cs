@@ -83,8 +83,8 @@ public partial class MyWatchViewModel : ObservableObject
             try
             {
                 // Builds a minimal non-directory FileNode from the shelf item so the file-open
-                // service can open it by FileId and PickCode and list its folder by ParentId. The shelf title is used as the file
-                // name.
+                // service can open it by FileId and PickCode and list its folder by ParentId. The
+                // shelf title is used as the file name.
                 var fileNode = new FileNode
                 {
                     FileId = video.FileId,
