@@ -36,7 +36,7 @@ public partial class App : Application
         {
             ChangeTheme(await GetService<ISettingsService>()!.GetSettingAsync<string>("Theme") ?? "Light");
             _ = GetService<AutoBackupScheduler>()!.StartAsync();
-            desktop.ShutdownRequested += (_, _) => GetService<ITransferService>()?.SaveAllTasksForShutdown();
+            desktop.Exit += (_, _) => GetService<ITransferService>()?.SaveAllTasksForShutdown();
 
             if (await GetService<IAuthService>()!.IsLoggedInAsync())
             {

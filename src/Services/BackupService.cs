@@ -2092,14 +2092,23 @@ public class BackupService : IBackupService
                 return (false, 0, "", "云端文件夹CID为空");
             }
 
-            // 获取云端文件夹中的文件列表
-            var fileListResponse = await _fileService.GetFileListAsync(cloudFolderCid, 0, int.MaxValue, "user_utime", false);
-            if (!fileListResponse.Success || fileListResponse.Data == null)
+            // 获取云端文件夹中的文件列表（逐层进入子文件夹，记下各文件的相对目录）
+            var cloudFiles = new List<(FileNode File, string Dir)>();
+            var folders = new Queue<(string Cid, string Dir)>(new[] { (cloudFolderCid, "") });
+            while (folders.Count > 0)
             {
-                return (false, 0, "", $"获取云端文件列表失败: {fileListResponse.ErrorMessage}");
+                var (cid, dir) = folders.Dequeue();
+                var fileListResponse = await _fileService.GetFileListAsync(cid, 0, int.MaxValue, "user_utime", false);
+                if (!fileListResponse.Success || fileListResponse.Data == null)
+                {
+                    return (false, 0, "", $"获取云端文件列表失败: {fileListResponse.ErrorMessage}");
+                }
+                foreach (var item in fileListResponse.Data.Files ?? new List<FileNode>())
+                {
+                    if (item.IsDirectory) folders.Enqueue((item.FileId, Path.Combine(dir, item.FileName)));
+                    else cloudFiles.Add((item, dir));
+                }
             }
-
-            var cloudFiles = fileListResponse.Data.Files ?? new List<FileNode>();
             var totalFiles = cloudFiles.Count;
 
             // 构建本地下载子目录
@@ -2111,7 +2120,7 @@ public class BackupService : IBackupService
             int downloadedCount = 0;
 
             // 串行下载文件
-            foreach (var file in cloudFiles)
+            foreach (var (file, dir) in cloudFiles)
             {
                 if (cancellationToken.IsCancellationRequested)
                     break;
@@ -2139,7 +2148,8 @@ public class BackupService : IBackupService
                         continue;
                     }
 
-                    var localFilePath = Path.Combine(downloadDir, file.FileName);
+                    var localFilePath = Path.Combine(downloadDir, dir, file.FileName);
+                    Directory.CreateDirectory(Path.GetDirectoryName(localFilePath)!);
 
                     // 下载文件并保存
                     using var httpClient = new HttpClient();

@@ -1444,6 +1444,7 @@ namespace Talrovik.Services
             {
                 throw new Exception("下载失败 - 请查看详细错误信息或重试");
             }
+            task.TransferredSize = task.TotalSize;
         }
 
         /// <summary>

@@ -39,6 +39,9 @@ public partial class CertificateDetailViewModel : ObservableObject
     [ObservableProperty]
     private List<string> _imageUrls = new();
 
+    /// <summary>证照已保存到服务器</summary>
+    public event EventHandler? Saved;
+
     public CertificateDetailViewModel(ICredentialsService credentialsService, IDialogService? dialogService = null)
     {
         _credentialsService = credentialsService;
@@ -139,6 +142,7 @@ public partial class CertificateDetailViewModel : ObservableObject
                 // Edit mode is left only on success, so after a failed save the user can correct
                 // and retry.
                 IsEditing = false;
+                Saved?.Invoke(this, EventArgs.Empty);
                 return (true, "证照已保存");
             }
 

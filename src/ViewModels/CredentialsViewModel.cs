@@ -265,13 +265,14 @@ public partial class CredentialsViewModel : ObservableObject
 	        {
 	            var detailViewModel = App.GetService<CertificateDetailViewModel>();
 	            await detailViewModel.InitializeAsync(certificate);
+	            detailViewModel.Saved += async (_, _) => await LoadCertificatesAsync();
 
 	            var detailWindow = new CertificateDetailWindow(detailViewModel);
 	            var mainWindow = GetMainWindow();
 	            var result = await detailWindow.ShowDialog<object?>(mainWindow);
 
 	            // The detail window closes with the string "deleted" after a deletion, which
-	            // triggers a full reload. Any other result leaves the list unchanged.
+	            // triggers a full reload; a save reloads the list at once through Saved.
 	            if (result is string resultStr && resultStr == "deleted")
 	            {
 	                await LoadCertificatesAsync();

@@ -46,6 +46,10 @@ public partial class OfflineDownloadViewModel : ObservableObject
     [ObservableProperty]
     private QuotaInfo? _quotaInfo;
 
+    /// <summary>页头的失败数与完成数，取自已加载的任务</summary>
+    public int FailedCount => Tasks.Count(t => t.Status == OfflineTaskStatus.Failed);
+    public int CompletedCount => Tasks.Count(t => t.Status == OfflineTaskStatus.Completed);
+
     [ObservableProperty]
     private string _newTaskUrl = string.Empty;
 
@@ -97,6 +101,8 @@ public partial class OfflineDownloadViewModel : ObservableObject
                 // must be raised by hand after TotalCount changes. For example, 81 tasks at 40 per
                 // page gives Ceiling(2.025) = 3 pages.
                 OnPropertyChanged(nameof(TotalPages));
+                OnPropertyChanged(nameof(FailedCount));
+                OnPropertyChanged(nameof(CompletedCount));
                 
                 // 通知命令状态更新
                 PreviousPageCommand.NotifyCanExecuteChanged();

@@ -16,7 +16,11 @@ var router = new Router(store);
 Routes.MapAll(router, settings);
 
 // The web app itself listens on a free loopback port that only the proxy front talks to.
-builder.WebHost.ConfigureKestrel(options => options.Listen(IPAddress.Loopback, 0));
+builder.WebHost.ConfigureKestrel(options =>
+{
+    options.Listen(IPAddress.Loopback, 0);
+    options.Limits.MaxRequestBodySize = null; // the app sends files under 100 MiB in one request
+});
 var app = builder.Build();
 app.Run(router.HandleAsync);
 await app.StartAsync();

@@ -219,7 +219,8 @@ public class NotesTests
     }
 
     private static void AssertSameFiles(string expected, string actual) =>
-        Assert.All(Directory.GetFiles(expected), f => Assert.Equal(File.ReadAllBytes(f), File.ReadAllBytes(Path.Combine(actual, Path.GetFileName(f)))));
+        Assert.All(Directory.GetFiles(expected, "*", SearchOption.AllDirectories),
+            f => Assert.Equal(File.ReadAllBytes(f), File.ReadAllBytes(Path.Combine(actual, Path.GetRelativePath(expected, f)))));
 
     [Fact]
     public async Task BackupListsShowEachCategorysEntries()
@@ -242,8 +243,9 @@ public class NotesTests
     {
         var (backup, _) = await BackupAsync();
         var folder = NewFolder();
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "子目录")).FullName, "inner.txt"), "inner");
         var (done, total, _) = await backup.BackupFolderAsync(folder);
-        Assert.Equal((2, 2), (done, total));
+        Assert.Equal((3, 3), (done, total));
         var item = (await backup.GetFolderBackupFilesAsync()).Data!.Single(i => i.Name == Path.GetFileName(folder));
         var record = (await backup.GetBackupRecordListAsync(BackupType.Folder, 0, 100)).Data!
             .First(r => Newtonsoft.Json.Linq.JObject.Parse(r.RecordContent!)["cloudFolderCid"]?.ToString() == item.Id);
@@ -251,7 +253,7 @@ public class NotesTests
         var target = Directory.CreateTempSubdirectory().FullName;
         var (success, count, localPath, error) = await backup.DownloadBackupFromCloudAsync(record.Id, target);
         Assert.True(success, error);
-        Assert.Equal(2, count);
+        Assert.Equal(3, count);
         AssertSameFiles(folder, localPath);
     }
 

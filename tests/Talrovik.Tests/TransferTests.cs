@@ -146,11 +146,11 @@ public class TransferTests
         var big = Write("big.bin", 100 * MB + 1);
         _transfer.AddUploadTask(big, folder);
         var task = Named("big.bin");
-        await Until(() => task.TransferredSize > task.TotalSize / 4);
-        await _transfer.PauseTaskAsync(task.TaskId);
+        // The parts are on record while it runs, as when the program ends during the upload.
         var resume = new UploadResumeDataStore();
         UploadResumeData? saved = null;
-        await Until(() => (saved = resume.LoadAsync(task.TaskId).Result) != null);
+        await Until(() => (saved = resume.LoadAsync(task.TaskId).Result)?.UploadedChunks.Count >= 2);
+        await _transfer.PauseTaskAsync(task.TaskId);
         Assert.InRange(saved!.UploadedChunks.Count, 2, 10);
         await _transfer.StartTaskAsync(task.TaskId);
         Assert.Equal(TransferStatus.Completed, task.Status);
@@ -245,6 +245,8 @@ public class TransferTests
         var file = (await UploadedAsync(Write("l.bin", 4000))).Single();
         var local = Path.Combine(_dir, "down", "l.bin");
         await DownloadAsync(file, local);
+        _transfer.SaveAllTasks();
+        Assert.Equal(TransferStatus.Completed, NewTransferService().GetHistory().Single(t => t.LocalPath == local).Status);
         var vm = new LocalDownloadViewModel(new LocalDownloadService(new SettingsService(), _auth, _transfer));
         await vm.InitializeAsync();
         var row = vm.LocalFiles.Single();

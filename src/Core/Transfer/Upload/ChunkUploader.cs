@@ -30,6 +30,9 @@ namespace Talrovik.Core.Transfer.Upload;
         
         // 当前上传任务的日志引用
         private UploadTask? _currentTask;
+
+        // 每个分片完成后调用（保存续传数据，程序退出后可从已传分片继续）
+        public Func<UploadTask, Task>? PartUploaded { get; set; }
         
         // 日志辅助方法：同时输出到控制台和任务日志
         private void Log(string message)
@@ -426,6 +429,7 @@ namespace Talrovik.Core.Transfer.Upload;
 
                     chunk.ETag = uploadResult.ETag;
                     chunk.IsUploaded = true;
+                    if (PartUploaded != null) await PartUploaded(task);
 
                     // 更新进度
                     var uploadedBytes = task.Chunks.Where(c => c.IsUploaded).Sum(c => c.Size);

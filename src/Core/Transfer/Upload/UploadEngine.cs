@@ -57,7 +57,7 @@ namespace Talrovik.Core.Transfer.Upload
 
             // The chunk uploader gets the same cookie delegate, keeping its requests on the
             // current session.
-            _chunkUploader = new ChunkUploader(() => apiService.GetCookie());
+            _chunkUploader = new ChunkUploader(() => apiService.GetCookie()) { PartUploaded = SaveResumeDataAsync };
             _resumeStore = new UploadResumeDataStore();
         }
 
