@@ -36,14 +36,17 @@ public partial class LoadingIndicator : UserControl
         set => SetValue(SizeProperty, value);
     }
 
+    static LoadingIndicator()
+    {
+        // These are class handlers registered once for the type, and they call the methods of the
+        // indicator whose property changed.
+        IsLoadingProperty.Changed.AddClassHandler<LoadingIndicator>((s, e) => s.OnIsLoadingChanged());
+        SizeProperty.Changed.AddClassHandler<LoadingIndicator>((s, e) => s.OnSizeChanged());
+    }
+
     public LoadingIndicator()
     {
         InitializeComponent();
-
-        // These are class handlers registered from every constructor, so each new instance adds
-        // another pair, and they call this instance's methods no matter which indicator changed.
-        IsLoadingProperty.Changed.AddClassHandler<LoadingIndicator>((s, e) => OnIsLoadingChanged());
-        SizeProperty.Changed.AddClassHandler<LoadingIndicator>((s, e) => OnSizeChanged());
     }
 
     private void InitializeComponent()
