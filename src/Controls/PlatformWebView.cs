@@ -35,6 +35,7 @@ public class PlatformWebView : NativeControlHost
     public static CoreWebView2Environment? PrewarmedWebView2Environment { get; set; }
     private string _currentUrl = string.Empty;
     private bool _isNavigating;
+    private string? _pendingNavigationUrl;
 
     private bool _isShowingLoadingPlaceholder;
     private string? _pendingHtmlContent;
@@ -159,15 +160,25 @@ public class PlatformWebView : NativeControlHost
     }
 
     /// <summary>
-    /// Only the field reference is dropped here. Later calls see a null _windowsWebView and return
-    /// early.
+    /// The control's handlers are detached and the control is disposed here. Later calls see a null
+    /// _windowsWebView and return early.
     /// </summary>
     protected override void DestroyNativeControlCore(IPlatformHandle control)
     {
         try
         {
             if (_windowsWebView != null)
+            {
+                var webView = _windowsWebView;
                 _windowsWebView = null;
+                webView.NavigationCompleted -= OnNavigationCompleted;
+                if (webView.CoreWebView2 != null)
+                {
+                    webView.CoreWebView2.WebMessageReceived -= OnWebMessageReceived;
+                    webView.CoreWebView2.NavigationStarting -= OnNavigationStarting;
+                }
+                webView.Dispose();
+            }
 
             base.DestroyNativeControlCore(control);
         }
@@ -299,6 +310,7 @@ public class PlatformWebView : NativeControlHost
                 // Configure WebView2
                 var settings = _windowsWebView.CoreWebView2.Settings;
                 settings.IsStatusBarEnabled = false;
+                if (!string.IsNullOrEmpty(UserAgent)) settings.UserAgent = UserAgent;
                 settings.AreDefaultContextMenusEnabled = true;
                 settings.IsZoomControlEnabled = true;
                 settings.AreDevToolsEnabled = true;
@@ -641,7 +653,8 @@ public class PlatformWebView : NativeControlHost
         // Prevent multiple simultaneous navigations
         if (_isNavigating)
         {
-            System.Diagnostics.Debug.WriteLine($"[PlatformWebView] Already navigating, skipping");
+            System.Diagnostics.Debug.WriteLine($"[PlatformWebView] Already navigating, deferring");
+            _pendingNavigationUrl = url;
             return;
         }
 
@@ -724,7 +737,13 @@ public class PlatformWebView : NativeControlHost
             System.Diagnostics.Debug.WriteLine($"[PlatformWebView] Navigation initiated to: {url}");
 
             // Reset navigating flag after a longer delay to allow page to load
-            Task.Delay(1000).ContinueWith(_ => _isNavigating = false);
+            Task.Delay(1000).ContinueWith(_ => Dispatcher.UIThread.Post(() =>
+            {
+                _isNavigating = false;
+                var pending = _pendingNavigationUrl;
+                _pendingNavigationUrl = null;
+                if (!string.IsNullOrEmpty(pending)) NavigateToUrl(pending);
+            }));
         }
         catch (Exception ex)
         {

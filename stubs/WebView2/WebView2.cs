@@ -38,6 +38,7 @@ namespace Microsoft.Web.WebView2.Core
         public bool IsZoomControlEnabled { get; set; } = true;
         public bool AreDevToolsEnabled { get; set; } = true;
         public bool IsWebMessageEnabled { get; set; } = true;
+        public string UserAgent { get; set; } = "";
     }
 
     public sealed class CoreWebView2CookieManager
@@ -118,12 +119,14 @@ namespace System.Windows.Forms
     /// Holds the layout values PlatformWebView sets. It creates no native window: Handle is zero,
     /// which an embedding host receives as an empty native child.
     /// </summary>
-    public class Control
+    public class Control : IDisposable
     {
         public DockStyle Dock { get; set; }
         public bool Visible { get; set; } = true;
         public int Width { get; set; }
         public int Height { get; set; }
         public IntPtr Handle => IntPtr.Zero;
+
+        public void Dispose() { }
     }
 }
