@@ -113,13 +113,13 @@ namespace Talrovik.Converters
                         _imageCache[url] = bitmap;
                         memoryStream.Dispose();
 
-                        // Controls already collected are skipped; the others all get the same
-                        // cached bitmap instance.
+                        // Controls already collected or rebound to another URL are skipped; the
+                        // others all get the same cached bitmap instance.
                         if (_pendingImages.TryRemove(url, out var bag))
                         {
                             while (bag.TryTake(out var weakRef))
                             {
-                                if (weakRef.TryGetTarget(out var image))
+                                if (weakRef.TryGetTarget(out var image) && GetSource(image) == url)
                                 {
                                     image.Source = bitmap;
                                 }
