@@ -54,7 +54,7 @@ public class SegmentCache
 
             // Capacity limits entry count, not bytes; total size is tracked only for statistics.
             // With a capacity of 0 or less, every Put empties the cache first.
-            while (_cache.Count >= _maxCapacity)
+            while (_cache.Count > 0 && _cache.Count >= _maxCapacity)
             {
                 RemoveLeastRecentlyUsed();
             }
