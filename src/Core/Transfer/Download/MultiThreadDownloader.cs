@@ -397,8 +397,9 @@ public class MultiThreadDownloader
         catch (Exception ex)
         {
             // URL过期：刷新URL后重新下载该分片
-            if ((ex.Message.Contains("URL已过期") || ex.Message.Contains("403") || ex.Message.Contains("Forbidden")) && refreshUrlCallback != null)
+            if ((ex.Message.Contains("URL已过期") || ex.Message.Contains("403") || ex.Message.Contains("Forbidden")) && refreshUrlCallback != null && chunk.RetryCount < maxRetries)
             {
+                chunk.RetryCount++;
                 try
                 {
                     await refreshUrlCallback();
