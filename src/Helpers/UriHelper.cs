@@ -23,8 +23,9 @@ namespace Talrovik.Helpers
 
             var builder = new StringBuilder(input.Length * 2);
 
-            foreach (char ch in input)
+            for (int i = 0; i < input.Length; i++)
             {
+                char ch = input[i];
                 if ((ch >= 'A' && ch <= 'Z') ||
                     (ch >= 'a' && ch <= 'z') ||
                     (ch >= '0' && ch <= '9') ||
@@ -35,10 +36,13 @@ namespace Talrovik.Helpers
                 }
                 else
                 {
-                    // Each UTF-16 unit is encoded alone, so a surrogate pair becomes two
-                    // replacement sequences rather than one four-byte UTF-8 character. Example:
+                    // Each UTF-16 unit is encoded alone, except that a surrogate pair is encoded
+                    // together as one four-byte UTF-8 character. Example:
                     // 'é' gives %C3%A9.
-                    var utf8Bytes = Encoding.UTF8.GetBytes(ch.ToString());
+                    var text = char.IsHighSurrogate(ch) && i + 1 < input.Length && char.IsLowSurrogate(input[i + 1])
+                        ? input.Substring(i++, 2)
+                        : ch.ToString();
+                    var utf8Bytes = Encoding.UTF8.GetBytes(text);
                     foreach (byte utf8Byte in utf8Bytes)
                     {
                         // Uppercase hex is required so the encoded text matches what the signing
