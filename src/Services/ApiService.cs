@@ -151,8 +151,8 @@ namespace Talrovik.Services
                     AddCookieHeader(request);
                 }
 
-                // Referer may be added to the request more than once when an endpoint matches
-                // several of these checks, for example "/api/1.0/" together with "/backup/".
+                // Referer is set only once even when an endpoint matches several of these
+                // checks, for example "/api/1.0/" together with "/backup/".
                 if (endpoint.Contains("/get/status") || endpoint.Contains("/api/1.0/"))
                 {
                     request.Headers.Add("Referer", "https://115.com/");
@@ -161,7 +161,7 @@ namespace Talrovik.Services
                 // 提取相关接口需要浏览器风格的请求头
                 if (endpoint.Contains("/push_extract") || endpoint.Contains("/extract_info") || endpoint.Contains("/add_extract_file"))
                 {
-                    request.Headers.Add("Referer", "https://115.com/");
+                    request.Headers.Referrer = new Uri("https://115.com/");
                     request.Headers.Add("Origin", WebUrl);
                     request.Headers.Add("Accept", "application/json, text/plain, */*");
                     // This branch adds User-Agent only when the request itself has none. The
@@ -176,7 +176,7 @@ namespace Talrovik.Services
                 // 备份相关接口
                 if (endpoint.Contains("/backup/"))
                 {
-                    request.Headers.Add("Referer", "https://115.com/");
+                    request.Headers.Referrer = new Uri("https://115.com/");
                     request.Headers.Add("Origin", WebUrl);
                     request.Headers.Add("Accept", "application/json, text/plain, */*");
                     if (!request.Headers.Contains("User-Agent"))
@@ -189,7 +189,7 @@ namespace Talrovik.Services
                 if (endpoint.Contains("/files/video"))
                 {
                     request.Headers.Add("User-Agent", "Mozilla/5.0 (iPhone; CPU iPhone OS 16_0 like Mac OS X) AppleWebKit/605.1.15 (KHTML, like Gecko) Mobile/15E148 MicroMessenger/8.0.0");
-                    request.Headers.Add("Referer", "https://115.com/");
+                    request.Headers.Referrer = new Uri("https://115.com/");
                 }
 
                 // Log ALL headers being sent
@@ -665,6 +665,17 @@ namespace Talrovik.Services
             }
         }
 
+        private static bool IsSameSite(Uri target, Uri? origin)
+        {
+            if (origin == null) return false;
+            if (string.Equals(target.Host, origin.Host, StringComparison.OrdinalIgnoreCase)) return true;
+            var labels = origin.Host.Split('.');
+            if (labels.Length < 2) return false;
+            var site = labels[labels.Length - 2] + "." + labels[labels.Length - 1];
+            return string.Equals(target.Host, site, StringComparison.OrdinalIgnoreCase)
+                || target.Host.EndsWith("." + site, StringComparison.OrdinalIgnoreCase);
+        }
+
         // 旧版ProcessResponse（根据URL判断是否触发登出）
         private async Task<ApiResponse<T>> ProcessResponse<T>(HttpResponseMessage response)
         {
@@ -719,10 +730,13 @@ namespace Talrovik.Services
                     // 跟随重定向
                     LogHelper.LogDebug($"Following redirect");
                     // The redirect is always re-sent as GET with no body, and the current cookie
-                    // is attached again by hand, because the handler neither follows redirects nor
-                    // keeps cookies.
+                    // is attached again by hand when the target is on the same site, because the
+                    // handler neither follows redirects nor keeps cookies.
                     var redirectRequest = new HttpRequestMessage(HttpMethod.Get, location);
-                    AddCookieHeader(redirectRequest);
+                    if (IsSameSite(redirectRequest.RequestUri!, response.RequestMessage?.RequestUri))
+                    {
+                        AddCookieHeader(redirectRequest);
+                    }
                     var redirectResponse = await _httpClient.SendAsync(redirectRequest);
                     // This recursion has no hop limit and stops only when a reply is not a 301 or
                     // 302, or when a 301 or 302 comes back without a Location.
@@ -870,7 +884,10 @@ namespace Talrovik.Services
                     // 跟随重定向
                     LogHelper.LogDebug($"Following redirect to: {location}");
                     var redirectRequest = new HttpRequestMessage(HttpMethod.Get, location);
-                    AddCookieHeader(redirectRequest);
+                    if (IsSameSite(redirectRequest.RequestUri!, response.RequestMessage?.RequestUri))
+                    {
+                        AddCookieHeader(redirectRequest);
+                    }
                     var redirectResponse = await _httpClient.SendAsync(redirectRequest);
                     // Recurses with the same server, so core or non-core handling stays the same
                     // along the whole redirect chain.
