@@ -7,6 +7,7 @@ using System.Text.Json;
 using PlatformHelper = Talrovik.Helpers.PlatformHelper;
 using Talrovik.Models;
 using System.Security.Cryptography;
+using System.Linq;
 
 namespace Talrovik.Services;
 
@@ -573,13 +574,19 @@ public class AuthService : IAuthService
     internal static string ExtractUserId(string? uid, int responseUserId = 0)
     {
         // Splits on the first underscore: "100000001_1" gives "100000001", "k_1-100000001" gives
-        // "k". A UID starting with '_' gives an empty first part and falls through.
+        // "100000001" (the digits after the last '-'). A UID with no numeric ID falls through.
         if (!string.IsNullOrEmpty(uid))
         {
-            // 取第一个下划线前的段落（新格式 "k_1-100000001" → "k"；旧格式 "100000001_1" → "100000001"）
+            // 旧格式 "100000001_1" → "100000001"；新格式 "k_1-100000001" → "100000001"
             var parts = uid.Split('_');
-            if (parts.Length > 0 && !string.IsNullOrEmpty(parts[0]))
+            if (parts.Length > 0 && !string.IsNullOrEmpty(parts[0]) && parts[0].All(c => c >= '0' && c <= '9'))
                 return parts[0];
+            if (parts.Length > 1)
+            {
+                var tail = parts[1].Substring(parts[1].LastIndexOf('-') + 1);
+                if (tail.Length > 0 && tail.All(c => c >= '0' && c <= '9'))
+                    return tail;
+            }
         }
 
         // 后备：响应体 user_id 字段
