@@ -168,14 +168,15 @@ public class AutoBackupScheduler : IDisposable
 
                         // 重新加载配置以获取更新的 NextBackupTime
                         _currentConfig = await _backupService.LoadAutoBackupConfigAsync();
+                        continue;
                     }
                     catch (Exception ex)
                     {
                         _logger?.LogError(ex, "执行自动备份失败");
+                        delay = TimeSpan.MaxValue;
                     }
-                    // On failure the config is not reloaded, so a past NextBackupTime makes the
-                    // loop retry immediately without delay.
-                    continue;
+                    // On failure the loop waits one check interval and reloads the config before
+                    // retrying.
                 }
 
                 // 等待到下次备份时间（或检查间隔）
