@@ -16,11 +16,12 @@ namespace Talrovik.Services
         /// Map from file ID to a rating of 1 to 5; a rating of 0 is stored as absence.
         /// </summary>
         private Dictionary<string, int> _ratings = new Dictionary<string, int>();
+        private readonly Task _loadTask;
         public FileRatingService(ISettingsService settingsService)
         {
             _settingsService = settingsService;
             // Load ratings on initialization
-            LoadRatingsAsync();
+            _loadTask = LoadRatingsAsync();
         }
         private async Task LoadRatingsAsync()
         {
@@ -33,6 +34,7 @@ namespace Talrovik.Services
         }
         public async Task<Dictionary<string, int>> GetAllRatingsAsync()
         {
+            await _loadTask;
             // Returns a copy so callers cannot change the cached map.
             return await Task.FromResult(new Dictionary<string, int>(_ratings));
         }
@@ -40,6 +42,7 @@ namespace Talrovik.Services
         {
             if (rating < 0 || rating > 5)
                 throw new ArgumentOutOfRangeException(nameof(rating), "Rating must be between 0 and 5");
+            await _loadTask;
             // Setting 0 removes the entry, which matches GetRatingAsync's default of 0.
             if (rating == 0)
             {
@@ -53,15 +56,18 @@ namespace Talrovik.Services
         }
         public async Task<int> GetRatingAsync(string fileId)
         {
+            await _loadTask;
             return await Task.FromResult(_ratings.TryGetValue(fileId, out int rating) ? rating : 0);
         }
         public async Task RemoveRatingAsync(string fileId)
         {
+            await _loadTask;
             _ratings.Remove(fileId);
             await SaveAsync();
         }
         public async Task<List<string>> GetFilesByRatingAsync(int rating)
         {
+            await _loadTask;
             // Asking for rating 0 always returns an empty list because zero ratings are never
             // stored.
             return await Task.FromResult(_ratings.Where(kvp => kvp.Value == rating).Select(kvp => kvp.Key).ToList());
