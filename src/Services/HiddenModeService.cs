@@ -15,15 +15,15 @@ public class HiddenModeService : IHiddenModeService
     private readonly ISettingsService _settingsService;
     private HiddenModeSettings _settings = new();
     private bool _isUnlocked;
+    private readonly Task _loadTask;
 
     private const string SettingsKey = "HiddenMode";
 
     public HiddenModeService(ISettingsService settingsService)
     {
         _settingsService = settingsService;
-        // The load is started but not awaited, so until it completes every member reads the
-        // default settings (disabled, no hidden ids).
-        _ = LoadSettingsAsync();
+        // The load is started here; every member that uses the settings awaits it first.
+        _loadTask = LoadSettingsAsync();
     }
 
     private async Task LoadSettingsAsync()
@@ -48,6 +48,7 @@ public class HiddenModeService : IHiddenModeService
     /// </summary>
     public async Task<bool> IsEnabledAsync()
     {
+        await _loadTask;
         return await Task.FromResult(_settings.IsEnabled);
     }
 
@@ -56,6 +57,7 @@ public class HiddenModeService : IHiddenModeService
     /// </summary>
     public async Task<bool> SetupPasswordAsync(string password)
     {
+        await _loadTask;
         // Null, blank or shorter than 4 characters is rejected before anything is saved: "abc"
         // fails, "abcd" passes.
         if (string.IsNullOrWhiteSpace(password) || password.Length < 4)
@@ -75,6 +77,7 @@ public class HiddenModeService : IHiddenModeService
     /// </summary>
     public async Task<bool> VerifyPasswordAsync(string password)
     {
+        await _loadTask;
         // Only hashes are compared, so the same text always yields the same stored value.
         return await Task.FromResult(HashPassword(password) == _settings.PasswordHash);
     }
@@ -102,6 +105,7 @@ public class HiddenModeService : IHiddenModeService
     /// </summary>
     public async Task HideFileAsync(string fileId, string fileName, bool isDirectory)
     {
+        await _loadTask;
         // A duplicate id is ignored and triggers no save.
         if (!_settings.HiddenFileIds.Contains(fileId))
         {
@@ -115,6 +119,7 @@ public class HiddenModeService : IHiddenModeService
     /// </summary>
     public async Task UnhideFileAsync(string fileId)
     {
+        await _loadTask;
         // An unknown id is a no-op with no save.
         if (_settings.HiddenFileIds.Contains(fileId))
         {
@@ -136,6 +141,7 @@ public class HiddenModeService : IHiddenModeService
     /// </summary>
     public async Task<bool> IsFileHiddenAsync(string fileId)
     {
+        await _loadTask;
         return await Task.FromResult(_settings.HiddenFileIds.Contains(fileId));
     }
 
