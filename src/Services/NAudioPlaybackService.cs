@@ -93,7 +93,7 @@ namespace Talrovik.Services
                 // 创建音频文件读取器
                 if (url.StartsWith("http://") || url.StartsWith("https://"))
                 {
-                    // 优化：先下载前5MB数据（开始缓冲）
+                    // 先下载完整数据到临时文件（开始缓冲）
                     var tempFile = await DownloadPartialFileAsync(url);
                     // Recorded before the reader opens it, so the file is still deleted by the
                     // next load or Dispose even when opening fails.
@@ -131,7 +131,7 @@ namespace Talrovik.Services
         }
 
         /// <summary>
-        /// 下载前5MB数据到临时文件（优化首次加载速度）
+        /// 下载音频数据到临时文件
         /// </summary>
         private async Task<string> DownloadPartialFileAsync(string url)
         {
@@ -146,15 +146,14 @@ namespace Talrovik.Services
                 using var httpClient = new HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(30);
 
-                // 请求前5MB数据
-                httpClient.DefaultRequestHeaders.Range = new System.Net.Http.Headers.RangeHeaderValue(0, 5242880); // 5MB
+                // 请求从开头起的全部数据
+                httpClient.DefaultRequestHeaders.Range = new System.Net.Http.Headers.RangeHeaderValue(0, null);
 
                 var response = await httpClient.GetAsync(url);
                 response.EnsureSuccessStatusCode();
 
                 using var fileStream = File.Create(tempFile);
-                // Only the requested range is written, so a longer track is truncated at roughly 5
-                // MiB in the temp file.
+                // The whole response body is written, so the temp file holds the complete track.
                 await response.Content.CopyToAsync(fileStream);
                 
                 LogHelper.LogInfo($"[NAudioPlaybackService] Downloaded partial file: {tempFile}");
