@@ -239,6 +239,12 @@ namespace Talrovik.Services
                     { "is_collect", "0" }
                 };
                 
+                // 如果有标题，添加到参数中
+                if (!string.IsNullOrEmpty(title))
+                {
+                    formData["title"] = title;
+                }
+                
                 var response = await _apiService.PostFormAsync<JObject>(url, formData);
                 
                 if (!response.Success || response.Data == null)
