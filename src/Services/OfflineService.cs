@@ -422,7 +422,7 @@ public class OfflineService : IOfflineService
             DownloadedSize = (long)((item["size"]?.Value<long>() ?? 0) * percentDone / 100),
             Speed = item["rateDownload"]?.Value<long>() ?? 0,
             Peers = item["peers"]?.Value<int>() ?? 0,
-            CreateTime = DateTimeOffset.FromUnixTimeSeconds(item["add_time"]?.Value<long>() ?? 0).DateTime,
+            CreateTime = DateTimeOffset.FromUnixTimeSeconds(item["add_time"]?.Value<long>() ?? 0).LocalDateTime,
             SavePath = item["wp_path_id"]?.Value<string>() ?? string.Empty,
             FileId = item["file_id"]?.Value<string>() ?? string.Empty,
             ErrorMessage = item["errtype"]?.Value<string>() ?? string.Empty
