@@ -637,7 +637,7 @@ namespace Talrovik.Services
                 Avatar = item["avatar"]?.Value<string>() ?? "",
                 Message = item["message"]?.Value<string>() ?? "",
                 RequestTime = item["request_time"]?.Value<long>() > 0
-                    ? DateTimeOffset.FromUnixTimeSeconds(item["request_time"].Value<long>()).DateTime
+                    ? DateTimeOffset.FromUnixTimeSeconds(item["request_time"].Value<long>()).LocalDateTime
                     : DateTime.Now,
                 Status = (FriendRequestStatus)(item["status"]?.Value<int>() ?? 0)
             };
@@ -1241,7 +1241,7 @@ namespace Talrovik.Services
                 Type = (MessageType)(item["message_type"]?.Value<int>() ?? 0),
                 Direction = (MessageDirection)(item["direction"]?.Value<int>() ?? 0),
                 SendTime = item["send_time"]?.Value<long>() > 0
-                    ? DateTimeOffset.FromUnixTimeSeconds(item["send_time"].Value<long>()).DateTime
+                    ? DateTimeOffset.FromUnixTimeSeconds(item["send_time"].Value<long>()).LocalDateTime
                     : DateTime.Now,
                 IsRead = item["is_read"]?.Value<bool>() ?? false,
                 FileId = item["file_id"]?.Value<string>(),
@@ -1408,7 +1408,7 @@ namespace Talrovik.Services
                     Content = content,
                     Type = type,
                     Direction = direction,
-                    SendTime = DateTimeOffset.FromUnixTimeSeconds(sendTime).DateTime,
+                    SendTime = DateTimeOffset.FromUnixTimeSeconds(sendTime).LocalDateTime,
                     IsRead = true, // 历史消息假设已读
                     FileId = fileId,
                     FileName = fileName,
