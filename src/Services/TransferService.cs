@@ -266,7 +266,10 @@ namespace Talrovik.Services
                         IsFolder = true,
                         CreateTime = DateTime.Now
                     };
-                    _tasks.Add(folderTask);
+                    lock (_historyLock)
+                    {
+                        _tasks.Add(folderTask);
+                    }
                     NotifyTaskAdded(folderTask);
 
                     // 验证任务已正确添加
@@ -274,7 +277,14 @@ namespace Talrovik.Services
 
                     // 2. 获取文件夹内所有文件（递归）
                     var allFiles = await GetFolderFilesRecursiveAsync(folder, localDownloadPath);
-                    if (allFiles == null || allFiles.Count == 0)
+                    if (allFiles == null)
+                    {
+                        folderTask.Status = TransferStatus.Failed;
+                        folderTask.ErrorMessage = "无法获取文件夹内容";
+                        NotifyTaskUpdated(folderTask);
+                        return;
+                    }
+                    if (allFiles.Count == 0)
                     {
                         System.Diagnostics.Debug.WriteLine($"[TransferService] 資料夾為空: {folder.FileName}");
                         folderTask.Status = TransferStatus.Completed;
@@ -328,7 +338,10 @@ namespace Talrovik.Services
                             }
                         }
 
-                        _tasks.Add(subTask);
+                        lock (_historyLock)
+                        {
+                            _tasks.Add(subTask);
+                        }
                         NotifyTaskAdded(subTask);
 
                         // 启动子任务下载
@@ -1135,6 +1148,12 @@ namespace Talrovik.Services
                 
                 // 释放当前任务的CancellationTokenSource
                 cts.Dispose();
+
+                // 未完成的下载任务释放SHA1占用，使等待中的相同SHA1任务继续
+                if (task.Type == TransferType.Download && task.Status != TransferStatus.Completed)
+                {
+                    ProcessPendingSHA1Tasks(task);
+                }
                 
                 semaphore.Release();
             }

@@ -220,9 +220,15 @@ public class TransferTests
         var kept = Row("c.bin", "kept.bin");
         kept.Update(_transfer.GetTask(kept.TaskId)!);
         Assert.True(kept.CanPause);
+        var queued = Row("c.bin", "queued.bin");
         await kept.PauseCommand.ExecuteAsync(null);
         cancelled.DeleteCommand.Execute(null);
         _transfer.SetDownloadSpeedLimit(0);
+        // The paused task lets go of the content too, so the one queued behind it downloads.
+        var queuedTask = _transfer.GetTask(queued.TaskId)!;
+        await Until(() => Finished(queuedTask), 30);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(_dir, "c.bin")), File.ReadAllBytes(queuedTask.LocalPath));
+        queued.DeleteCommand.Execute(null);
         await row.ResumeCommand.ExecuteAsync(null);
         row.Update(task);
         Assert.Equal("已完成", row.StatusText);
