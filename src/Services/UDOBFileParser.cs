@@ -106,7 +106,7 @@ public static class UDOBFileParser
         }
 
         // 分割键值对
-        var pairs = objcStyle.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+        var pairs = SplitOutsideQuotes(objcStyle, ';');
         var jsonPairs = new List<string>();
 
         foreach (var pair in pairs)
@@ -137,6 +137,33 @@ public static class UDOBFileParser
         }
 
         return "{" + string.Join(", ", jsonPairs) + "}";
+    }
+
+    /// <summary>
+    /// 按分隔符拆分字符串，忽略双引号内的分隔符
+    /// </summary>
+    private static List<string> SplitOutsideQuotes(string text, char separator)
+    {
+        var parts = new List<string>();
+        var current = new System.Text.StringBuilder();
+        var inQuotes = false;
+        for (var i = 0; i < text.Length; i++)
+        {
+            var c = text[i];
+            if (c == '"' && (i == 0 || text[i - 1] != '\\'))
+            {
+                inQuotes = !inQuotes;
+            }
+            if (c == separator && !inQuotes)
+            {
+                parts.Add(current.ToString());
+                current.Clear();
+                continue;
+            }
+            current.Append(c);
+        }
+        parts.Add(current.ToString());
+        return parts;
     }
 
     /// <summary>
