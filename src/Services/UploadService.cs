@@ -31,6 +31,7 @@ namespace Talrovik.Services
         private readonly IAppConfigService _configService;
         private readonly List<UploadTask> _uploadTasks = new();
         private readonly object _lock = new();
+        private readonly Dictionary<string, CancellationTokenSource> _taskCancellations = new();
         private UploadEngine? _uploadEngine;
 
         public UploadService(IApiService apiService, IAppConfigService configService)
@@ -528,6 +529,7 @@ namespace Talrovik.Services
         {
             UploadTask? task = null;
             Core.Transfer.Upload.UploadTask? engineTask = null;
+            CancellationTokenSource? taskCts = null;
             try
             {
                 if (!File.Exists(filePath))
@@ -556,9 +558,11 @@ namespace Talrovik.Services
 
                 // The task is added to the list before the upload starts and is never removed, so
                 // failed and cancelled tasks stay listed.
+                taskCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 lock (_lock)
                 {
                     _uploadTasks.Add(task);
+                    _taskCancellations[task.TaskId] = taskCts;
                 }
 
                 var engine = GetUploadEngine();
@@ -566,6 +570,8 @@ namespace Talrovik.Services
                 // 创建进度报告器
                 var engineProgress = new Progress<UploadProgress>(p =>
                 {
+                    if (taskCts?.IsCancellationRequested == true)
+                        return;
                     task.Progress = p.Percentage;
                     task.Status = MapEngineStatus(p);
                     task.UploadedBytes = p.UploadedBytes;
@@ -573,7 +579,7 @@ namespace Talrovik.Services
                 });
 
                 // 执行上传（传入缓存的SHA1和稳定的任务ID）
-                engineTask = await engine.UploadFileAsync(filePath, targetFolderId, engineProgress, cancellationToken, cachedSHA1, stableTaskId);
+                engineTask = await engine.UploadFileAsync(filePath, targetFolderId, engineProgress, taskCts.Token, cachedSHA1, stableTaskId);
 
                 // 确保engineTask返回了正确的状态
                 if (engineTask != null)
@@ -604,7 +610,7 @@ namespace Talrovik.Services
 
                 // The SHA1 is kept on failure as well, so a later retry can pass it back as
                 // cachedSHA1 and skip rehashing.
-                task.Status = UploadStatus.Failed;
+                task.Status = taskCts.IsCancellationRequested ? UploadStatus.Cancelled : UploadStatus.Failed;
                 task.ErrorMessage = engineTask?.ErrorMessage ?? "Upload failed";
                 // 保存日志以便UI显示
                 task.UploadLogs = engineTask?.GetFullLogs();
@@ -649,6 +655,17 @@ namespace Talrovik.Services
                     Data = task
                 };
             }
+            finally
+            {
+                if (task != null && taskCts != null)
+                {
+                    lock (_lock)
+                    {
+                        _taskCancellations.Remove(task.TaskId);
+                    }
+                    taskCts.Dispose();
+                }
+            }
         }
 
         /// <summary>
@@ -689,10 +706,14 @@ namespace Talrovik.Services
                 {
                     var task = _uploadTasks.FirstOrDefault(t => t.TaskId == taskId);
                     // Only tasks in the Uploading state are flagged. This changes the listed
-                    // status only and does not signal any CancellationToken.
+                    // status and signals the task's CancellationToken.
                     if (task != null && task.Status == UploadStatus.Uploading)
                     {
                         task.Status = UploadStatus.Cancelled;
+                        if (_taskCancellations.TryGetValue(taskId, out var cts))
+                        {
+                            cts.Cancel();
+                        }
                     }
                 }
             });
