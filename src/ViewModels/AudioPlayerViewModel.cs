@@ -597,6 +597,7 @@ public partial class AudioPlayerViewModel : ObservableObject
         {
             // Going back drops the current entry and replays the one before it. The replayed track
             // is not added again because it is still in the history.
+            _playHistory.RemoveAll(i => i >= Playlist.Count);
             if (_playHistory.Count > 1)
             {
                 _playHistory.RemoveAt(_playHistory.Count - 1);
