@@ -122,9 +122,10 @@ public partial class DiaryDetailViewModel : ObservableObject
                 HtmlContentLoaded?.Invoke(HtmlContent);
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             // 保持当前显示
+            await _dialogService.ShowMessageAsync("错误", $"加载失败: {ex.Message}", DialogButton.OK, DialogIcon.Information);
         }
         finally
         {
