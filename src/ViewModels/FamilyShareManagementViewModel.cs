@@ -158,11 +158,17 @@ public partial class FamilyShareManagementViewModel : ObservableObject
             return;
         }
 
-        // The confirm answer is used only as the delete-files flag. Answering no still removes the
-        // member and only keeps their files; there is no way to back out of the removal here.
+        // The first confirm lets the user back out of the removal. The second answer is used only
+        // as the delete-files flag: answering no removes the member and only keeps their files.
+        var confirmRemove = await _dialogService.ShowConfirmAsync(
+            "移除成员",
+            $"确定要移除成员 {member.UserName} 吗?");
+        if (!confirmRemove)
+            return;
+
         var delFile = await _dialogService.ShowConfirmAsync(
             "移除成员",
-            $"确定要移除成员 {member.UserName} 吗?\n\n是否同时删除该成员上传的文件?");
+            "是否同时删除该成员上传的文件?");
 
         try
         {

@@ -256,6 +256,10 @@ public class SharesTests
 
         await manage.RemoveMemberCommand.ExecuteAsync(manage.Members.Single(m => m.IsCreator));
         Assert.Equal(("不能移除创建者", 2), (dialogs.Shown.Last().Message, manage.Members.Count));
+        dialogs.Confirm = false;
+        await manage.RemoveMemberCommand.ExecuteAsync(manage.Members.Single(m => m.UserId == "100002"));
+        Assert.Equal(2, manage.Members.Count);
+        dialogs.Confirm = true;
         await manage.RemoveMemberCommand.ExecuteAsync(manage.Members.Single(m => m.UserId == "100002"));
         Assert.True(Assert.Single(manage.Members).IsCreator);
         await manage.RefreshActivitiesCommand.ExecuteAsync(null);
