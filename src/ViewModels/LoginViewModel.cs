@@ -17,6 +17,7 @@ public partial class LoginViewModel : ObservableObject
     private string? _qrUid;
     private string? _qrSign;
     private long _qrTime;
+    private int _qrPollGeneration;
 
     [ObservableProperty]
     private Bitmap? _qrCodeImage;
@@ -187,6 +188,12 @@ public partial class LoginViewModel : ObservableObject
         if (string.IsNullOrEmpty(_qrUid) || string.IsNullOrEmpty(_qrSign))
             return;
 
+        // A newer polling loop supersedes this one; each loop keeps its own code values.
+        var generation = ++_qrPollGeneration;
+        var qrUid = _qrUid;
+        var qrSign = _qrSign;
+        var qrTime = _qrTime;
+
         int maxAttempts = 40; // 最多检查 40 次
         int attempt = 0;
         int consecutiveFailures = 0; // 连续失败次数
@@ -205,6 +212,8 @@ public partial class LoginViewModel : ObservableObject
             // The delay comes before the first check, so the first request is sent about 3 seconds
             // after the code is shown, not immediately.
             await Task.Delay(currentDelay);
+            if (generation != _qrPollGeneration)
+                return;
 
             // Leaving QR mode ends this loop, so it no longer overwrites the other modes' status
             // messages; switching back starts a new code and loop.
@@ -216,7 +225,9 @@ public partial class LoginViewModel : ObservableObject
 
             try
             {
-                var result = await _authService.CheckQRCodeStatusAsync(_qrUid, _qrSign, _qrTime);
+                var result = await _authService.CheckQRCodeStatusAsync(qrUid, qrSign, qrTime);
+                if (generation != _qrPollGeneration)
+                    return;
                 if (result.Success && result.Data != null)
                 {
                     // Only a successful response resets the failure streak, so five failures count
@@ -241,7 +252,9 @@ public partial class LoginViewModel : ObservableObject
                             StatusMessage = "正在登录...";
                             // The uid alone identifies the confirmed scan when fetching
                             // credentials; the sign and time are used only for status checks.
-                            var loginResult = await _authService.CompleteQRCodeLoginAsync(_qrUid);
+                            var loginResult = await _authService.CompleteQRCodeLoginAsync(qrUid);
+                            if (generation != _qrPollGeneration)
+                                return;
 
                             // Success requires all three: the call succeeded, the state is 1, and
                             // a cookie is present. Either way the poll stops after a confirmed
@@ -288,6 +301,8 @@ public partial class LoginViewModel : ObservableObject
             }
             catch (Exception ex)
             {
+                if (generation != _qrPollGeneration)
+                    return;
                 consecutiveFailures++;
 
                 // 未达到最大连续失败次数时继续重试
