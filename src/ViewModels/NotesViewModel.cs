@@ -42,6 +42,7 @@ namespace Talrovik.ViewModels
         private int _totalCount;
 
         private int _currentPage;
+        private bool _isFiltered;
         private const int PageSize = 30;
 
         // 安全密钥服务
@@ -90,13 +91,14 @@ namespace Talrovik.ViewModels
                         if (_currentPage == 0)
                         {
                             Notes.Clear();
+                            _isFiltered = false;
                         }
 
                         foreach (var note in response.Data.List)
                         {
                             // Category names are filled before adding, so items bound in the view
                             // already carry a name; if categories are not loaded yet, the fallback
-                            // name is set here and later kept.
+                            // name is set here and replaced once categories load.
                             FillCategoryName(note);
                             Notes.Add(note);
                         }
@@ -147,10 +149,19 @@ namespace Talrovik.ViewModels
                     // 分类加载后，刷新已加载的记录列表中的分类名称
                     foreach (var note in Notes)
                     {
-                        // Notes loaded before the categories arrived get names here, but only
-                        // those whose CategoryName is still empty, because FillCategoryName
-                        // returns early once a name is set.
-                        FillCategoryName(note);
+                        // Notes loaded before the categories arrived get names here; a fallback
+                        // name set earlier is replaced by the real name from the map.
+                        var cid = note?.Info?.Cid;
+                        if (note?.Info != null && !string.IsNullOrEmpty(cid) &&
+                            note.Info.CategoryName == GetDefaultCategoryName(cid) &&
+                            _categoryNameMap.TryGetValue(cid, out var realName))
+                        {
+                            note.Info.CategoryName = realName;
+                        }
+                        else
+                        {
+                            FillCategoryName(note!);
+                        }
                     }
                 }
             }
@@ -221,6 +232,7 @@ namespace Talrovik.ViewModels
                     if (response.Data?.List != null)
                     {
                         Notes.Clear();
+                        _isFiltered = true;
                         foreach (var note in response.Data.List)
                         {
                             // Search results are added without FillCategoryName, so their
@@ -262,6 +274,7 @@ namespace Talrovik.ViewModels
                     if (response.Data?.List != null)
                     {
                         Notes.Clear();
+                        _isFiltered = true;
                         foreach (var note in response.Data.List)
                         {
                             // As with search, category results are not passed through
@@ -292,7 +305,7 @@ namespace Talrovik.ViewModels
         {
             // LoadMore stops once the held count reaches TotalCount; after a delete lowers both,
             // the two stay in step.
-            if (Notes.Count >= TotalCount) return;
+            if (_isFiltered || Notes.Count >= TotalCount) return;
 
             // The page is advanced before loading, so a failed load leaves _currentPage one ahead
             // and the next call skips that page.
