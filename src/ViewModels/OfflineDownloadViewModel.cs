@@ -211,10 +211,15 @@ public partial class OfflineDownloadViewModel : ObservableObject
                 NewTaskUrl = string.Empty;
                 await LoadTasksAsync();
             }
+            else
+            {
+                App.GetService<INotificationService>()?.ShowError($"添加任务失败: {response.ErrorMessage}");
+            }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-
+            var notificationService = App.GetService<INotificationService>();
+            notificationService?.ShowError($"添加任务失败: {ex.Message}");
         }
     }
 
