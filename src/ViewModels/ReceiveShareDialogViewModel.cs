@@ -153,15 +153,13 @@ namespace Talrovik.ViewModels
                     
                     ShareTitle = "需要验证";
                     // The failure is classed as a missing or wrong code by matching substrings of
-                    // the service message. The match includes the broad "错误", so many unrelated
-                    // errors also show the code prompt instead of their text.
+                    // the service message. Other errors keep their own text.
                     var isPasswordError = errorMsg.Contains("提取码") || 
                         errorMsg.Contains("访问码") || 
                         errorMsg.Contains("access") ||
                         errorMsg.Contains("password") ||
                         errorMsg.Contains("请输入") ||
-                        errorMsg.Contains("receive_code") ||
-                        errorMsg.Contains("错误");
+                        errorMsg.Contains("receive_code");
                     
                     if (isPasswordError)
                     {
