@@ -71,10 +71,10 @@ public partial class ReceivedShareViewModel : ObservableObject
                     ReceivedShares.Add(item);
                 }
 
-                TotalCount = ReceivedShares.Count;
-                // Rounds up, so 41 items give 2 pages and 40 give 1. Zero items give 0 pages,
+                TotalCount = offset + ReceivedShares.Count;
+                // A full page means another page may follow. A short or empty page is the last one,
                 // which blocks NextPage.
-                TotalPages = (int)Math.Ceiling((double)TotalCount / PageSize);
+                TotalPages = ReceivedShares.Count >= PageSize ? CurrentPage + 1 : CurrentPage;
             }
         }
         catch (Exception)
