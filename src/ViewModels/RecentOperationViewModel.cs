@@ -47,6 +47,8 @@ namespace Talrovik.ViewModels
 
         private List<OperationRecord> _allRecords = new();
 
+        private int _serverTotalCount = 0;
+
         public RecentOperationViewModel(IRecentOperationService recentOperationService)
         {
             _recentOperationService = recentOperationService;
@@ -78,11 +80,11 @@ namespace Talrovik.ViewModels
                     // Only the current page is held here, so the date and keyword filters below
                     // act on these records and not on the whole history.
                     _allRecords = response.Data.Records;
+                    _serverTotalCount = response.Data.TotalCount;
                     ApplyFilters();
                     
-                    // Set after ApplyFilters so the page count comes from the server total;
-                    // ApplyFilters writes the filtered count to TotalCount first and this
-                    // overwrites it. With 95 records and PageSize 30, TotalPages is 4.
+                    // The page count comes from the server total, which ApplyFilters also writes.
+                    // With 95 records and PageSize 30, TotalPages is 4.
                     TotalCount = response.Data.TotalCount;
                     HasMore = response.Data.HasMore;
                     // TotalPages is computed from TotalCount and is not an observable property, so
@@ -278,8 +280,7 @@ namespace Talrovik.ViewModels
                     (r.ParentName?.ToLower().Contains(keyword) ?? false));
             }
 
-            // Materialised once for grouping; the later Count() runs the filter chain again over
-            // _allRecords.
+            // Materialised once for grouping.
             var groupedRecords = GroupRecordsByDate(filteredRecords.ToList());
             OperationGroups.Clear();
             foreach (var group in groupedRecords)
@@ -287,9 +288,8 @@ namespace Talrovik.ViewModels
                 OperationGroups.Add(group);
             }
 
-            // Counts the records left after the date and keyword filters, so after a local filter
-            // the pager's page count follows the shown records until the next server load.
-            TotalCount = filteredRecords.Count();
+            // Keeps the server total, so a local filter does not change the pager's page count.
+            TotalCount = _serverTotalCount;
         }
 
         private List<OperationRecordGroup> GroupRecordsByDate(List<OperationRecord> records)

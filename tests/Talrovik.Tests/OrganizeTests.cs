@@ -154,9 +154,9 @@ public class OrganizeTests
         await vm.ShowAllCommand.ExecuteAsync(null);
         vm.SearchKeyword = "NOTES";
         vm.SearchCommand.Execute(null);
-        Assert.Equal((1, "plan.txt"), (vm.TotalCount, vm.OperationGroups[0].TimeGroups[0].Records[0].FileName));
+        Assert.Equal((2, "plan.txt"), (vm.TotalCount, vm.OperationGroups.Single().TimeGroups.Single().Records.Single().FileName));
         vm.FilterByDateCommand.Execute(DateFilterType.Today);
-        Assert.Equal(1, vm.TotalCount);
+        Assert.Equal((2, 1), (vm.TotalCount, Shown(vm)));
         await vm.ClearHistoryCommand.ExecuteAsync(null);
         await vm.RefreshCommand.ExecuteAsync(null);
         Assert.Equal((0, 0), (vm.OperationGroups.Count, vm.TotalCount));
@@ -193,10 +193,12 @@ public class OrganizeTests
         Assert.Equal(("23:00", "播放了1个音频"), (vm.OperationGroups[1].TimeGroups[0].TimeString, vm.OperationGroups[1].TimeGroups[0].SummaryDescription));
         Assert.Equal("", vm.OperationGroups[2].TimeGroups[0].SummaryDescription);
         vm.FilterByDateCommand.Execute(DateFilterType.Last7Days);
-        Assert.Equal((5, 2), (vm.TotalCount, vm.OperationGroups.Count));
+        Assert.Equal((6, 5, 2), (vm.TotalCount, Shown(vm), vm.OperationGroups.Count));
         vm.FilterByDateCommand.Execute(DateFilterType.Today);
-        Assert.Equal(4, vm.TotalCount);
+        Assert.Equal((6, 4), (vm.TotalCount, Shown(vm)));
     }
+
+    private static int Shown(RecentOperationViewModel vm) => vm.OperationGroups.Sum(g => g.TimeGroups.Sum(t => t.Records.Count));
 
     [Fact]
     public async Task StarredFilesAreListedSortedFilteredSearchedOpenedAndUnstarred()
