@@ -121,7 +121,17 @@ public partial class SearchViewModel : ObservableObject
             OnPropertyChanged(nameof(HasResults));
             OnPropertyChanged(nameof(HasNoResults));
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            System.Diagnostics.Debug.WriteLine(ex);
+            SearchResults.Clear();
+            TotalCount = 0;
+            TotalPages = 0;
+            CurrentPage = 1;
+            OnPropertyChanged(nameof(SearchResults));
+            OnPropertyChanged(nameof(HasResults));
+            OnPropertyChanged(nameof(HasNoResults));
+        }
         finally
         {
             IsLoading = false;
