@@ -52,11 +52,15 @@ public partial class SocialViewModel : ObservableObject
         try
         {
             var cookie = _apiService.GetCookie();
-            // An empty or null cookie keeps the previous value, so a refresh never clears an
-            // existing session.
+            // An empty or null cookie clears the previous value, so a refresh after logout
+            // drops the old session.
             if (!string.IsNullOrEmpty(cookie))
             {
                 Cookies = cookie;
+            }
+            else
+            {
+                Cookies = string.Empty;
             }
         }
         catch (Exception)
