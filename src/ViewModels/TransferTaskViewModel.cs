@@ -137,6 +137,7 @@ public partial class TransferTaskViewModel : ObservableObject
     {
         _transferService = transferService;
         TaskId = task.TaskId;
+        Status = task.Status;
         Update(task);
     }
 
