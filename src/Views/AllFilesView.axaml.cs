@@ -398,9 +398,9 @@ public partial class AllFilesView : UserControl
         // 如果 SelectedItem 为 null，尝试从 e.Source 获取
         Talrovik.Models.FileNode? targetFile = null;
 
-        // SelectedItem may still point at an earlier row when the tap lands elsewhere. In that
-        // case it is preferred over the tapped row.
-        if (selectedFile != null)
+        // SelectedItem may still point at an earlier row when the tap lands elsewhere, so it is
+        // used only when it is the tapped row.
+        if (selectedFile != null && ReferenceEquals(FindFileNodeFromControl(e.Source as Control), selectedFile))
         {
             targetFile = selectedFile;
         }
@@ -462,6 +462,10 @@ public partial class AllFilesView : UserControl
     {
         var mainVm = this.DataContext as MainViewModel;
         var dataGrid = sender as DataGrid;
+
+        // A double tap on empty grid space opens nothing, even with a row selected.
+        if (FindFileNodeFromControl(e.Source as Control) == null)
+            return;
 
         // 优先使用 SelectedFile
         if (mainVm?.SelectedFile != null)
