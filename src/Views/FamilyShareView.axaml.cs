@@ -31,6 +31,8 @@ namespace Talrovik.Views;
 /// </summary>
 public partial class FamilyShareView : UserControl
 {
+    private MainViewModel? _subscribedViewModel;
+
     public FamilyShareView()
     {
         this.InitializeComponent();
@@ -43,11 +45,19 @@ public partial class FamilyShareView : UserControl
     {
         // Handlers are attached only when the DataContext is a MainViewModel. Any other
         // DataContext is ignored.
+        if (_subscribedViewModel != null)
+        {
+            _subscribedViewModel.FamilyShareViewModel.ManagementWindowRequested -= OnManagementWindowRequested;
+            _subscribedViewModel.FamilyShareViewModel.SharedFolderBrowserRequested -= OnSharedFolderBrowserRequested;
+            _subscribedViewModel = null;
+        }
+
         if (DataContext is MainViewModel mainViewModel)
         {
             // 订阅FamilyShareViewModel的事件
             mainViewModel.FamilyShareViewModel.ManagementWindowRequested += OnManagementWindowRequested;
             mainViewModel.FamilyShareViewModel.SharedFolderBrowserRequested += OnSharedFolderBrowserRequested;
+            _subscribedViewModel = mainViewModel;
         }
     }
     
