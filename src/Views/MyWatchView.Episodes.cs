@@ -65,9 +65,9 @@ public partial class MyWatchView : UserControl
         // 当新作品结果出现时，300ms 后调 OpenApi 补 dir/webpage
         // (search/video 搜索结果没有 dir/webpage 字段需要 detail 补)
         System.Timers.Timer timer = new(300) { AutoReset = false };
-        // This handler runs on a thread-pool thread, not the UI thread, and reads SearchResults
-        // and writes card properties from there.
-        timer.Elapsed += async (_, _) =>
+        // The timer fires on a thread-pool thread; the work is posted to the UI thread, which
+        // reads SearchResults and writes card properties.
+        timer.Elapsed += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(async () =>
         {
             // Only entries with an empty DirectoryPath and a non-empty pick code are fetched, and
             // Distinct stops duplicate pick codes from being requested twice.
@@ -79,10 +79,9 @@ public partial class MyWatchView : UserControl
                 try
                 {
                     var detail = await VideoApi.DetailAsync(uid);
-                    // The lookup runs against Videos, not SearchResults, so a fetched detail is
-                    // applied only when a followed card shares the pick code; otherwise it is
-                    // dropped.
-                    var display = vm.Videos.FirstOrDefault(v => v.RelationPickCode == uid);
+                    // The lookup runs against SearchResults, so a fetched detail is applied to
+                    // the search card that shares the pick code.
+                    var display = vm.SearchResults.FirstOrDefault(v => v.RelationPickCode == uid);
                     if (display != null)
                     {
                         display.DirectoryPath = detail.directory_path ?? "";
@@ -91,7 +90,7 @@ public partial class MyWatchView : UserControl
                 }
                 catch { /* ignore miss */ }
             }
-        };
+        });
         timer.Start();
     }
 
