@@ -201,12 +201,17 @@ namespace Talrovik.Views
                     System.IO.Directory.CreateDirectory(downloadDir);
                     
                     // 构建保存路径
-                    var savePath = System.IO.Path.Combine(downloadDir, record.FileName);
+                    var safeName = System.IO.Path.GetFileName(record.FileName);
+                    if (string.IsNullOrEmpty(safeName) || safeName == "." || safeName == "..")
+                    {
+                        safeName = record.FileId;
+                    }
+                    var savePath = System.IO.Path.Combine(downloadDir, safeName);
                     
                     // 如果文件已存在，添加序号
                     int counter = 1;
-                    var nameWithoutExt = System.IO.Path.GetFileNameWithoutExtension(record.FileName);
-                    var ext = System.IO.Path.GetExtension(record.FileName);
+                    var nameWithoutExt = System.IO.Path.GetFileNameWithoutExtension(safeName);
+                    var ext = System.IO.Path.GetExtension(safeName);
                     while (System.IO.File.Exists(savePath))
                     {
                         savePath = System.IO.Path.Combine(downloadDir, $"{nameWithoutExt} ({counter}){ext}");
