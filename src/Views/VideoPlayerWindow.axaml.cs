@@ -450,8 +450,8 @@ namespace Talrovik.Views
                 _instanceLock.Release();
             }
             
-            // 添加全局指针事件监听（直接与冒泡路由，包括已处理的事件）
-            AddHandler(PointerPressedEvent, WindowPointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble, true);
+            // 添加全局指针事件监听（直接与冒泡路由；按下事件不含已处理的，移动事件包括已处理的）
+            AddHandler(PointerPressedEvent, WindowPointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
             AddHandler(PointerMovedEvent, WindowPointerMoved, RoutingStrategies.Direct | RoutingStrategies.Bubble, true);
             
             // The player has to exist before LoadMedia below. Its Playing handler starts
@@ -821,9 +821,13 @@ namespace Talrovik.Views
                 {
                 };
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // 初始化失败时忽略
+                // 初始化失败时提示用户
+                if (ViewModel != null)
+                {
+                    ViewModel.ErrorMessage = $"播放器初始化失败: {ex.Message}";
+                }
             }
         }
         
