@@ -70,7 +70,7 @@ namespace Talrovik.Views
             {
                 foreach (var element in enumerable)
                 {
-                    if (element == item)
+                    if (Equals(element, item))
                         return true;
                 }
             }
