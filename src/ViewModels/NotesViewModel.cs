@@ -151,8 +151,8 @@ namespace Talrovik.ViewModels
                     {
                         // Notes loaded before the categories arrived get names here; a fallback
                         // name set earlier is replaced by the real name from the map.
-                        var cid = note?.Info?.Cid;
-                        if (note?.Info != null && !string.IsNullOrEmpty(cid) &&
+                        var cid = note.Info?.Cid;
+                        if (note.Info != null && !string.IsNullOrEmpty(cid) &&
                             note.Info.CategoryName == GetDefaultCategoryName(cid) &&
                             _categoryNameMap.TryGetValue(cid, out var realName))
                         {
@@ -160,7 +160,7 @@ namespace Talrovik.ViewModels
                         }
                         else
                         {
-                            FillCategoryName(note!);
+                            FillCategoryName(note);
                         }
                     }
                 }
