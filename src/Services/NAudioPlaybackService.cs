@@ -94,7 +94,7 @@ namespace Talrovik.Services
                 if (url.StartsWith("http://") || url.StartsWith("https://"))
                 {
                     // 先下载完整数据到临时文件（开始缓冲）
-                    var tempFile = await DownloadPartialFileAsync(url);
+                    var tempFile = await DownloadToTempFileAsync(url);
                     // Recorded before the reader opens it, so the file is still deleted by the
                     // next load or Dispose even when opening fails.
                     _currentTempFile = tempFile;
@@ -133,7 +133,7 @@ namespace Talrovik.Services
         /// <summary>
         /// 下载音频数据到临时文件
         /// </summary>
-        private async Task<string> DownloadPartialFileAsync(string url)
+        private async Task<string> DownloadToTempFileAsync(string url)
         {
             // A GUID in the name keeps concurrent or repeated loads from overwriting each other's
             // buffer.
@@ -156,14 +156,14 @@ namespace Talrovik.Services
                 // The whole response body is written, so the temp file holds the complete track.
                 await response.Content.CopyToAsync(fileStream);
                 
-                LogHelper.LogInfo($"[NAudioPlaybackService] Downloaded partial file: {tempFile}");
+                LogHelper.LogInfo($"[NAudioPlaybackService] Downloaded file: {tempFile}");
                 return tempFile;
             }
             catch (Exception ex)
             {
                 // A failure here, including the 30 second timeout, falls back to downloading the
                 // whole file with a 5 minute limit.
-                LogHelper.LogError($"[NAudioPlaybackService] Failed to download partial file", ex);
+                LogHelper.LogError($"[NAudioPlaybackService] Failed to download file", ex);
                 
                 // 降级：尝试直接下载完整文件
                 using var httpClient = new HttpClient();
