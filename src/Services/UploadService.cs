@@ -585,7 +585,8 @@ namespace Talrovik.Services
                 if (engineTask != null)
                 {
                     // Only Completed and QuickUploaded count as success. A null engine result or
-                    // any other status falls through to Failed.
+                    // any other status falls through to Failed, or to Cancelled once the task was
+                    // cancelled.
                     if (engineTask.Status == Core.Transfer.Upload.UploadStatus.Completed ||
                         engineTask.Status == Core.Transfer.Upload.UploadStatus.QuickUploaded)
                     {
