@@ -141,13 +141,8 @@ namespace Talrovik.Services
             
             try
             {
-                // A new client per download, so the Range header set below never leaks into other
-                // requests.
                 using var httpClient = new HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(30);
-
-                // 请求从开头起的全部数据
-                httpClient.DefaultRequestHeaders.Range = new System.Net.Http.Headers.RangeHeaderValue(0, null);
 
                 var response = await httpClient.GetAsync(url);
                 response.EnsureSuccessStatusCode();
