@@ -25,7 +25,7 @@ namespace Talrovik.Services
     public class VideoProxyService : IVideoProxyService
     {
         // HTTP 拦截器默认给请求带上的 Referer
-        private static readonly string Referer = new Core.Http.Interceptors.RefererInterceptor().BeforeRequestAsync(new Core.Http.HttpRequest()).Result.Headers["Referer"];
+        private const string Referer = Core.Http.Interceptors.RefererInterceptor.DefaultReferer;
         private const long MaxCachedSegmentSize = 32 * 1024 * 1024;
         private static readonly Regex UriAttribute = new("URI=\"([^\"]+)\"", RegexOptions.Compiled);
         private static readonly Regex AudioTrackParameter = new(@"&audio_track=\d+", RegexOptions.Compiled);

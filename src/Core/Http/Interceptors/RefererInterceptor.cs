@@ -10,13 +10,16 @@ namespace Talrovik.Core.Http.Interceptors
     /// </summary>
     public class RefererInterceptor : IHttpInterceptor
     {
+        /// <summary>The Referer given to requests without one unless the constructor names another.</summary>
+        public const string DefaultReferer = "https://115.com/";
+
         private readonly string _referer;
 
         /// <summary>
         /// 构造函数
         /// </summary>
         /// <param name="referer">Referer值（默认为 https://115.com/）</param>
-        public RefererInterceptor(string referer = "https://115.com/")
+        public RefererInterceptor(string referer = DefaultReferer)
         {
             _referer = referer;
         }
