@@ -150,18 +150,12 @@ namespace Talrovik.ViewModels
                     foreach (var note in Notes)
                     {
                         // Notes loaded before the categories arrived get names here; a fallback
-                        // name set earlier is replaced by the real name from the map.
-                        var cid = note.Info?.Cid;
-                        if (note.Info != null && !string.IsNullOrEmpty(cid) &&
-                            note.Info.CategoryName == GetDefaultCategoryName(cid) &&
-                            _categoryNameMap.TryGetValue(cid, out var realName))
+                        // name set earlier is cleared so FillCategoryName looks it up in the map.
+                        if (note.Info != null && note.Info.CategoryName == GetDefaultCategoryName(note.Info.Cid))
                         {
-                            note.Info.CategoryName = realName;
+                            note.Info.CategoryName = string.Empty;
                         }
-                        else
-                        {
-                            FillCategoryName(note);
-                        }
+                        FillCategoryName(note);
                     }
                 }
             }
