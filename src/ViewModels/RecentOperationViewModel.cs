@@ -83,9 +83,8 @@ namespace Talrovik.ViewModels
                     _serverTotalCount = response.Data.TotalCount;
                     ApplyFilters();
                     
-                    // The page count comes from the server total, which ApplyFilters also writes.
-                    // With 95 records and PageSize 30, TotalPages is 4.
-                    TotalCount = response.Data.TotalCount;
+                    // ApplyFilters writes the server total to TotalCount, so the page count comes
+                    // from it. With 95 records and PageSize 30, TotalPages is 4.
                     HasMore = response.Data.HasMore;
                     // TotalPages is computed from TotalCount and is not an observable property, so
                     // bindings learn of its change only through this call.
