@@ -54,14 +54,7 @@ public partial class SocialViewModel : ObservableObject
             var cookie = _apiService.GetCookie();
             // An empty or null cookie clears the previous value, so a refresh after logout
             // drops the old session.
-            if (!string.IsNullOrEmpty(cookie))
-            {
-                Cookies = cookie;
-            }
-            else
-            {
-                Cookies = string.Empty;
-            }
+            Cookies = cookie ?? string.Empty;
         }
         catch (Exception)
         {
