@@ -2755,9 +2755,9 @@ public partial class MainViewModel : ObservableObject
         if (_savedAllFilesNavigationStack != null)
         {
             _navigationStack.Clear();
-            // The saved stack is enumerated from the top down here. Each item is pushed in that
-            // order onto the cleared live stack.
-            foreach (var item in _savedAllFilesNavigationStack)
+            // The saved stack enumerates from the top down, so it is reversed to push the bottom
+            // item first and keep the direct parent on top.
+            foreach (var item in _savedAllFilesNavigationStack.Reverse())
             {
                 _navigationStack.Push(item);
             }

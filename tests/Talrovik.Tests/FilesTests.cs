@@ -74,6 +74,14 @@ public class FilesTests
         Assert.Equal((a, 2), (vm.CurrentFolderId, vm.Files.Count));
         await vm.NavigateToBreadcrumbCommand.ExecuteAsync(vm.Breadcrumbs[1]);
         Assert.Equal(new[] { "a" }, Names(vm.Files));
+
+        // Back from two levels down, after another page and return, goes to the direct parent.
+        await vm.OpenFolderCommand.ExecuteAsync(vm.Files.Single());
+        await vm.OpenFolderCommand.ExecuteAsync(vm.Files.Single(f => f.IsDirectory));
+        await vm.NavigateToModuleCommand.ExecuteAsync(NavigationModule.Labels);
+        await vm.NavigateToModuleCommand.ExecuteAsync(NavigationModule.AllFiles);
+        await vm.GoBackCommand.ExecuteAsync(null);
+        Assert.Equal(a, vm.CurrentFolderId);
     }
 
     [Fact]
