@@ -20,14 +20,14 @@ namespace Talrovik.Services
         /// The share lasts 7 by default. A null accessUserIds is allowed and passes no user
         /// restriction.
         /// </summary>
-        Task<ApiResponse<ShareItem>> CreateShareAsync(List<string> fileIds, string receiveCode, int shareDuration = 7, bool autoRenewal = false, List<string>? accessUserIds = null);
+        Task<ApiResponse<ShareItem>> CreateShareAsync(List<string> fileIds, string receiveCode, int shareDuration = 7, bool autoRenewal = false, List<string>? accessUserIds = null, int receiveUserLimit = 0);
         Task<ApiResponse<ShareDetail>> GetShareDetailAsync(string shareCode);
         Task<ApiResponse<List<AccessUser>>> GetAccessUserListAsync(string shareCode);
         /// <summary>
         /// A null argument means leave that property unchanged, so only non-null fields are sent as
         /// updates.
         /// </summary>
-        Task<ApiResponse<bool>> UpdateShareAsync(string shareCode, string? receiveCode = null, int? shareDuration = null, bool? autoRenewal = null, List<string>? accessUserIds = null);
+        Task<ApiResponse<bool>> UpdateShareAsync(string shareCode, string? receiveCode = null, int? shareDuration = null, bool? autoRenewal = null, List<string>? accessUserIds = null, int? receiveUserLimit = null);
         Task<ApiResponse<bool>> UpdateReceiveCodeAsync(string shareCode, string newReceiveCode);
         Task<ApiResponse<SkipLoginResult>> SetSkipLoginDownloadAsync(string shareCode, bool skipLogin);
         Task<ApiResponse<bool>> CancelShareAsync(string shareCode);

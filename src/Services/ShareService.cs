@@ -221,22 +221,28 @@ public class ShareService : IShareService
         string receiveCode, 
         int shareDuration = 7,
         bool autoRenewal = false,
-        List<string> accessUserIds = null)
+        List<string> accessUserIds = null,
+        int receiveUserLimit = 0)
     {
         // 1. 使用原始API进行预检查，可以忽略警告
         var owner = _authService.GetCurrentUser()?.UserId ?? string.Empty;
         
         // ignore_warn=1 makes this single /share/send call create the share even when files carry
         // warnings. Unlike PreCheckShareAsync, it omits is_asc and order. autoRenewal and
-        // accessUserIds are not sent.
+        // accessUserIds are sent the way UpdateShareAsync sends them.
         var precheckParams = new Dictionary<string, string>
         {
             { "user_id", owner },
             { "file_ids", string.Join(",", fileIds) },
             { "ignore_warn", "1" }, // 忽略警告
             { "receive_code", receiveCode },
-            { "share_duration", shareDuration.ToString() }
+            { "share_duration", shareDuration.ToString() },
+            { "receive_user_limit", receiveUserLimit.ToString() }
         };
+        if (autoRenewal)
+            precheckParams.Add("auto_fill_recvcode", "1");
+        if (accessUserIds != null && accessUserIds.Count > 0)
+            precheckParams.Add("user_id", string.Join(",", accessUserIds));
 
         var precheckResponse = await _apiService.PostFormAsync<JObject>("/share/send", precheckParams);
 
@@ -463,7 +469,8 @@ public class ShareService : IShareService
         string? receiveCode = null,
         int? shareDuration = null,
         bool? autoRenewal = null,
-        List<string>? accessUserIds = null)
+        List<string>? accessUserIds = null,
+        int? receiveUserLimit = null)
     {
         var parameters = new Dictionary<string, string>
         {
@@ -479,6 +486,9 @@ public class ShareService : IShareService
 
         if (autoRenewal.HasValue)
             parameters.Add("auto_fill_recvcode", autoRenewal.Value ? "1" : "0");
+
+        if (receiveUserLimit.HasValue)
+            parameters.Add("receive_user_limit", receiveUserLimit.Value.ToString());
 
         // An empty list is treated the same as null, so this method cannot clear access users.
         if (accessUserIds != null && accessUserIds.Count > 0)

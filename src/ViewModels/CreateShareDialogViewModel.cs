@@ -150,7 +150,8 @@ public partial class CreateShareDialogViewModel : ObservableObject
                 ReceiveCode!,
                 expireDay,
                 AutoRenewal,
-                accessUids
+                accessUids,
+                HasReceiveLimit ? ReceiveUserLimit : 0
             );
 
             if (response.Success && response.Data != null)

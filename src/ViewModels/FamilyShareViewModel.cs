@@ -207,8 +207,7 @@ public partial class FamilyShareViewModel : ObservableObject
             if (result.Success && result.Data != null)
             {
                 // The list is replaced only on a successful result with data; on failure or an
-                // exception the previous page's items stay on screen while CurrentPage may already
-                // have moved.
+                // exception the previous page's items stay on screen and the error is shown.
                 ShareItems.Clear();
                 foreach (var item in result.Data.Items)
                 {
@@ -226,8 +225,15 @@ public partial class FamilyShareViewModel : ObservableObject
                 PreviousPageCommand.NotifyCanExecuteChanged();
                 NextPageCommand.NotifyCanExecuteChanged();
             }
+            else
+            {
+                await _dialogService.ShowErrorAsync("加载失败", $"无法获取共享列表：{result.ErrorMessage ?? "未知错误"}");
+            }
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            await _dialogService.ShowErrorAsync("加载失败", $"获取共享列表时发生错误：{ex.Message}");
+        }
         finally
         {
             IsLoading = false;
@@ -284,17 +290,22 @@ public partial class FamilyShareViewModel : ObservableObject
 
         try
         {
-            // 获取共享文件夹中的文件
-            var filesResult = await _familyShareService.GetShareFolderFilesAsync(
-                shareItem.ShareID, 
-                shareItem.ShareFID, 
-                0, 
-                100);
+            // 获取共享文件夹中的文件（每页100个，直到取完）
+            var fileIds = new List<string>();
+            ApiResponse<FileListResponse> filesResult;
+            do
+            {
+                filesResult = await _familyShareService.GetShareFolderFilesAsync(
+                    shareItem.ShareID,
+                    shareItem.ShareFID,
+                    fileIds.Count,
+                    100);
+                fileIds.AddRange(filesResult.Data?.Files.Select(f => f.FileId) ?? Enumerable.Empty<string>());
+            }
+            while (filesResult.Success && filesResult.Data?.Files.Count > 0 && fileIds.Count < filesResult.Data.TotalCount);
 
             if (filesResult.Success && filesResult.Data != null)
             {
-                var fileIds = filesResult.Data.Files.Select(f => f.FileId).ToList();
-                
                 // 打开文件夹选择对话框
                 var targetFolderId = await _dialogService.ShowFolderPickerAsync();
                 // A null result means the user dismissed the picker; nothing is copied.
@@ -304,9 +315,24 @@ public partial class FamilyShareViewModel : ObservableObject
                     fileIds, 
                     targetFolderId, 
                     shareItem.ShareID);
+                if (result.Success)
+                {
+                    await _dialogService.ShowInfoAsync("复制成功", $"已复制 {fileIds.Count} 个文件到我的文件");
+                }
+                else
+                {
+                    await _dialogService.ShowErrorAsync("复制失败", result.ErrorMessage ?? "未知错误");
+                }
+            }
+            else
+            {
+                await _dialogService.ShowErrorAsync("复制失败", $"无法获取共享文件列表：{filesResult.ErrorMessage ?? "未知错误"}");
             }
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            await _dialogService.ShowErrorAsync("复制失败", $"复制共享文件时发生错误：{ex.Message}");
+        }
     }
 
     /// <summary>

@@ -160,7 +160,8 @@ public partial class ShareSettingsDialogViewModel : ObservableObject
                 receiveCode: ReceiveCode,
                 shareDuration: shareDuration,
                 autoRenewal: AutoRenewal,
-                accessUserIds: accessUserList);
+                accessUserIds: accessUserList,
+                receiveUserLimit: HasReceiveLimit ? ReceiveUserLimit : 0);
 
             // On failure nothing local is changed and the dialog stays open.
             if (!result.Success)
@@ -180,8 +181,7 @@ public partial class ShareSettingsDialogViewModel : ObservableObject
             ShareItem.ReceiveCode = ReceiveCode;
             ShareItem.ShareDuration = shareDuration;
             ShareItem.AutoRenewal = AutoRenewal;
-            // The receive limit is never sent to the service; it is only written to the local
-            // item, as 0 when the limit is off.
+            // The receive limit is sent as 0 when the limit is off, and kept the same way here.
             ShareItem.ReceiveUserLimit = HasReceiveLimit ? ReceiveUserLimit : 0;
             ShareItem.AccessUserList = accessUserList ?? new List<string>();
             ShareItem.SkipLoginDown = SkipLogin;

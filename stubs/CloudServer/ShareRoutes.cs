@@ -114,6 +114,9 @@ public static class ShareRoutes
                 FileIds = records.Select(r => r!.Id).ToList(),
                 ReceiveCode = code.Length > 0 ? code : ShareStore.NewCode("", 4),
                 Duration = duration,
+                ReceiveUserLimit = call.IntArg("receive_user_limit", 0),
+                AutoRenewal = call.Arg("auto_fill_recvcode") == "1",
+                AccessUserIds = call.ListArg("user_id"),
                 Created = Routes.Now(),
                 ExpireTime = ShareStore.ExpiryFrom(Routes.Now(), duration)
             };
@@ -174,6 +177,10 @@ public static class ShareRoutes
         if (call.Arg("user_id").Length > 0)
         {
             share.AccessUserIds = call.ListArg("user_id");
+        }
+        if (call.Arg("receive_user_limit").Length > 0)
+        {
+            share.ReceiveUserLimit = call.IntArg("receive_user_limit", 0);
         }
         call.Store.Save();
         return new JsonObject { ["state"] = 1 };

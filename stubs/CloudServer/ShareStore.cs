@@ -30,6 +30,8 @@ public sealed class ShareRecord
     public int State { get; set; } = 1;
     public long Created { get; set; }
     public int ReceiveCount { get; set; }
+    /// <summary>0 for no limit.</summary>
+    public int ReceiveUserLimit { get; set; }
     public Dictionary<string, long> Visitors { get; set; } = new();
 }
 
@@ -117,7 +119,7 @@ public static class ShareStore
             ["share_state"] = share.State,
             ["create_time"] = share.Created,
             ["receive_count"] = share.ReceiveCount,
-            ["receive_user_limit"] = "0",
+            ["receive_user_limit"] = share.ReceiveUserLimit.ToString(),
             ["auto_renewal"] = share.AutoRenewal ? 1 : 0,
             ["share_duration"] = share.Duration.ToString(),
             ["share_ex_time"] = share.ExpireTime,

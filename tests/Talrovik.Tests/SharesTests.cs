@@ -41,13 +41,14 @@ public class SharesTests
         (await user.Files.GetFileListAsync(folderId, 0, 100, "file_name", true)).Data!.Files.Select(f => f.FileName).ToArray();
 
     /// <summary>Demo shares a.txt and the folder sub (with b.txt) of a new folder through the create dialog.</summary>
-    private static async Task<CreateShareDialogViewModel> CreateShareAsync(User demo, string code = "ab12", int durationIndex = 2)
+    private static async Task<CreateShareDialogViewModel> CreateShareAsync(User demo, string code = "ab12", int durationIndex = 2, int limit = 0)
     {
         var root = NewRoot();
         var folder = await PutAsync("demo", root + "/a.txt", "hello");
         await PutAsync("demo", root + "/sub/b.txt", "world");
         var files = (await demo.Files.GetFileListAsync(folder, 0, 100, "file_name", true)).Data!.Files;
-        var dialog = new CreateShareDialogViewModel(demo.Shares, files) { ReceiveCode = code, SelectedDurationIndex = durationIndex };
+        var dialog = new CreateShareDialogViewModel(demo.Shares, files)
+            { ReceiveCode = code, SelectedDurationIndex = durationIndex, HasReceiveLimit = limit > 0, ReceiveUserLimit = limit, AutoRenewal = limit > 0 };
         await dialog.CreateCommand.ExecuteAsync(null);
         return dialog;
     }
@@ -66,9 +67,12 @@ public class SharesTests
     [Fact]
     public async Task CreateAShareWithOwnCodeAndExpiryAndCopyItsLink()
     {
-        var dialog = await CreateShareAsync(await SignInAsync("demo"), "Ab12", 3);
+        var demo = await SignInAsync("demo");
+        var dialog = await CreateShareAsync(demo, "Ab12", 3, limit: 3);
         Assert.True(dialog.IsShareCreated, dialog.ErrorMessage);
         var share = dialog.CreatedShare!;
+        var listed = await MineAsync(demo, share.ShareCode);
+        Assert.Equal((3, true), (listed.ReceiveUserLimit, listed.AutoRenewal));
         Assert.Equal("Ab12", dialog.ReceiveCode);
         Assert.InRange((share.ExpireTime - DateTime.UtcNow).TotalDays, 14.9, 15.1);
         Assert.Equal($"链接: {share.ShareUrl}\n提取码: Ab12", dialog.CopyText);
@@ -117,9 +121,10 @@ public class SharesTests
         Assert.Equal((2, Math.Min(40, list.TotalCount - 40)), (list.CurrentPage, list.Shares.Count));
 
         var share = await MineAsync(demo, code);
-        await new ShareSettingsDialogViewModel(demo.Shares, share) { ReceiveCode = "cd34", SelectedDurationIndex = 4, SkipLogin = true }.SaveCommand.ExecuteAsync(null);
+        await new ShareSettingsDialogViewModel(demo.Shares, share) { ReceiveCode = "cd34", SelectedDurationIndex = 4, SkipLogin = true, HasReceiveLimit = true, ReceiveUserLimit = 5 }
+            .SaveCommand.ExecuteAsync(null);
         share = await MineAsync(demo, code);
-        Assert.Equal(("cd34", 30, true), (share.ReceiveCode, share.ShareDuration, share.SkipLoginDown));
+        Assert.Equal(("cd34", 30, true, 5), (share.ReceiveCode, share.ShareDuration, share.SkipLoginDown, share.ReceiveUserLimit));
         Assert.InRange((share.ExpireTime - DateTime.UtcNow).TotalDays, 29.9, 30.1);
 
         // One's own link goes through the clipboard monitor, which then opens no receive dialog for it.
@@ -183,12 +188,16 @@ public class SharesTests
         Assert.Equal(new[] { ("sub", true), ("a.txt", false) }, recent.Files.Take(2).Select(f => (f.FileName, f.IsDirectory)));
     }
 
-    /// <summary>Demo's new family share of a folder holding top.txt and album/deep.txt, with friend joined by an invite.</summary>
-    private static async Task<(string ShareId, string InviteCode)> FamilyShareAsync(User demo)
+    /// <summary>Demo's new family share of a folder holding top.txt, album/deep.txt and extra more files, with friend joined by an invite.</summary>
+    private static async Task<(string ShareId, string InviteCode)> FamilyShareAsync(User demo, int extra = 0)
     {
         var root = NewRoot();
         await PutAsync("demo", root + "/top.txt");
         await PutAsync("demo", root + "/album/deep.txt");
+        for (var i = 0; i < extra; i++)
+        {
+            await PutAsync("demo", $"{root}/{i}.txt");
+        }
         var shareId = (string)(await StandInAsync($"/standin/family-share?user=demo&path={root}"))["share_id"]!;
         var code = (await demo.Family.CreateInviteLinkAsync(shareId)).Data!.InviteCode;
         Assert.True((bool)(await StandInAsync($"/standin/family-join?user=friend&code={code}"))["state"]!);
@@ -224,9 +233,22 @@ public class SharesTests
         await browser.CopyToMyFilesCommand.ExecuteAsync(null);
         Assert.Equal(new[] { "deep.txt", "keep.txt" }, await NamesAsync(friend, dialogs.Folder));
 
+        // Copying a whole share takes every page of its folder and says how it went.
+        var (bigId, _) = await FamilyShareAsync(demo, extra: 100);
+        await others.RefreshCommand.ExecuteAsync(null);
+        dialogs.Folder = await PutAsync("friend", NewRoot() + "/keep.txt");
+        await others.CopyToMyFilesCommand.ExecuteAsync(others.ShareItems.Single(s => s.ShareID == bigId));
+        Assert.Equal(103, (await friend.Files.GetFileListAsync(dialogs.Folder, 0, 200)).Data!.Files.Count);
+        Assert.Equal("复制成功", dialogs.Shown[^1].Title);
+
         await mine.CancelShareCommand.ExecuteAsync(item);
         await others.RefreshCommand.ExecuteAsync(null);
         Assert.DoesNotContain(others.ShareItems, s => s.ShareID == shareId);
+        await others.CopyToMyFilesCommand.ExecuteAsync(theirs);
+        Assert.Equal("复制失败", dialogs.Shown[^1].Title);
+        var signedOut = new FamilyShareViewModel(new FamilyShareService(new ApiService(new AppConfigService())), dialogs, friend.Files);
+        await signedOut.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal("加载失败", dialogs.Shown[^1].Title);
     }
 
     [Fact]
