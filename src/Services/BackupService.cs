@@ -1995,13 +1995,14 @@ public class BackupService : IBackupService
                 }
             }
 
-            // 创建云端备份记录
+            // 创建云端备份记录（时间戳取本地备份文件夹名中的时间，与同步时比较的形式相同）
+            var folderParts = Path.GetFileName(localBackupPath).Split('_');
             var recordContent = new
             {
                 localPath = localBackupPath,
                 backupName = backupName,
                 backupType = backupType.ToString(),
-                timestamp = DateTime.Now,
+                timestamp = folderParts.Length >= 3 ? folderParts[1] + "_" + folderParts[2] : DateTime.Now.ToString("yyyyMMdd_HHmmss"),
                 fileCount = fileCount,
                 successCount = successCount,
                 totalSize = uploadedSize,
@@ -2113,7 +2114,8 @@ public class BackupService : IBackupService
 
             // 构建本地下载子目录
             var backupName = backupContent.GetValueOrDefault("backupName", "unknown")?.ToString() ?? "unknown";
-            var timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+            // 以记录中的备份时间（yyyyMMdd_HHmmss）命名，同步时据此认出已下载的备份；旧记录的时间是别的格式，仍用当前时间
+            var timestamp = backupContent.GetValueOrDefault("timestamp")?.ToString() is { Length: 15 } recorded ? recorded : DateTime.Now.ToString("yyyyMMdd_HHmmss");
             var downloadDir = Path.Combine(targetLocalPath, backupName, $"downloaded_{timestamp}");
             Directory.CreateDirectory(downloadDir);
 
@@ -2770,18 +2772,20 @@ public class BackupService : IBackupService
                 }
                 else
                 {
+                    var runStart = DateTime.Now.ToString("yyyyMMdd_HHmmss");
                     var result = await IncrementalBackupAsync(folderPath, folderName, null, backupProgress, cancellationToken);
                     if (result.success)
                     {
-                        // 获取最新备份文件夹并上传到云端
+                        // 获取本次备份新建的文件夹并上传到云端（首次增量备份会改做完整备份，建的是 full_ 文件夹）
                         var backupDir = Directory.GetDirectories(Path.Combine(GetBackupBasePath(null), folderName))
-                            .Where(d => Path.GetFileName(d).StartsWith(config.BackupType == FileBackupType.Full ? "full_" : "inc_"))
-                            .OrderByDescending(d => d)
+                            .Where(d => Path.GetFileName(d).StartsWith("full_") || Path.GetFileName(d).StartsWith("inc_"))
+                            .Where(d => string.CompareOrdinal(Path.GetFileName(d).Substring(Path.GetFileName(d).IndexOf('_') + 1), runStart) >= 0)
                             .FirstOrDefault();
                         
                         if (backupDir != null)
                         {
-                            var uploadResult = await UploadBackupToCloudAsync(backupDir, folderName, config.BackupType, null, backupProgress, cancellationToken);
+                            var backupType = Path.GetFileName(backupDir).StartsWith("full_") ? FileBackupType.Full : config.BackupType;
+                            var uploadResult = await UploadBackupToCloudAsync(backupDir, folderName, backupType, null, backupProgress, cancellationToken);
                             if (uploadResult.success)
                             {
                                 successCount++;
@@ -2796,8 +2800,8 @@ public class BackupService : IBackupService
                         }
                         else
                         {
-                            failedCount++;
-                            errors.Add($"{folderName}: 未找到本地备份文件夹");
+                            // 没有变化的文件，本次未建文件夹，无需上传
+                            successCount++;
                         }
                     }
                     else

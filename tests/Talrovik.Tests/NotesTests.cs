@@ -258,6 +258,49 @@ public class NotesTests
     }
 
     [Fact]
+    public async Task LocalBackupsSyncToTheCloudAndBackOnlyOnce()
+    {
+        var (backup, _) = await BackupAsync();
+        var folder = NewFolder();
+        var name = Path.GetFileName(folder);
+        Assert.True((await backup.FullBackupAsync(folder, name)).success);
+        var (_, uploaded, skipped, _) = await backup.SyncLocalToCloudAsync(name);
+        Assert.Equal((1, 0), (uploaded, skipped));
+        (_, uploaded, skipped, _) = await backup.SyncLocalToCloudAsync(name);
+        Assert.Equal((0, 1), (uploaded, skipped));
+        Assert.Equal(0, (await backup.SyncCloudToLocalAsync(name)).downloadedCount);
+
+        // Another machine, without the local folder, fetches the backup once.
+        var local = Directory.GetParent(Directory.GetDirectories(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "lanmeTro", "backups", name)).Single())!;
+        local.Delete(true);
+        Assert.Equal(1, (await backup.SyncCloudToLocalAsync(name)).downloadedCount);
+        Assert.Equal(0, (await backup.SyncCloudToLocalAsync(name)).downloadedCount);
+        AssertSameFiles(folder, Assert.Single(local.GetDirectories("downloaded_*")).FullName);
+    }
+
+    [Fact]
+    public async Task AnIncrementalAutomaticBackupUploadsTheFirstFullRunThenOnlyChanges()
+    {
+        var (backup, _) = await BackupAsync();
+        var folder = NewFolder();
+        var config = new AutoBackupConfig { FolderPaths = { folder }, BackupType = FileBackupType.Incremental };
+        async Task<int> RecordsAsync() => (await backup.GetBackupRecordListAsync(BackupType.Folder, 0, 100)).Data!
+            .Count(r => r.RecordContent!.Contains(Path.GetFileName(folder)));
+        async Task RunAsync(int records)
+        {
+            var (success, done, failed, error) = await backup.ExecuteAutoBackupAsync(config);
+            Assert.Equal((true, 1, 0, ""), (success, done, failed, error));
+            Assert.Equal(records, await RecordsAsync());
+            await Task.Delay(1100);
+        }
+        await RunAsync(1);
+        await RunAsync(1);
+        File.WriteAllText(Path.Combine(folder, "new.txt"), "new");
+        await RunAsync(2);
+        await backup.SaveAutoBackupConfigAsync(new AutoBackupConfig());
+    }
+
+    [Fact]
     public async Task TheSchedulerRunsTheAutomaticBackupWhenItIsDue()
     {
         var (backup, files) = await BackupAsync();
