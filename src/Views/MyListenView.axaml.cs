@@ -121,6 +121,8 @@ public partial class MyListenView : UserControl
         cardHoverStyle.Add(new Setter(Visual.RenderTransformProperty, new ScaleTransform(1.05, 1.05)));
         button.Styles.Add(cardHoverStyle);
 
+        // The overlay rests at 0 through a style, not a local value, which would outrank the hover style.
+        button.Styles.Add(new Style(x => x.OfType<Border>().Name("PlayOverlay")) { Setters = { new Setter(Visual.OpacityProperty, 0d) } });
         var overlayHoverStyle = new Style(x => x.OfType<Button>().Class(":pointerover").Descendant().OfType<Border>().Name("PlayOverlay"));
         overlayHoverStyle.Add(new Setter(Visual.OpacityProperty, 1d));
         button.Styles.Add(overlayHoverStyle);
@@ -183,7 +185,6 @@ public partial class MyListenView : UserControl
         {
             Name = "PlayOverlay",
             Background = new SolidColorBrush(Color.Parse("#CC000000")),
-            Opacity = 0,
             Transitions = new Transitions
             {
                 new DoubleTransition { Property = Visual.OpacityProperty, Duration = TimeSpan.FromMilliseconds(300) }
@@ -303,9 +304,10 @@ public partial class MyListenView : UserControl
                     new Setter(Visual.RenderTransformProperty, new ScaleTransform(1.05, 1.05))
                 }
             });
-            // The overlay starts at Opacity 0. This style raises it to 1, and the overlay's
-            // DoubleTransition turns the change into a 300 ms fade. This also depends on the name
-            // "PlayOverlay".
+            // The overlay rests at Opacity 0 through the first style (a local value would outrank
+            // the hover style). The second raises it to 1, and the overlay's DoubleTransition turns
+            // the change into a 300 ms fade. Both depend on the name "PlayOverlay".
+            button.Styles.Add(new Style(x => x.OfType<Border>().Name("PlayOverlay")) { Setters = { new Setter(Visual.OpacityProperty, 0d) } });
             button.Styles.Add(new Style(x => x.OfType<Button>().Class(":pointerover").Descendant().OfType<Border>().Name("PlayOverlay"))
             {
                 Setters =
@@ -376,9 +378,9 @@ public partial class MyListenView : UserControl
                 Stretch = Stretch.UniformToFill,
                 Opacity = 0.5
             };
-            placeholderImage.Bind(Visual.IsVisibleProperty, new Binding("!CoverUrl")
+            placeholderImage.Bind(Visual.IsVisibleProperty, new Binding("CoverUrl")
             {
-                Converter = StringConverters.IsNotNullOrEmpty
+                Converter = StringConverters.IsNullOrEmpty
             });
             coverPanel.Children.Add(placeholderImage);
 
@@ -388,7 +390,6 @@ public partial class MyListenView : UserControl
             {
                 Name = "PlayOverlay",
                 Background = new ImmutableSolidColorBrush(0xCC000000u),
-                Opacity = 0,
                 Transitions = new Transitions
                 {
                     new DoubleTransition

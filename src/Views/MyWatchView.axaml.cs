@@ -116,6 +116,8 @@ public partial class MyWatchView : UserControl
                             })
                         }
                     },
+                    // The overlay rests at 0 through a style, not a local value, which would outrank the hover style.
+                    new Style(x => x.OfType<Border>().Name("PlayOverlay")) { Setters = { new Setter(Visual.OpacityProperty, 0d) } },
                     new Style(x => x.OfType<Button>().Class(":pointerover").Descendant().OfType<Border>().Name("PlayOverlay"))
                     {
                         Setters =
@@ -171,13 +173,12 @@ public partial class MyWatchView : UserControl
                                             Source = new Bitmap(AssetLoader.Open(new Uri("avares://Talrovik/Assets/Images/videoshelf_default_thumbnail_vertical.png"))),
                                             Stretch = Stretch.UniformToFill,
                                             Opacity = 0.5,
-                                            [!Visual.IsVisibleProperty] = new Binding("!CoverUrl") { Converter = StringConverters.IsNotNullOrEmpty }
+                                            [!Visual.IsVisibleProperty] = new Binding("CoverUrl") { Converter = StringConverters.IsNullOrEmpty }
                                         },
                                         new Border
                                         {
                                             Name = "PlayOverlay",
                                             Background = new ImmutableSolidColorBrush(Color.Parse("#CC000000")),
-                                            Opacity = 0,
                                             Transitions = new Transitions
                                             {
                                                 new DoubleTransition { Property = Visual.OpacityProperty, Duration = TimeSpan.FromMilliseconds(300) }
@@ -321,6 +322,8 @@ public partial class MyWatchView : UserControl
         button.Styles.Add(cardHoverStyle);
 
         // The selector matches by name, so it must stay equal to the overlay's Name "PlayOverlay".
+        // The overlay rests at 0 through a style, not a local value, which would outrank the hover style.
+        button.Styles.Add(new Style(x => x.OfType<Border>().Name("PlayOverlay")) { Setters = { new Setter(Visual.OpacityProperty, 0d) } });
         var overlayHoverStyle = new Style(x => x.OfType<Button>().Class(":pointerover").Descendant().OfType<Border>().Name("PlayOverlay"));
         overlayHoverStyle.Setters.Add(new Setter(Visual.OpacityProperty, 1d));
         button.Styles.Add(overlayHoverStyle);
@@ -372,7 +375,7 @@ public partial class MyWatchView : UserControl
             Stretch = Stretch.UniformToFill,
             Opacity = 0.5
         };
-        defaultImage.Bind(Visual.IsVisibleProperty, new Binding("!CoverUrl") { Converter = StringConverters.IsNotNullOrEmpty });
+        defaultImage.Bind(Visual.IsVisibleProperty, new Binding("CoverUrl") { Converter = StringConverters.IsNullOrEmpty });
         coverPanel.Children.Add(defaultImage);
 
         // The overlay keeps its layout slot at Opacity 0. The hover style raises it to 1, with a
@@ -381,7 +384,6 @@ public partial class MyWatchView : UserControl
         {
             Name = "PlayOverlay",
             Background = new SolidColorBrush(0xCC000000),
-            Opacity = 0,
             Transitions = new Transitions
             {
                 new DoubleTransition { Property = Visual.OpacityProperty, Duration = TimeSpan.FromMilliseconds(300) }

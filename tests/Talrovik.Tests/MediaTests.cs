@@ -3,6 +3,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Talrovik.Core.Media.Video;
@@ -168,6 +169,22 @@ public class MediaTests
         Assert.Equal((51, false, "00:51"), (detail.AudioFiles.Count, detail.HasMoreAudioFiles, detail.FormattedTotalDuration));
         Assert.Equal("50.wav", detail.AudioFiles[^1].FileName);
         Assert.Equal("Disc 2", Assert.Single(detail.ChildCollections).Title);
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void HoveringAShelfCardShowsItsPlayButton()
+    {
+        foreach (var (view, key) in new (UserControl, string)[] { (new Talrovik.Views.MyListenView(), "ListCollectionCardTemplate"), (new Talrovik.Views.MyWatchView(), "HistoryVideoTemplate") })
+        {
+            var card = (Button)((Avalonia.Controls.Templates.IDataTemplate)view.Resources[key]!).Build(null)!;
+            var window = new Window { Content = card };
+            window.Show();
+            var overlay = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(card).OfType<Border>().Single(b => b.Name == "PlayOverlay");
+            Assert.Equal(0d, overlay.GetBaseValue(Visual.OpacityProperty).Value);
+            ((IPseudoClasses)card.Classes).Set(":pointerover", true);
+            Assert.Equal(1d, overlay.GetBaseValue(Visual.OpacityProperty).Value);
+            window.Close();
+        }
     }
 
     [Fact]
