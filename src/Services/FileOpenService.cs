@@ -241,6 +241,11 @@ namespace Talrovik.Services
             }
             catch (Exception ex)
             {
+                // A window whose first load failed was never shown; dropping it lets the next open create one.
+                if (_currentAudioPlayerWindow is { IsVisible: false })
+                {
+                    _currentAudioPlayerWindow = null;
+                }
                 await ShowMessageBoxAsync("错误", "打开音频播放器失败: " + ex.Message);
             }
         }

@@ -133,10 +133,7 @@ public partial class ImageViewerViewModel : ObservableObject, IDisposable
 
         try
         {
-            await Task.Run(() =>
-            {
-                CurrentImage = new Bitmap(path);
-            });
+            CurrentImage = await Task.Run(() => new Bitmap(path));
             UpdateWindowTitle();
         }
         catch (Exception ex)
