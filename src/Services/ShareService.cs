@@ -228,8 +228,8 @@ public class ShareService : IShareService
         var owner = _authService.GetCurrentUser()?.UserId ?? string.Empty;
         
         // ignore_warn=1 makes this single /share/send call create the share even when files carry
-        // warnings. Unlike PreCheckShareAsync, it omits is_asc and order. autoRenewal and
-        // accessUserIds are sent the way UpdateShareAsync sends them.
+        // warnings. Unlike PreCheckShareAsync, it omits is_asc and order. autoRenewal is sent the
+        // way UpdateShareAsync sends it; accessUserIds is not sent, since user_id here is the owner.
         var precheckParams = new Dictionary<string, string>
         {
             { "user_id", owner },
@@ -241,8 +241,6 @@ public class ShareService : IShareService
         };
         if (autoRenewal)
             precheckParams.Add("auto_fill_recvcode", "1");
-        if (accessUserIds != null && accessUserIds.Count > 0)
-            precheckParams.Add("user_id", string.Join(",", accessUserIds));
 
         var precheckResponse = await _apiService.PostFormAsync<JObject>("/share/send", precheckParams);
 

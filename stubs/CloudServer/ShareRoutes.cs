@@ -116,7 +116,6 @@ public static class ShareRoutes
                 Duration = duration,
                 ReceiveUserLimit = call.IntArg("receive_user_limit", 0),
                 AutoRenewal = call.Arg("auto_fill_recvcode") == "1",
-                AccessUserIds = call.ListArg("user_id"),
                 Created = Routes.Now(),
                 ExpireTime = ShareStore.ExpiryFrom(Routes.Now(), duration)
             };
