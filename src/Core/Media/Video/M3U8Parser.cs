@@ -97,6 +97,7 @@ public class M3U8Parser
     private static void ParseMediaPlaylist(string[] lines, M3U8Playlist playlist)
     {
         double currentDuration = 0;
+        var currentTags = new List<string>();
 
         foreach (var line in lines)
         {
@@ -122,6 +123,11 @@ public class M3U8Parser
                 var durationStr = trimmed.Substring("#EXTINF:".Length).Split(',')[0];
                 currentDuration = double.Parse(durationStr, System.Globalization.CultureInfo.InvariantCulture);
             }
+            // 密钥和初始化分段标签随其后的分段保留
+            else if (trimmed.StartsWith("#EXT-X-KEY:") || trimmed.StartsWith("#EXT-X-MAP:"))
+            {
+                currentTags.Add(trimmed);
+            }
             // 解析分段URL（非注释行且不为空）
             else if (!trimmed.StartsWith("#") && !string.IsNullOrWhiteSpace(trimmed))
             {
@@ -129,8 +135,10 @@ public class M3U8Parser
                 {
                     Url = trimmed,
                     Duration = currentDuration,
-                    Sequence = playlist.MediaSequence + playlist.Segments.Count
+                    Sequence = playlist.MediaSequence + playlist.Segments.Count,
+                    Tags = currentTags
                 });
+                currentTags = new List<string>();
                 // Reset so a segment without its own EXTINF gets duration 0 rather than the
                 // previous value.
                 currentDuration = 0;
@@ -185,7 +193,11 @@ public class M3U8Parser
 
             foreach (var segment in playlist.Segments)
             {
-                sb.AppendLine($"#EXTINF:{segment.Duration:F3},");
+                foreach (var tag in segment.Tags)
+                {
+                    sb.AppendLine(Regex.Replace(tag, "URI=\"([^\"]*)\"", m => $"URI=\"{ConvertToProxyUrl(m.Groups[1].Value, playlist.BaseUrl, proxyBaseUrl)}\""));
+                }
+                sb.AppendLine(FormattableString.Invariant($"#EXTINF:{segment.Duration:F3},"));
                 var proxyUrl = ConvertToProxyUrl(segment.Url, playlist.BaseUrl, proxyBaseUrl);
                 sb.AppendLine(proxyUrl);
             }
@@ -353,4 +365,9 @@ public class SegmentInfo
     /// 序列号
     /// </summary>
     public int Sequence { get; set; }
+
+    /// <summary>
+    /// 分段前的密钥（EXT-X-KEY）和初始化分段（EXT-X-MAP）标签
+    /// </summary>
+    public List<string> Tags { get; set; } = new();
 }
