@@ -1737,6 +1737,8 @@ public class BackupService : IBackupService
 
         foreach (var file in filesToUpload)
         {
+            // 取消后不再上传其余文件，由调用方报告失败
+            cancellationToken.ThrowIfCancellationRequested();
             currentIndex++;
             try
             {
@@ -1760,7 +1762,7 @@ public class BackupService : IBackupService
 
                 // 上传文件
                 var targetCid2 = folderMapping.TryGetValue(relativeDir, out var cid) ? cid : cloudFolderCid;
-                var uploadResult = await _uploadService.UploadFileAsync(file, targetCid2);
+                var uploadResult = await _uploadService.UploadFileAsync(file, targetCid2, null, cancellationToken);
                 
                 if (uploadResult.Success)
                 {
@@ -1795,7 +1797,15 @@ public class BackupService : IBackupService
                 var createResult = await _fileService.CreateFolderAsync(currentCid, part);
                 if (!createResult.Success)
                 {
-                    return null;
+                    // 增量备份上传到已有的完整备份文件夹时，子文件夹已存在，取用已有的同名文件夹
+                    var existing = createResult.ErrorMessage?.Contains("已存在") == true
+                        ? (await _fileService.GetFileListAsync(currentCid, 0, 1150, "user_utime", false)).Data?.Files.FirstOrDefault(f => f.IsDirectory && f.FileName == part)
+                        : null;
+                    if (existing == null)
+                    {
+                        return null;
+                    }
+                    createResult.Data = existing.FileId;
                 }
                 currentCid = createResult.Data ?? currentCid;
                 folderMapping[currentPath] = currentCid;

@@ -264,6 +264,10 @@ public class NotesTests
         var folder = NewFolder();
         var name = Path.GetFileName(folder);
         Assert.True((await backup.FullBackupAsync(folder, name)).success);
+        var backups = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "lanmeTro", "backups", name);
+        // An upload cancelled before its files go up uploads none of them and records nothing.
+        Assert.False((await backup.UploadBackupToCloudAsync(Directory.GetDirectories(backups).Single(), name, FileBackupType.Full, null, null, new CancellationToken(true))).success);
+        await Task.Delay(1100);
         var (_, uploaded, skipped, _) = await backup.SyncLocalToCloudAsync(name);
         Assert.Equal((1, 0), (uploaded, skipped));
         (_, uploaded, skipped, _) = await backup.SyncLocalToCloudAsync(name);
@@ -271,7 +275,7 @@ public class NotesTests
         Assert.Equal(0, (await backup.SyncCloudToLocalAsync(name)).downloadedCount);
 
         // Another machine, without the local folder, fetches the backup once.
-        var local = Directory.GetParent(Directory.GetDirectories(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "lanmeTro", "backups", name)).Single())!;
+        var local = Directory.GetParent(Directory.GetDirectories(backups).Single())!;
         local.Delete(true);
         Assert.Equal(1, (await backup.SyncCloudToLocalAsync(name)).downloadedCount);
         Assert.Equal(0, (await backup.SyncCloudToLocalAsync(name)).downloadedCount);
@@ -283,6 +287,7 @@ public class NotesTests
     {
         var (backup, _) = await BackupAsync();
         var folder = NewFolder();
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "子目录")).FullName, "inner.txt"), "inner");
         var config = new AutoBackupConfig { FolderPaths = { folder }, BackupType = FileBackupType.Incremental };
         async Task<int> RecordsAsync() => (await backup.GetBackupRecordListAsync(BackupType.Folder, 0, 100)).Data!
             .Count(r => r.RecordContent!.Contains(Path.GetFileName(folder)));
@@ -295,8 +300,11 @@ public class NotesTests
         }
         await RunAsync(1);
         await RunAsync(1);
-        File.WriteAllText(Path.Combine(folder, "new.txt"), "new");
+        // The change lies in a subfolder that the full backup's cloud folder already holds.
+        File.WriteAllText(Path.Combine(folder, "子目录", "inner.txt"), "changed");
         await RunAsync(2);
+        Assert.Contains((await backup.GetBackupRecordListAsync(BackupType.Folder, 0, 100)).Data!,
+            r => r.RecordContent!.Contains(Path.GetFileName(folder)) && r.RecordContent.Contains("\"successCount\":1"));
         await backup.SaveAutoBackupConfigAsync(new AutoBackupConfig());
     }
 
