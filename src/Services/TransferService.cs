@@ -295,7 +295,11 @@ namespace Talrovik.Services
                     // 计算总大小（只统计文件，不包括目录）
                     folderTask.TotalSize = allFiles.Sum(f => f.FileSize);
                     folderTask.Status = TransferStatus.Running; // 标记为运行中
+                    // 父任务的令牌供暂停使用（暂停时一并暂停子任务）
+                    var folderCts = new CancellationTokenSource();
+                    _taskCancellationTokens[folderTask.TaskId] = folderCts;
                     NotifyTaskUpdated(folderTask);
+                    var subTaskRuns = new List<Task>();
 
                     // 3. 为每个文件创建子任务（使用父任务ID关联）
                     foreach (var subFile in allFiles)
@@ -345,10 +349,33 @@ namespace Talrovik.Services
                         NotifyTaskAdded(subTask);
 
                         // 启动子任务下载
-                        _ = StartTaskAsync(subTask.TaskId);
+                        subTaskRuns.Add(StartTaskAsync(subTask.TaskId));
                     }
 
-                    // 父任务保持运行状态，子任务完成后会自动更新父任务
+                    // 子任务全部结束后更新父任务；已暂停或取消的父任务保持其状态
+                    await Task.WhenAll(subTaskRuns);
+                    if (_taskCancellationTokens.TryRemove(new KeyValuePair<string, CancellationTokenSource>(folderTask.TaskId, folderCts)))
+                    {
+                        folderCts.Dispose();
+                    }
+                    if (folderTask.Status == TransferStatus.Running)
+                    {
+                        var subTasks = _tasks.Where(t => t.ParentTaskId == folderTask.TaskId).ToList();
+                        folderTask.TransferredSize = subTasks.Sum(t => t.TransferredSize);
+                        if (subTasks.All(t => t.Status == TransferStatus.Completed))
+                        {
+                            folderTask.Status = TransferStatus.Completed;
+                            folderTask.CompleteTime = DateTime.Now;
+                            NotifyTaskCompleted(folderTask);
+                            AddToHistory(folderTask);
+                        }
+                        else
+                        {
+                            folderTask.Status = TransferStatus.Failed;
+                            folderTask.ErrorMessage = $"{subTasks.Count(t => t.Status != TransferStatus.Completed)} 个文件未完成下载";
+                            NotifyTaskUpdated(folderTask);
+                        }
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -1063,20 +1090,25 @@ namespace Talrovik.Services
                     }
                     else if (task.Type == TransferType.FolderDownload)
                     {
-                        // ✅ 文件夹下载：先启动所有已暂停的子任务
-                        foreach (var subTask in _tasks.Where(t => t.ParentTaskId == task.TaskId && t.Status == TransferStatus.Paused).ToList())
+                        // ✅ 文件夹下载：有已暂停的子任务时继续这些子任务并等它们结束，
+                        // 否则下载整个文件夹（两者同时进行会重复写入同一文件）
+                        var pausedSubTasks = _tasks.Where(t => t.ParentTaskId == task.TaskId && t.Status == TransferStatus.Paused).ToList();
+                        await Task.WhenAll(pausedSubTasks.Select(subTask => StartTaskAsync(subTask.TaskId)));
+                        if (pausedSubTasks.Any(t => t.Status != TransferStatus.Completed))
                         {
-                            _ = StartTaskAsync(subTask.TaskId); // 异步启动，不等待
+                            throw new Exception($"{pausedSubTasks.Count(t => t.Status != TransferStatus.Completed)} 个文件未完成下载");
                         }
-
-                        // 然后开始下载文件夹（遍历文件夹内容并下载所有文件）
-                        var folderResponse = await _fileService.GetFileListAsync(task.RemotePath, 0, int.MaxValue);
-                        if (!folderResponse.Success || folderResponse.Data == null)
+                        else if (pausedSubTasks.Count == 0)
                         {
-                            throw new Exception($"无法获取文件夹内容: {folderResponse.ErrorMessage}");
+                            // 遍历文件夹内容并下载所有文件
+                            var folderResponse = await _fileService.GetFileListAsync(task.RemotePath, 0, int.MaxValue);
+                            if (!folderResponse.Success || folderResponse.Data == null)
+                            {
+                                throw new Exception($"无法获取文件夹内容: {folderResponse.ErrorMessage}");
+                            }
+                            var folderContent = folderResponse.Data.Files;
+                            await StartFolderDownloadAsync(task, folderContent, task.LocalPath);
                         }
-                        var folderContent = folderResponse.Data.Files;
-                        await StartFolderDownloadAsync(task, folderContent, task.LocalPath);
                     }
                     else if (task.Type == TransferType.FolderUpload)
                     {

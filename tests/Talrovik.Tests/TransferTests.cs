@@ -177,6 +177,24 @@ public class TransferTests
         Assert.Equal(File.ReadAllBytes(small), File.ReadAllBytes(Path.Combine(_dir, "down", "pack", "small.txt")));
         Assert.Equal(File.ReadAllBytes(big), File.ReadAllBytes(Path.Combine(_dir, "down", "pack", "big.bin")));
 
+        // A folder handed to the list's download gets a task per file and finishes with them; it
+        // pauses with them too, and once resumed it finishes.
+        var whole = Path.Combine(_dir, "whole");
+        _transfer.AddDownloadTask(pack, whole);
+        await Until(() => _transfer.GetAllTasks().Any(t => t.LocalPath == whole && Finished(t)), 30);
+        Assert.Equal(TransferStatus.Completed, _transfer.GetAllTasks().Single(t => t.LocalPath == whole).Status);
+        var fast = Path.Combine(_dir, "fast");
+        _transfer.SetDownloadSpeedLimit(2 * MB);
+        _transfer.AddDownloadTask(pack, fast);
+        await Until(() => _transfer.GetAllTasks().Any(t => t.LocalPath == Path.Combine(fast, "big.bin") && t.TransferredSize > 0));
+        var parent = _transfer.GetAllTasks().Single(t => t.LocalPath == fast);
+        await _transfer.PauseTaskAsync(parent.TaskId);
+        Assert.Equal((TransferStatus.Paused, TransferStatus.Paused), (parent.Status, _transfer.GetAllTasks().Single(t => t.LocalPath == Path.Combine(fast, "big.bin")).Status));
+        _transfer.SetDownloadSpeedLimit(0);
+        await _transfer.StartTaskAsync(parent.TaskId);
+        Assert.Equal(TransferStatus.Completed, parent.Status);
+        Assert.Equal(File.ReadAllBytes(big), File.ReadAllBytes(Path.Combine(fast, "big.bin")));
+
         // The settings pass the limit to the transfer service; past the bucket's two seconds of burst
         // the bytes come no faster than the limit.
         _transfer.SetDownloadSpeedLimit(100 * 1024);
