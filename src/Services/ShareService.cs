@@ -240,7 +240,7 @@ public class ShareService : IShareService
             { "receive_user_limit", receiveUserLimit.ToString() }
         };
         if (autoRenewal)
-            precheckParams.Add("auto_fill_recvcode", "1");
+            precheckParams.Add("auto_renewal", "1");
 
         var precheckResponse = await _apiService.PostFormAsync<JObject>("/share/send", precheckParams);
 
@@ -483,7 +483,7 @@ public class ShareService : IShareService
             parameters.Add("share_duration", shareDuration.Value.ToString());
 
         if (autoRenewal.HasValue)
-            parameters.Add("auto_fill_recvcode", autoRenewal.Value ? "1" : "0");
+            parameters.Add("auto_renewal", autoRenewal.Value ? "1" : "0");
 
         if (receiveUserLimit.HasValue)
             parameters.Add("receive_user_limit", receiveUserLimit.Value.ToString());

@@ -455,6 +455,8 @@ public partial class FamilyShareViewModel : ObservableObject
         try
         {
             var result = await _familyShareService.GetShareInfoAsync(shareId);
+            // 选中项已变时丢弃这次的结果，以免较早的请求后返回而覆盖当前共享的详情
+            if (SelectedShareItem?.ShareID != shareId) return;
             if (result.Success && result.Data != null)
             {
                 // Details are cleared on failure or exception, so the panel never keeps showing
@@ -467,10 +469,12 @@ public partial class FamilyShareViewModel : ObservableObject
             }
             // The statistics bar follows the selected share the same way.
             var statistics = await _familyShareService.GetStatisticsAsync(shareId);
+            if (SelectedShareItem?.ShareID != shareId) return;
             Statistics = statistics.Success ? statistics.Data : null;
         }
         catch (Exception)
         {
+            if (SelectedShareItem?.ShareID != shareId) return;
             ShareInfoDetail = null;
             Statistics = null;
         }
@@ -498,9 +502,8 @@ public partial class FamilyShareViewModel : ObservableObject
     {
         if (value != null)
         {
-            // Fire-and-forget: the property setter cannot await. When selection changes quickly,
-            // an earlier request may finish last and overwrite ShareInfoDetail with details of a
-            // share that is no longer selected.
+            // Fire-and-forget: the property setter cannot await. A load whose share is no longer
+            // selected when it returns drops its result.
             _ = LoadShareInfoDetailAsync(value.ShareID);
         }
         else

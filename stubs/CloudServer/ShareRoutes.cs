@@ -115,7 +115,7 @@ public static class ShareRoutes
                 ReceiveCode = code.Length > 0 ? code : ShareStore.NewCode("", 4),
                 Duration = duration,
                 ReceiveUserLimit = call.IntArg("receive_user_limit", 0),
-                AutoRenewal = call.Arg("auto_fill_recvcode") == "1",
+                AutoRenewal = call.Arg("auto_renewal") == "1",
                 Created = Routes.Now(),
                 ExpireTime = ShareStore.ExpiryFrom(Routes.Now(), duration)
             };
@@ -145,8 +145,8 @@ public static class ShareRoutes
     }
 
     /// <summary>
-    /// receive_code empty keeps it; share_duration restarts the expiry from now; auto_fill_recvcode
-    /// is the auto renewal; user_id the comma-separated users who alone may open the share.
+    /// receive_code empty keeps it; share_duration restarts the expiry from now; auto_renewal
+    /// turns the auto renewal on or off; user_id the comma-separated users who alone may open the share.
     /// </summary>
     private static object Update(Call call) => Own(call, share =>
     {
@@ -169,9 +169,9 @@ public static class ShareRoutes
             share.Duration = duration;
             share.ExpireTime = ShareStore.ExpiryFrom(Routes.Now(), duration);
         }
-        if (call.Arg("auto_fill_recvcode").Length > 0)
+        if (call.Arg("auto_renewal").Length > 0)
         {
-            share.AutoRenewal = call.Arg("auto_fill_recvcode") == "1";
+            share.AutoRenewal = call.Arg("auto_renewal") == "1";
         }
         if (call.Arg("user_id").Length > 0)
         {

@@ -121,10 +121,10 @@ public class SharesTests
         Assert.Equal((2, Math.Min(40, list.TotalCount - 40)), (list.CurrentPage, list.Shares.Count));
 
         var share = await MineAsync(demo, code);
-        await new ShareSettingsDialogViewModel(demo.Shares, share) { ReceiveCode = "cd34", SelectedDurationIndex = 4, SkipLogin = true, HasReceiveLimit = true, ReceiveUserLimit = 5 }
+        await new ShareSettingsDialogViewModel(demo.Shares, share) { ReceiveCode = "cd34", SelectedDurationIndex = 4, SkipLogin = true, HasReceiveLimit = true, ReceiveUserLimit = 5, AutoRenewal = true }
             .SaveCommand.ExecuteAsync(null);
         share = await MineAsync(demo, code);
-        Assert.Equal(("cd34", 30, true, 5), (share.ReceiveCode, share.ShareDuration, share.SkipLoginDown, share.ReceiveUserLimit));
+        Assert.Equal(("cd34", 30, true, 5, true), (share.ReceiveCode, share.ShareDuration, share.SkipLoginDown, share.ReceiveUserLimit, share.AutoRenewal));
         Assert.InRange((share.ExpireTime - DateTime.UtcNow).TotalDays, 29.9, 30.1);
 
         // One's own link goes through the clipboard monitor, which then opens no receive dialog for it.
@@ -216,6 +216,11 @@ public class SharesTests
         await others.ShowOthersShareCommand.ExecuteAsync(null);
         var theirs = others.ShareItems.Single(s => s.ShareID == shareId);
         Assert.Equal((FamilyShareType.Mine, FamilyShareType.Others, "demo", 2), (item.ShareType, theirs.ShareType, theirs.ShareUserName, theirs.FileCount));
+        // A share left before its details arrive gets none of them shown.
+        mine.SelectedShareItem = item;
+        mine.SelectedShareItem = null;
+        await Task.Delay(1000);
+        Assert.Equal((null, null), (mine.ShareInfoDetail, mine.Statistics));
 
         (string Id, string Name, string Folder, FamilyShareType Type) open = default;
         others.SharedFolderBrowserRequested += (_, e) => open = e;
