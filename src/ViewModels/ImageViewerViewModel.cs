@@ -186,8 +186,8 @@ public partial class ImageViewerViewModel : ObservableObject, IDisposable
                 // through ShowError, so a failed preview clears CurrentImage and leaves the fit
                 // calculation below falling back to zoom 1.0.
                 await LoadImageFromUrlAsync(thumbnailUrl);
-                // Fit is computed from the preview's pixel size; when the larger full-size bitmap
-                // replaces it later, the zoom is not recalculated.
+                // Fit is computed from the preview's pixel size; it is computed again when the
+                // larger full-size bitmap replaces the preview.
                 CalculateAndApplyFitZoom();
             }
 
@@ -221,6 +221,7 @@ public partial class ImageViewerViewModel : ObservableObject, IDisposable
                             if (CurrentFileNode == fileNode)
                             {
                                 CurrentImage = fullImage;
+                                CalculateAndApplyFitZoom();
                             }
                         });
                     }
