@@ -164,7 +164,7 @@ public partial class MyListenView : UserControl
         coverBorder.Child = coverPanel;
 
         var coverImage = new Image { Stretch = Stretch.UniformToFill };
-        coverImage.Bind(Image.SourceProperty, new Binding("CoverUrl"));
+        coverImage.Bind(Talrovik.Converters.AsyncImageLoader.SourceProperty, new Binding("CoverUrl"));
         // The cover image and the default picture use opposite tests on CoverUrl, so exactly one
         // shows; a null or empty URL counts as having no cover.
         coverImage.Bind(Visual.IsVisibleProperty, new Binding("CoverUrl") { Converter = StringConverters.IsNotNullOrEmpty });
@@ -363,7 +363,7 @@ public partial class MyListenView : UserControl
             {
                 Stretch = Stretch.UniformToFill
             };
-            coverImage.Bind(Image.SourceProperty, new Binding("CoverUrl"));
+            coverImage.Bind(Talrovik.Converters.AsyncImageLoader.SourceProperty, new Binding("CoverUrl"));
             // This hides the cover image when CoverUrl is null or empty, so the placeholder
             // underneath is not overdrawn by an empty image.
             coverImage.Bind(Visual.IsVisibleProperty, new Binding("CoverUrl")

@@ -164,7 +164,7 @@ public partial class MyWatchView : UserControl
                                             // This image shows only when CoverUrl is non-null
                                             // and non-empty. UniformToFill crops the cover to
                                             // the 260x300 slot rather than letterboxing it.
-                                            [!Image.SourceProperty] = new Binding("CoverUrl"),
+                                            [!Talrovik.Converters.AsyncImageLoader.SourceProperty] = new Binding("CoverUrl"),
                                             Stretch = Stretch.UniformToFill,
                                             [!Visual.IsVisibleProperty] = new Binding("CoverUrl") { Converter = StringConverters.IsNotNullOrEmpty }
                                         },
@@ -365,7 +365,7 @@ public partial class MyWatchView : UserControl
 
         // The cover stays hidden while CoverUrl is null or empty.
         var coverImage = new Image { Stretch = Stretch.UniformToFill };
-        coverImage.Bind(Image.SourceProperty, new Binding("CoverUrl"));
+        coverImage.Bind(Talrovik.Converters.AsyncImageLoader.SourceProperty, new Binding("CoverUrl"));
         coverImage.Bind(Visual.IsVisibleProperty, new Binding("CoverUrl") { Converter = StringConverters.IsNotNullOrEmpty });
         coverPanel.Children.Add(coverImage);
 

@@ -172,13 +172,27 @@ public class MediaTests
     }
 
     [Avalonia.Headless.XUnit.AvaloniaFact]
-    public void HoveringAShelfCardShowsItsPlayButton()
+    public async Task AShelfCardShowsItsCoverAndOnHoverItsPlayButton()
     {
-        foreach (var (view, key) in new (UserControl, string)[] { (new Talrovik.Views.MyListenView(), "ListCollectionCardTemplate"), (new Talrovik.Views.MyWatchView(), "HistoryVideoTemplate") })
+        var png = new MemoryStream();
+        AssetLoader.Open(new Uri("avares://Talrovik/Assets/Images/videoshelf_default_thumbnail_vertical.png")).CopyTo(png);
+        var cover = $"{Standin}/media/file/{(await PutAsync("cover.png", png.ToArray())).PickCode}.png";
+        foreach (var (view, key, item) in new (UserControl, string, object)[]
         {
-            var card = (Button)((Avalonia.Controls.Templates.IDataTemplate)view.Resources[key]!).Build(null)!;
+            (new Talrovik.Views.MyListenView(), "ListCollectionCardTemplate", new MyListenCollection { CoverUrlRaw = cover }),
+            (new Talrovik.Views.MyWatchView(), "HistoryVideoTemplate", new VideoShelfItem { CoverUrlRaw = cover })
+        })
+        {
+            var card = (Button)((Avalonia.Controls.Templates.IDataTemplate)view.Resources[key]!).Build(item)!;
+            card.DataContext = item;
             var window = new Window { Content = card };
             window.Show();
+            var image = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(card).OfType<Image>().First();
+            for (var wait = 0; wait < 100 && image.Source == null; wait++)
+            {
+                await Task.Delay(50);
+            }
+            Assert.True(image.IsVisible && image.Source != null);
             var overlay = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(card).OfType<Border>().Single(b => b.Name == "PlayOverlay");
             Assert.Equal(0d, overlay.GetBaseValue(Visual.OpacityProperty).Value);
             ((IPseudoClasses)card.Classes).Set(":pointerover", true);
