@@ -661,11 +661,11 @@ namespace Talrovik.Services
 
                 // contacts 格式: JSON 对象 {好友ID: [0,0]}
                 var contactsJson = "{\"" + friendId + "\":[0,0]}";
-                // The offset argument is not sent, so every call asks for the same window of
-                // history. The limit is passed through unchecked.
+                // The offset pages back through the history. The limit is passed through unchecked.
                 var queryParams = new Dictionary<string, string>
                 {
                     { "contacts", contactsJson },
+                    { "offset", offset.ToString() },
                     { "limit", limit.ToString() },
                     { "order", "0" },
                     { "include", "1" }
