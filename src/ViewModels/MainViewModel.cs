@@ -880,8 +880,14 @@ public partial class MainViewModel : ObservableObject
     private async Task LoadFilesAsync()
     {
         // IsLoading is reset in finally, so a failed request still hides the loading state. On
-        // failure the previous list is kept.
+        // failure the list is emptied, since it may be another folder's, and the error shown.
         IsLoading = true;
+        void LoadFailed(string? error)
+        {
+            Files.Clear();
+            ApplyFilterAndSort();
+            _notificationService.ShowError($"加载文件列表失败：{error ?? "未知错误"}", 3.0);
+        }
 
         try
         {
@@ -904,9 +910,7 @@ public partial class MainViewModel : ObservableObject
             {
                 // 更新文件列表
                 Files.Clear();
-                // Files is replaced only on a successful response. A failed call leaves the
-                // current page as it was. Hidden files stay out while hidden mode is set up and
-                // locked.
+                // Hidden files stay out while hidden mode is set up and locked.
                 var hideHidden = await _hiddenModeService.IsEnabledAsync() && !await _hiddenModeService.IsUnlockedAsync();
                 foreach (var file in response.Data.Files)
                 {
@@ -928,10 +932,14 @@ public partial class MainViewModel : ObservableObject
                 // 更新筛选排序后的列表
                 ApplyFilterAndSort();
             }
+            else
+            {
+                LoadFailed(response.ErrorMessage);
+            }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // 忽略错误，保持界面响应
+            LoadFailed(ex.Message);
         }
         finally
         {
@@ -963,8 +971,8 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private int? ConvertFilterTypeToApiParam(FileTypeFilterExtended filterType)
     {
-        // The filter maps to the server's numeric type codes. All and Other both send null, so
-        // Other is not narrowed on the server side.
+        // The filter maps to the server's numeric type codes. All and Other both send null;
+        // Other is narrowed locally by ApplyFilterAndSort.
         return filterType switch
         {
             FileTypeFilterExtended.All => null,
@@ -1123,10 +1131,12 @@ public partial class MainViewModel : ObservableObject
             // pinned to the top, directories (key 0) ahead of files (key 1), then applies the
             // chosen key within each group. Unknown options fall back to newest modified first,
             // matching the default sort. A date filter keeps the items modified from its first
-            // day through its last.
+            // day through its last; the Other type keeps the files of no other listed type.
             var grouped = Files
                 .Where(f => DateFilterStart == null || DateFilterEnd == null
                             || (f.ModifyTime.Date >= DateFilterStart.Value.Date && f.ModifyTime.Date <= DateFilterEnd.Value.Date))
+                .Where(f => CurrentFileFilter != FileTypeFilterExtended.Other
+                            || !(f.IsDirectory || f.IsVideo || f.IsAudio || f.IsImage || f.IsDocument || f.IsArchive))
                 .OrderByDescending(f => f.IsPinned)
                 .ThenBy(f => IsFolderPinnedToTop && !f.IsDirectory ? 1 : 0);
             IOrderedEnumerable<FileNode> sorted = CurrentSortOption switch

@@ -82,6 +82,11 @@ public class FilesTests
         await vm.NavigateToModuleCommand.ExecuteAsync(NavigationModule.AllFiles);
         await vm.GoBackCommand.ExecuteAsync(null);
         Assert.Equal(a, vm.CurrentFolderId);
+
+        // A folder that fails to load lists none of the files of the folder before it.
+        _api.SetCookie("");
+        await vm.OpenFolderCommand.ExecuteAsync(vm.Files.Single(f => f.IsDirectory));
+        Assert.Equal((inner, 0), (vm.CurrentFolderId, vm.Files.Count));
     }
 
     [Fact]
@@ -144,6 +149,10 @@ public class FilesTests
         vm.DateFilterEnd = DateTime.Today;
         await vm.RefreshCommand.ExecuteAsync(null);
         Assert.Equal(4, vm.FilteredAndSortedFiles.Count);
+        await PutAsync(root + "/d.xyz");
+        vm.CurrentFileFilter = FileTypeFilterExtended.Other;
+        await vm.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal(new[] { "d.xyz" }, Names(vm.FilteredAndSortedFiles));
     }
 
     [Fact]
