@@ -570,7 +570,9 @@ namespace Talrovik.Services
                 // 创建进度报告器
                 var engineProgress = new Progress<UploadProgress>(p =>
                 {
-                    if (taskCts?.IsCancellationRequested == true)
+                    // Progress is posted, so a report can arrive after the engine returned; it
+                    // must not overwrite the final status set below.
+                    if (taskCts?.IsCancellationRequested == true || engineTask != null)
                         return;
                     task.Progress = p.Percentage;
                     task.Status = MapEngineStatus(p);
