@@ -203,6 +203,14 @@ public class TransferTests
             var watch = Stopwatch.StartNew();
             await DownloadAsync(files.Single(f => f.FileName == "small.txt"), Path.Combine(_dir, "down", "slow.txt"));
             Assert.InRange((300 - 200) * 1024 / watch.Elapsed.TotalSeconds, 0, 100 * 1024 * 1.1);
+
+            // Lifting the limit while a download waits for it lets that download finish.
+            _transfer.AddDownloadTask(files.Single(f => f.FileName == "small.txt"), Path.Combine(_dir, "down", "lifted.txt"));
+            var lifted = _transfer.GetAllTasks().Last();
+            await Until(() => lifted.TransferredSize > 0);
+            _transfer.SetDownloadSpeedLimit(0);
+            await Until(() => Finished(lifted), 10);
+            Assert.Equal(TransferStatus.Completed, lifted.Status);
         }
         finally
         {

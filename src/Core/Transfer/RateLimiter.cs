@@ -85,8 +85,8 @@ namespace Talrovik.Core.Transfer
                 // 需要的令牌数不超过桶容量，否则永远无法满足
                 double needed = Math.Min(bytes, BucketCapacity);
                 
-                // 如果令牌不足，计算需要等待的时间
-                while (_tokens < needed)
+                // 如果令牌不足，计算需要等待的时间；限速取消后不再等待（无限制时桶容量溢出为负，令牌永远不足）
+                while (IsEnabled && _tokens < needed)
                 {
                     // Example: at 100 KB/s with 50 KB missing, this waits 500 ms. Each wait is
                     // capped at one second so the loop re-checks the token count regularly.
@@ -132,8 +132,8 @@ namespace Talrovik.Core.Transfer
                 // 需要的令牌数不超过桶容量，否则永远无法满足
                 double needed = Math.Min(bytes, BucketCapacity);
                 
-                // 如果令牌不足，阻塞等待
-                while (_tokens < needed)
+                // 如果令牌不足，阻塞等待；限速取消后不再等待
+                while (IsEnabled && _tokens < needed)
                 {
                     int waitTime = (int)((needed - _tokens) * 1000 / _bytesPerSecond);
                     waitTime = Math.Min(waitTime, 1000);
