@@ -352,17 +352,18 @@ namespace Talrovik.Services
                         subTaskRuns.Add(StartTaskAsync(subTask.TaskId));
                     }
 
-                    // 子任务全部结束后更新父任务；已暂停或取消的父任务保持其状态
+                    // 子任务全部结束后更新父任务；暂停或取消过的父任务保持其状态，继续下载时由 StartTaskAsync 更新
                     await Task.WhenAll(subTaskRuns);
                     if (_taskCancellationTokens.TryRemove(new KeyValuePair<string, CancellationTokenSource>(folderTask.TaskId, folderCts)))
                     {
                         folderCts.Dispose();
                     }
-                    if (folderTask.Status == TransferStatus.Running)
+                    if (!folderCts.IsCancellationRequested && folderTask.Status == TransferStatus.Running)
                     {
                         var subTasks = _tasks.Where(t => t.ParentTaskId == folderTask.TaskId).ToList();
+                        var unfinished = subTasks.Count(t => t.Status != TransferStatus.Completed);
                         folderTask.TransferredSize = subTasks.Sum(t => t.TransferredSize);
-                        if (subTasks.All(t => t.Status == TransferStatus.Completed))
+                        if (unfinished == 0)
                         {
                             folderTask.Status = TransferStatus.Completed;
                             folderTask.CompleteTime = DateTime.Now;
@@ -372,7 +373,7 @@ namespace Talrovik.Services
                         else
                         {
                             folderTask.Status = TransferStatus.Failed;
-                            folderTask.ErrorMessage = $"{subTasks.Count(t => t.Status != TransferStatus.Completed)} 个文件未完成下载";
+                            folderTask.ErrorMessage = $"{unfinished} 个文件未完成下载";
                             NotifyTaskUpdated(folderTask);
                         }
                     }
@@ -1094,9 +1095,10 @@ namespace Talrovik.Services
                         // 否则下载整个文件夹（两者同时进行会重复写入同一文件）
                         var pausedSubTasks = _tasks.Where(t => t.ParentTaskId == task.TaskId && t.Status == TransferStatus.Paused).ToList();
                         await Task.WhenAll(pausedSubTasks.Select(subTask => StartTaskAsync(subTask.TaskId)));
-                        if (pausedSubTasks.Any(t => t.Status != TransferStatus.Completed))
+                        var unfinished = pausedSubTasks.Count(t => t.Status != TransferStatus.Completed);
+                        if (unfinished > 0)
                         {
-                            throw new Exception($"{pausedSubTasks.Count(t => t.Status != TransferStatus.Completed)} 个文件未完成下载");
+                            throw new Exception($"{unfinished} 个文件未完成下载");
                         }
                         else if (pausedSubTasks.Count == 0)
                         {
